@@ -1041,5 +1041,261 @@ namespace ClassicService
 
 			SOSLogger.DebugFormat("{0}: Exit ShareProject(1)", _sessionID);
 		}
+	
+		private static object _syncGetProjTree = new object();
+
+		/// <summary>
+		/// Reads the "name = value" lines of a srcsafe.ini into hd, with lower-case names.
+		/// </summary>
+		private bool ReadSrcsafeIni(string strSrcsafeIni, Dictionary<string, string> hd)
+		{
+			try
+			{
+				string[] lines = File.ReadAllLines(strSrcsafeIni);
+				lock(hd)
+				{
+					hd.Clear();
+					foreach(string line in lines)
+					{
+						string strLine = line.Trim();
+						int nEquals = strLine.IndexOf('=');
+						if(nEquals > 0 && !strLine.StartsWith(";") && !strLine.StartsWith("["))
+						{
+							hd[strLine.Substring(0, nEquals).Trim().ToLower()] = strLine.Substring(nEquals + 1).Trim();
+						}
+					}
+				}
+				return true;
+			}
+			catch(Exception e)
+			{
+				SOSLogger.ErrorFormat("{0}: Unable to read {1}: {2}", _sessionID, strSrcsafeIni, e.Message);
+				return false;
+			}
+		}
+
+		private VSStoSOSRights GetProjectRights(string strProject)
+		{
+			IVSStoSOSUser vssUser	= null;
+			try
+			{
+				vssUser		= _database.GetUser(_username);
+				return (vssUser != null) ? vssUser.GetProjectRights(strProject) : VSStoSOSRights.VSSRIGHTS_NONE;
+			}
+			finally
+			{
+				if(vssUser != null) vssUser.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// Adds Locked-By for a checked out file, and with Send-Checkout-Project its check-out project
+		/// and, for clients that take it, the check-out comment.
+		/// </summary>
+		private void AddCheckoutHeaders(ProtocolMessage messageIn, ProtocolMessage messageOut, IVSStoSOSItem vssItem)
+		{
+			string	strUser		= null;
+			string	strProject	= null;
+			string	strComment	= String.Empty;
+			bool	bSendCheckoutProject	= (messageIn.GetHeaderValue("Send-Checkout-Project") != null);
+			VSStoSOSFileStatus	nStatus	= vssItem.IsCheckedOut;
+			if(VSStoSOSFileStatus.VSSFILE_CHECKEDOUT_ME == nStatus)
+			{
+				strUser		= _username;
+				if(bSendCheckoutProject)
+				{
+					strProject	= vssItem.GetCheckoutProjectForUser(_username, messageIn.GetHeaderValue("Project"), out strComment);
+				}
+			}
+			else if(VSStoSOSFileStatus.VSSFILE_CHECKEDOUT == nStatus)
+			{
+				IVSStoSOSCheckout vssCheckout	= vssItem.GetCheckout(1);
+				if(vssCheckout != null)
+				{
+					strUser		= vssCheckout.Username;
+					strProject	= vssCheckout.Project;
+					strComment	= vssCheckout.Comment;
+					vssCheckout.Dispose();
+				}
+			}
+			if(strUser == null) return;
+
+			messageOut.AddHeader( new ProtocolHeader("Locked-By", strUser) );
+			if(bSendCheckoutProject && strProject != null)
+			{
+				messageOut.AddHeader( new ProtocolHeader("Locked-Project", strProject) );
+			}
+			if((_bIsClient_50 || messageIn.GetHeaderValue("Locked-Comment") != null) && !String.IsNullOrEmpty(strComment))
+			{
+				messageOut.AddHeader( new ProtocolHeader("Locked-Comment", strComment.Replace("\r\n", "\r")) );
+			}
+		}
+
+		private void CreateProject(ProtocolMessage messageIn, ProtocolMessage messageOut)
+		{
+			SOSLogger.DebugFormat("{0}: Enter CreateProject()", _sessionID);
+			if(messageIn == null || messageOut == null) return;
+
+			string	strProject	= messageIn.GetHeaderValue("Project");
+			if(strProject == null) throw new ServerException(404);
+			strProject			= strProject.TrimEnd('/');
+			int		index		= strProject.LastIndexOf('/');
+			if(index < 1) throw new ServerException(401, strProject);
+			string	strParent	= strProject.Substring(0, index + 1);
+			string	strComment	= messageIn.GetHeaderValue("Log");
+			SOSLogger.InfoFormat("{0}: CreateProject project: {1}", _sessionID, strProject);
+
+			if(Server.RightsEnabled && ((GetProjectRights(strParent) & VSStoSOSRights.VSSRIGHTS_ADDRENREM) == 0))
+			{
+				throw new ServerException(421, strParent);
+			}
+
+			IVSStoSOSItem vssParent		= null;
+			IVSStoSOSItem vssNewProject	= null;
+			try
+			{
+				vssParent		= _database.GetCurrentVSSItem(strParent);
+				if(vssParent == null) throw new ServerException(401, strParent);
+				vssNewProject	= vssParent.NewSubproject(strProject.Substring(index + 1), (strComment == null) ? _DefaultAddComment : strComment);
+				if(vssNewProject == null) throw new ServerException(400, strProject);
+			}
+			finally
+			{
+				if(vssNewProject != null) vssNewProject.Dispose();
+				if(vssParent != null) vssParent.Dispose();
+			}
+
+			messageOut.Number	= 303;
+			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
+			messageOut.Send(_socket);
+
+			SOSLogger.DebugFormat("{0}: Exit CreateProject(): {1}", _sessionID, strProject);
+		}
+
+		/// <summary>
+		/// Sends a file of the client's Project and File (a given Version or Label, else the latest).
+		/// </summary>
+		private void GetFile(ProtocolMessage messageIn, ProtocolMessage messageOut)
+		{
+			SOSLogger.DebugFormat("{0}: Enter GetFile()", _sessionID);
+			if(messageIn == null || messageOut == null) return;
+
+			string	strProject	= messageIn.GetHeaderValue("Project");
+			string	strFileName	= messageIn.GetHeaderValue("File");
+			if(strProject == null || strFileName == null) throw new ServerException(404);
+
+			SendFile(strProject, strFileName, messageIn, messageOut);
+			SOSLogger.DebugFormat("{0}: Exit GetFile(): {1}", _sessionID, strFileName);
+		}
+
+		/// <summary>
+		/// Sends one file of a project in a FILE message of its own.
+		/// </summary>
+		private void GetFile(string strProject, string strFileName, ProtocolMessage messageIn)
+		{
+			ProtocolMessage messageOut	= new ProtocolMessage(_crypto);
+			messageOut.AddHeader( new ProtocolHeader("Message-ID", ServerUtil.FormatInt(_messageId++, 8, '0')) );
+			if(messageIn.GetHeaderValue("Use-Compression") != null)
+			{
+				messageOut.Compress		= true;
+			}
+			SendFile(strProject, strFileName, messageIn, messageOut);
+		}
+
+		private void SendFile(string strProject, string strFileName, ProtocolMessage messageIn, ProtocolMessage messageOut)
+		{
+			string	path			= ProjectPathCombine(strProject, strFileName);
+			string	strVersion		= messageIn.GetHeaderValue("Version");
+			string	strLabel		= messageIn.GetHeaderValue("Label");
+			SOSLogger.InfoFormat("{0}: GetFile file: {1} version: {2} label: {3}", _sessionID, path, strVersion, strLabel);
+
+			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_READ) == 0))
+			{
+				throw new ServerException(421, strProject);
+			}
+
+			VSStoSOSFlags	flags	= VSStoSOSFlags.VSSFLAG_USERRONO | VSStoSOSFlags.VSSFLAG_REPREPLACE;
+			if(messageIn.GetHeaderValue("Unix-EOL-Marker") != null)
+			{
+				flags	|= VSStoSOSFlags.VSSFLAG_EOLLF;
+			}
+			else if(messageIn.GetHeaderValue("Mac-EOL-Marker") != null)
+			{
+				flags	|= VSStoSOSFlags.VSSFLAG_EOLCR;
+			}
+
+			string	strLocal		= Path.Combine(_userTempDir, strFileName);
+			if(!IsPathInsideFolder(_userTempDir, strLocal)) throw new ServerException(400);
+
+			IVSStoSOSItem vssItem		= null;
+			IVSStoSOSItem vssVersion	= null;
+			FileStream	outputFile		= null;
+			try
+			{
+				vssItem		= _database.GetCurrentVSSItem(path);
+				if(vssItem == null) throw new ServerException(401, path);
+				if(!String.IsNullOrEmpty(strVersion))
+				{
+					vssVersion	= vssItem.GetVSSItemByVersion(Int32.Parse(strVersion));
+				}
+				else if(!String.IsNullOrEmpty(strLabel))
+				{
+					vssVersion	= vssItem.GetVSSItemByVersion(strLabel);
+				}
+				IVSStoSOSItem vssGet	= (vssVersion != null) ? vssVersion : vssItem;
+				vssGet.Get(strLocal, flags);
+
+				DateTime	theDate;
+				int			theVersion;
+				vssGet.GetVSSVersionInfo(out theDate, out theVersion);
+
+				messageOut.Number	= 203;
+				messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
+				messageOut.AddHeader( new ProtocolHeader("File", strFileName) );
+				messageOut.AddHeader( new ProtocolHeader("Version", theVersion.ToString()) );
+				messageOut.AddHeader( new ProtocolHeader("Date", ServerUtil.ConvertDate(theDate)) );
+				AddCheckoutHeaders(messageIn, messageOut, vssItem);
+
+				outputFile	= File.OpenRead(strLocal);
+				long	outputFileSize	= outputFile.Length;
+				if(messageIn.GetHeaderValue("Use-Compression") != null && outputFileSize > 0)
+				{
+					messageOut.AddHeader( new ProtocolHeader("Original-Size", outputFileSize.ToString()) );
+					string	strName		= outputFile.Name;
+					outputFile	= (outputFileSize > BIG_FILE_SIZE) ? ServerUtil.CompressBigFile(outputFile) : ServerUtil.CompressFile(outputFile);
+					if(String.Compare(outputFile.Name, strName, true) == 0)
+					{
+						messageOut.Compress		= false;
+						messageOut.RemoveHeader("Use-Compression");
+						messageOut.RemoveHeader("Original-Size");
+					}
+				}
+				messageOut.AddHeader( new ProtocolHeader("Content-Length", outputFile.Length.ToString()) );
+				messageOut.Send(_socket);
+				if(outputFile.Length > BIG_FILE_SIZE)
+				{
+					MessageBody.SendBig(_socket, _crypto, outputFile);
+				}
+				else
+				{
+					MessageBody.Send(_socket, _crypto, outputFile);
+				}
+			}
+			finally
+			{
+				if(vssVersion != null) vssVersion.Dispose();
+				if(vssItem != null) vssItem.Dispose();
+				if(outputFile != null)
+				{
+					outputFile.Close();
+					try
+					{
+						File.Delete(outputFile.Name);
+						File.Delete(strLocal);
+					}
+					catch{}
+				}
+			}
+		}
 	}
 }

@@ -3,7 +3,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Runtime.InteropServices;
-using SourceSafeTypeLibrary;
+using SourceSafe6TypeLib;
 using ClassicService.DragnetService;
 using System.Collections.Generic;
 
@@ -96,7 +96,7 @@ namespace ClassicService
 
 		internal static void FinalReleaseComObject(object obj)
 		{
-			if (obj != null)
+			if (obj != null && Marshal.IsComObject(obj))
 			{
 				Marshal.FinalReleaseComObject(obj);
 			}
@@ -1071,6 +1071,9 @@ namespace ClassicService
 					status = messageOut.Send(_socket);
 					break;
 			}
+
+			if (_database != null)
+				_database.CleanupAfterProcessingMessage();
 
 			DateTime endTime = DateTime.Now;
 			TimeSpan diffTime = endTime - startTime;

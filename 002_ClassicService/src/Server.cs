@@ -92,7 +92,7 @@ namespace ClassicService
 		/// <summary>
 		/// flag if finish enumerators in use (VSS 6 only)
 		/// </summary>
-        private static bool _bVSSDB_FinishEnumerators =  false;
+        private static bool _bVSSDB_FinishEnumerators =  true;
 		/// <summary>
 		/// Should reverse DNS resolution be performed on clients?
 		/// </summary>
@@ -1447,6 +1447,10 @@ namespace ClassicService
             if (_nVSSDB_MajorVersion >= 7)
             {
                 db = new VSS2005Database();
+            }
+            else if (_bVSSDB_FinishEnumerators)
+            {
+                db = new VSS6FinEnumDatabase();
             }
             else
             {

@@ -60,6 +60,16 @@ public class ServerException : ApplicationException
 	// Chose -100 arbitrarily since our error ids start at 400...
 	public static int CONNECTION_CLOSED = -100;
 
+	public const int SERVER_ERROR = 400;
+	public const int FILE_NOT_FOUND = 401;
+	public const int FILE_IS_UNLOCKED = 402;
+	public const int FILE_ALREADY_EXISTS = 409;
+	public const int ALREADY_CHECKED_OUT = 410;
+	public const int USER_LOCKED_OUT = 411;
+	public const int BAD_CHALLENGE = 403;
+	public const int DB_BAD_SOURCESAFE_INI = 416;
+	public const int PINNED_TO_VERSION = 422;
+
 	// First member of array corresponds to error id 400
 	private static string[] _errMsgs = {
 		"OPERATION_FAILED", 

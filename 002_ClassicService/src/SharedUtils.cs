@@ -23,7 +23,7 @@ namespace ClassicService
 		{
 			try
 			{
-				ClassicService.CRC32 objCRC = new ClassicService.CRC32();
+				CRC32 objCRC = new CRC32();
 				uint CRC = objCRC.GetCRC(file);
 
 				return CRC;

@@ -1,5 +1,5 @@
 using System;
-using Component;
+using ClassicService;
 using SourceSafe2005TypeLib;
 
 namespace ClassicService

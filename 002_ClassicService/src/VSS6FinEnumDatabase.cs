@@ -250,6 +250,7 @@ namespace ClassicService
 			{
 				System.Threading.ThreadStart threadStart = new System.Threading.ThreadStart(ThreadProc);
 				_mainThr = new System.Threading.Thread(threadStart);
+				_mainThr.Start();
 				return _mainThr.ThreadState;
 
 			}

@@ -304,13 +304,7 @@ namespace ClassicService
 		}
 		public override void GetVSSVersionInfo(out DateTime dtDate, out int nVersionNumber)
 		{
-			// This returns fixed placeholder values: 1 January 1970 and version 0, whatever the
-			// item.
-			DateTime dtVerDate	= new DateTime(1970, 1, 1);
-			int			iVerNumber	= 0;
-
-			dtDate		= dtVerDate;
-			nVersionNumber	= iVerNumber;
+			base.GetVSSVersionInfo(out dtDate, out nVersionNumber);
 		}
 
 		public override VSStoSOSVersions GetVersions(  IVSStoSOSDatabase vssDB,           int        nSessionID,

@@ -8,9 +8,9 @@ namespace ClassicService.DragnetService
 	/// declared in a message.
 	/// </summary>
 	[XmlType(Namespace="http://www.dorlaren.com/schemas/dragnet")]
-	[XmlInclude(typeof(ClassicService.DragnetService.MantisItem))]
-	[XmlInclude(typeof(ClassicService.DragnetService.MantisItemFullDetail))]
-	[XmlInclude(typeof(ClassicService.DragnetService.MantisItemExpanded))]
+	[XmlInclude(typeof(global::ClassicService.DragnetService.MantisItem))]
+	[XmlInclude(typeof(global::ClassicService.DragnetService.MantisItemFullDetail))]
+	[XmlInclude(typeof(global::ClassicService.DragnetService.MantisItemExpanded))]
 	public class MantisItemBase : ItemPost
 	{
 		public int TypeID;

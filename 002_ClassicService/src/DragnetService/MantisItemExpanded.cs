@@ -7,7 +7,7 @@ namespace ClassicService.DragnetService
 	/// Listed again so a full-detail item can be sent where an expanded item is declared.
 	/// </summary>
 	[XmlType(Namespace="http://www.dorlaren.com/schemas/dragnet")]
-	[XmlInclude(typeof(ClassicService.DragnetService.MantisItemFullDetail))]
+	[XmlInclude(typeof(global::ClassicService.DragnetService.MantisItemFullDetail))]
 	public class MantisItemExpanded : MantisItemBase
 	{
 		public string Type;

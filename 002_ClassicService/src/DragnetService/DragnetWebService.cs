@@ -1,0 +1,6 @@
+namespace ClassicService.DragnetService
+{
+	public class DragnetWebService : System.Web.Services.Protocols.SoapHttpClientProtocol
+	{
+	}
+}

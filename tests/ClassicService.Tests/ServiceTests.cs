@@ -1,0 +1,113 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace ClassicService.Tests
+{
+	/// <summary>
+	/// The service as a user starts it: ClassicService.exe under mono-service in a folder of its own,
+	/// with a Mono registry of its own (MONO_REGISTRY_PATH) where stubs/register-ssapi.sh registers ssapi.dll.
+	/// </summary>
+	public class ServiceTests : IDisposable
+	{
+		private readonly string _dir = Path.Combine(Path.GetTempPath(), "classic-svc-" + Guid.NewGuid().ToString("N"));
+		private readonly int _port = ServerFixture.FreePort();
+		private string Database { get { return Path.Combine(_dir, "db", "srcsafe.ini"); } }
+		private string Registry { get { return Path.Combine(_dir, "registry"); } }
+
+		public ServiceTests()
+		{
+			Directory.CreateDirectory(Path.Combine(_dir, "db"));
+			File.WriteAllText(Database, "Multiple_Checkouts = No\r\n");
+			File.WriteAllText(Path.Combine(_dir, "sossvr.prp"),
+				"server.ip=127.0.0.1\nserver.logreversedns=false\nserver.unsecure.port=" + _port + "\n" +
+				"server.database=" + Database + "\nserver.tempfolder=" + Path.Combine(_dir, "temp") + "\n");
+			string bin = AppDomain.CurrentDomain.BaseDirectory;
+			foreach (string file in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || Path.GetFileName(f).StartsWith("ClassicService.exe")))
+			{
+				File.Copy(file, Path.Combine(_dir, Path.GetFileName(file)));
+			}
+		}
+
+		private static string Run(string file, string args, string registry)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+			using (Process p = Process.Start(psi))
+			{
+				string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+				p.WaitForExit();
+				return output;
+			}
+		}
+
+		private static string RepoFile(string path)
+		{
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(dir, path))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+			return Path.Combine(dir, path);
+		}
+
+		private void Register(string version)
+		{
+			Run("bash", RepoFile("stubs/register-ssapi.sh") + " " + version + " " + Path.Combine(_dir, version == "6" ? "SourceSafe6TypeLib.dll" : "SourceSafe2005TypeLib.dll"), Registry);
+		}
+
+		private int Start()
+		{
+			Run("mono-service", "-d:" + _dir + " -l:" + Path.Combine(_dir, "svc.lock") + " " + Path.Combine(_dir, "ClassicService.exe"), Registry);
+			for (int i = 0; i < 100; i++)
+			{
+				try
+				{
+					new System.Net.Sockets.TcpClient("127.0.0.1", _port).Close();
+					return int.Parse(File.ReadAllText(Path.Combine(_dir, "svc.lock")).Trim());
+				}
+				catch (Exception)
+				{
+					Thread.Sleep(200);
+				}
+			}
+			throw new Exception("the service did not start: " + Log);
+		}
+
+		private void Stop(int pid)
+		{
+			Run("kill", "-TERM " + pid, Registry);
+			for (int i = 0; i < 100 && Directory.Exists("/proc/" + pid); i++) Thread.Sleep(100);
+			Assert.False(Directory.Exists("/proc/" + pid), "the service did not stop");
+		}
+
+		private string Log { get { string log = Path.Combine(_dir, "sossvr.log"); return File.Exists(log) ? File.ReadAllText(log) : ""; } }
+
+		[Fact]
+		public void ServiceStartsServesAndStopsCleanly()
+		{
+			int pid = Start();
+			try
+			{
+				Assert.Contains("Number of licenses configured: 10", Log);
+				Assert.Contains(Database, Log);
+				Assert.Contains("listen for connections on unsecure port " + _port, Log);
+				Assert.Matches("server.serialnumbers=[0-9a-f]{32}", File.ReadAllText(Path.Combine(_dir, "sossvr.prp")));
+				TestClient c = new TestClient(_port);
+				Assert.Equal(300, c.Login(Database, "Admin", "").Number);
+				Assert.NotEmpty(Directory.GetDirectories(Path.Combine(_dir, "temp")));
+			}
+			finally
+			{
+				Stop(pid);
+			}
+			Assert.Empty(Directory.GetDirectories(Path.Combine(_dir, "temp")));
+		}
+
+		public void Dispose()
+		{
+			try { Directory.Delete(_dir, true); } catch { }
+		}
+	}
+}
