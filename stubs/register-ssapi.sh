@@ -5,14 +5,15 @@
 # file version (6.x or 8.x):
 #   HKCR\CLSID\{783CD4E4-9D54-11CF-B8EE-00608CC9A71F}\InprocServer32
 #     (default) = full path of the dll, ThreadingModel = Both
-# Mono keeps HKCR under /etc/mono/registry/ClassesRoot: one folder per key (lower-cased names),
+# Mono keeps HKCR under /etc/mono/registry/ClassesRoot ($MONO_REGISTRY_PATH/ClassesRoot when that is
+# set): one folder per key (lower-cased names),
 # the key's values in values.xml.
 #
 # usage: register-ssapi.sh 6|2005 [path-to-built-dll]   register (default: the Debug build)
 #        register-ssapi.sh remove                       remove the registration
 set -e
 
-REGISTRY_ROOT=/etc/mono/registry
+REGISTRY_ROOT="${MONO_REGISTRY_PATH:-/etc/mono/registry}"
 CLSID_DIR="$REGISTRY_ROOT/ClassesRoot/clsid/{783cd4e4-9d54-11cf-b8ee-00608cc9a71f}"
 KEY_DIR="$CLSID_DIR/inprocserver32"
 REPO="$(cd "$(dirname "$0")/.." && pwd)"

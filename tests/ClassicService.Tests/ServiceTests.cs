@@ -45,16 +45,9 @@ namespace ClassicService.Tests
 			}
 		}
 
-		private static string RepoFile(string path)
-		{
-			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(dir, path))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-			return Path.Combine(dir, path);
-		}
-
 		private void Register(string version)
 		{
-			Run("bash", RepoFile("stubs/register-ssapi.sh") + " " + version + " " + Path.Combine(_dir, version == "6" ? "SourceSafe6TypeLib.dll" : "SourceSafe2005TypeLib.dll"), Registry);
+			Run("bash", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "register-ssapi.sh") + " " + version + " " + Path.Combine(_dir, version == "6" ? "SourceSafe6TypeLib.dll" : "SourceSafe2005TypeLib.dll"), Registry);
 		}
 
 		private int Start()
@@ -103,6 +96,76 @@ namespace ClassicService.Tests
 				Stop(pid);
 			}
 			Assert.Empty(Directory.GetDirectories(Path.Combine(_dir, "temp")));
+		}
+
+		/// <summary>Logs in and runs the tree, file list, get and check-in jobs through the interface the server chose.</summary>
+		private TestClient.Reply ServeJobs()
+		{
+			using (TestClient c = new TestClient(_port))
+			{
+				TestClient.Reply login = c.Login(Database, "Admin", "");
+				Assert.Equal(300, login.Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/P").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/P", "f.txt", Encoding.ASCII.GetBytes("one\r\n")).Number);
+				Assert.Contains("P", c.Request(101, "Project", "$/").Text);
+				TestClient.Reply list = c.Request(102, "Project", "$/P");
+				Assert.Equal(new[] { "f.txt", "1" }, list.Lines.Take(2));
+				Assert.Equal(304, c.Request(106, "Project", "$/P", "File", "f.txt").Number);
+				Assert.Equal(301, c.Request(110, Encoding.ASCII.GetBytes("two\r\n"), "Project", "$/P", "File", "f.txt").Number);
+				TestClient.Reply file = c.Request(105, "Project", "$/P", "File", "f.txt");
+				Assert.Equal("two\r\n", file.Text);
+				Assert.Equal("2", file["Version"]);
+				return login;
+			}
+		}
+
+		[Fact]
+		public void WithoutRegistrationServesThroughVss6EnumerationCompletion()
+		{
+			int pid = Start();
+			try
+			{
+				Assert.Contains("Visual SourceSafe 6 (enumeration completion) Interface", Log);
+				Assert.Null(ServeJobs()["SSAPI-Version-2005"]);
+			}
+			finally
+			{
+				Stop(pid);
+			}
+		}
+
+		[Fact]
+		public void RegisteredVss2005ServesThroughVss2005()
+		{
+			Register("2005");
+			int pid = Start();
+			try
+			{
+				Assert.Contains("Visual SourceSafe 2005 Interface", Log);
+				Assert.Equal("yes", ServeJobs()["SSAPI-Version-2005"]);
+			}
+			finally
+			{
+				Stop(pid);
+			}
+		}
+
+		[Fact]
+		public void NoFinEnumListedVss6ServesThroughPlainVss6()
+		{
+			Register("6");
+			string config = Path.Combine(_dir, "ClassicService.exe.config");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("key=\"no-fin-enum\" value=\"\"", "key=\"no-fin-enum\" value=\"vss6=^6\\.0\""));
+			int pid = Start();
+			try
+			{
+				Assert.Contains("Visual SourceSafe 6 (non-enumeration optimized) Interface", Log);
+				Assert.Null(ServeJobs()["SSAPI-Version-2005"]);
+			}
+			finally
+			{
+				Stop(pid);
+			}
 		}
 
 		public void Dispose()
