@@ -1214,18 +1214,8 @@ namespace ClassicService
 				throw new ServerException(421, strProject);
 			}
 
-			VSStoSOSFlags	flags	= VSStoSOSFlags.VSSFLAG_USERRONO | VSStoSOSFlags.VSSFLAG_REPREPLACE;
-			if(messageIn.GetHeaderValue("Unix-EOL-Marker") != null)
-			{
-				flags	|= VSStoSOSFlags.VSSFLAG_EOLLF;
-			}
-			else if(messageIn.GetHeaderValue("Mac-EOL-Marker") != null)
-			{
-				flags	|= VSStoSOSFlags.VSSFLAG_EOLCR;
-			}
-
-			string	strLocal		= Path.Combine(_userTempDir, strFileName);
-			if(!IsPathInsideFolder(_userTempDir, strLocal)) throw new ServerException(400);
+			VSStoSOSFlags	flags	= VSStoSOSFlags.VSSFLAG_USERRONO | VSStoSOSFlags.VSSFLAG_REPREPLACE | GetEolFlags(messageIn);
+			string	strLocal		= TempPathFor(strFileName);
 
 			IVSStoSOSItem vssItem		= null;
 			IVSStoSOSItem vssVersion	= null;
@@ -1245,15 +1235,8 @@ namespace ClassicService
 				IVSStoSOSItem vssGet	= (vssVersion != null) ? vssVersion : vssItem;
 				vssGet.Get(strLocal, flags);
 
-				DateTime	theDate;
-				int			theVersion;
-				vssGet.GetVSSVersionInfo(out theDate, out theVersion);
-
 				messageOut.Number	= 203;
-				messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
-				messageOut.AddHeader( new ProtocolHeader("File", strFileName) );
-				messageOut.AddHeader( new ProtocolHeader("Version", theVersion.ToString()) );
-				messageOut.AddHeader( new ProtocolHeader("Date", ServerUtil.ConvertDate(theDate)) );
+				AddFileVersionHeaders(messageOut, vssGet, strProject, strFileName);
 				AddCheckoutHeaders(messageIn, messageOut, vssItem);
 
 				outputFile	= File.OpenRead(strLocal);
