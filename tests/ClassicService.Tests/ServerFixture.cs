@@ -64,6 +64,7 @@ namespace ClassicService.Tests
 			{
 				listener.Stop();
 			}
+			try { Directory.Delete(Root, true); } catch (IOException) { }
 		}
 	}
 
