@@ -119,14 +119,14 @@ namespace ClassicService.Tests
 			}
 		}
 
-		[Fact]
-		public void WithoutRegistrationServesThroughVss6EnumerationCompletion()
+		/// <summary>Starts the service, checks the interface its log names and serves the jobs through it.</summary>
+		private void ServeThrough(string strInterface, string ssapi2005)
 		{
 			int pid = Start();
 			try
 			{
-				Assert.Contains("Visual SourceSafe 6 (enumeration completion) Interface", Log);
-				Assert.Null(ServeJobs()["SSAPI-Version-2005"]);
+				Assert.Contains(strInterface, Log);
+				Assert.Equal(ssapi2005, ServeJobs()["SSAPI-Version-2005"]);
 			}
 			finally
 			{
@@ -135,19 +135,16 @@ namespace ClassicService.Tests
 		}
 
 		[Fact]
+		public void WithoutRegistrationServesThroughVss6EnumerationCompletion()
+		{
+			ServeThrough("Visual SourceSafe 6 (enumeration completion) Interface", null);
+		}
+
+		[Fact]
 		public void RegisteredVss2005ServesThroughVss2005()
 		{
 			Register("2005");
-			int pid = Start();
-			try
-			{
-				Assert.Contains("Visual SourceSafe 2005 Interface", Log);
-				Assert.Equal("yes", ServeJobs()["SSAPI-Version-2005"]);
-			}
-			finally
-			{
-				Stop(pid);
-			}
+			ServeThrough("Visual SourceSafe 2005 Interface", "yes");
 		}
 
 		[Fact]
@@ -156,16 +153,7 @@ namespace ClassicService.Tests
 			Register("6");
 			string config = Path.Combine(_dir, "ClassicService.exe.config");
 			File.WriteAllText(config, File.ReadAllText(config).Replace("key=\"no-fin-enum\" value=\"\"", "key=\"no-fin-enum\" value=\"vss6=^6\\.0\""));
-			int pid = Start();
-			try
-			{
-				Assert.Contains("Visual SourceSafe 6 (non-enumeration optimized) Interface", Log);
-				Assert.Null(ServeJobs()["SSAPI-Version-2005"]);
-			}
-			finally
-			{
-				Stop(pid);
-			}
+			ServeThrough("Visual SourceSafe 6 (non-enumeration optimized) Interface", null);
 		}
 
 		public void Dispose()
