@@ -80,11 +80,6 @@ namespace ClassicService
 								}
 								SOSLogger.WarnFormat("{0}: GetProject() {1} not checked out: {2}", _sessionID, vssItem.Spec, e.Message);
 							}
-							catch(ServerException e)
-							{
-								if(e.Id != ServerException.ALREADY_CHECKED_OUT) throw;
-								SOSLogger.WarnFormat("{0}: GetProject() {1} is checked out by another user", _sessionID, vssItem.Spec);
-							}
 						}
 						GetFile(strProject, vssItem.Name, messageIn);
 						nFiles++;
@@ -102,16 +97,10 @@ namespace ClassicService
 		/// <summary>
 		/// Checks a file out to the session's user. The check-out's local copy is the file in the
 		/// user's temp folder; with "Remove Local Copy" (a header, or the Client-Cookie value) no
-		/// local copy is made or recorded. A second check-out by another user is refused unless
-		/// the database allows multiple check-outs.
+		/// local copy is made or recorded.
 		/// </summary>
 		private void CheckoutForClient(IVSStoSOSItem vssItem, string strComment, ProtocolMessage messageIn)
 		{
-			if(!_database.MultipleCheckouts && vssItem.IsCheckedOut == VSStoSOSFileStatus.VSSFILE_CHECKEDOUT)
-			{
-				throw new ServerException(ServerException.ALREADY_CHECKED_OUT);
-			}
-
 			string	strRemove	= messageIn.GetHeaderValue(ProtocolMessage.COOKIE_REMOVE_LOCAL_COPY);
 			bool	bRemoveLocal	= (strRemove != null && String.Compare(strRemove, "no", true) != 0)
 									|| String.Compare(messageIn.GetHeaderValue("Client-Cookie"), ProtocolMessage.COOKIE_REMOVE_LOCAL_COPY, true) == 0;
@@ -376,19 +365,12 @@ namespace ClassicService
 			string	sContentLength	= messageIn.GetHeaderValue("Content-Length");
 			if(sContentLength == null) throw new ServerException(404);
 			long	lngContentLength	= Int64.Parse(sContentLength);
-			string	strLocal		= TempPathFor(strFileName);
-			string	strReceived		= strLocal;
-			long	lngFileLength	= lngContentLength;
 			bool	bUseCompression	= messageIn.GetHeaderValue("Use-Compression") != null;
-			if(bUseCompression)
-			{
-				string	strOriginalSize	= messageIn.GetHeaderValue("Original-Size");
-				if(strOriginalSize == null) throw new ServerException(404);
-				lngFileLength	= Int64.Parse(strOriginalSize);
-				strReceived		+= ".gz";
-			}
-			// MessageBody.Receive opens without truncating: start from no file.
-			DeleteTempFile(strReceived);
+			string	strOriginalSize	= bUseCompression ? messageIn.GetHeaderValue("Original-Size") : sContentLength;
+			long	lngFileLength	= (strOriginalSize != null) ? Int64.Parse(strOriginalSize) : lngContentLength;
+			// The body is read under a name of its own before the other headers are checked.
+			string	strReceived		= Path.Combine(_userTempDir, Guid.NewGuid().ToString("N") + ".body");
+			string	strLocal		= null;
 
 			FileStream	inputFile	= null;
 			try
@@ -408,16 +390,23 @@ namespace ClassicService
 				if(inputFile == null) throw new ServerException(400);
 				inputFile.Close();
 				inputFile	= null;
+				if(strOriginalSize == null) throw new ServerException(404);
+				strLocal	= TempPathFor(strFileName);
+				DeleteTempFile(strLocal);
 				if(bUseCompression)
 				{
 					inputFile	= ServerUtil.UncompressFile(strLocal, strReceived, lngFileLength);
 					if(inputFile == null) throw new ServerException(400);
 				}
+				else
+				{
+					File.Move(strReceived, strLocal);
+				}
 			}
 			finally
 			{
 				if(inputFile != null) inputFile.Close();
-				if(bUseCompression) DeleteTempFile(strReceived);
+				DeleteTempFile(strReceived);
 			}
 			return strLocal;
 		}

@@ -115,8 +115,8 @@ namespace ClassicService
 			}
 			foreach(Client client in clients)
 			{
-				client.Stop();
 				client.KillConnection();
+				client.Stop();
 			}
 		}
 	}

@@ -26,6 +26,8 @@ namespace ClassicService
 				int n = socket.Receive(buffer, nOffset + nRead, nCount - nRead, SocketFlags.None);
 				if(n <= 0)
 				{
+					// Closed here, the socket no longer reports Connected to loops that wait on it.
+					socket.Close();
 					throw new ServerException(ServerException.CONNECTION_CLOSED, nSessionID + ": " + strError, false);
 				}
 				nRead += n;

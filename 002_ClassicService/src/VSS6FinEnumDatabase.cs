@@ -165,10 +165,11 @@ namespace ClassicService
 
 			public void AddAllRegPathsForEnumeratorCompletion()
 			{
+				// The queue's lock is taken before the enumerators' one, in the order ThreadProc
+				// takes them, so the two threads cannot wait on each other.
+				lock(_q.SyncRoot)
 				lock(_hdEnumerators.SyncRoot)
 				{
-					// Only the queue changes inside this loop, so enumerating the keys is not
-					// disturbed.
 					foreach (string key in _hdEnumerators.Keys)
 					{
 						AddItemPathForEnumeratorCompletion(key);

@@ -449,10 +449,9 @@ namespace SourceSafe6TypeLib
                 return;
             }
             foreach (VerRec v in n.History) all.Add(new KeyValuePair<VerRec, NodeRec>(v, n));
-            if (!recurse) return;
             foreach (NodeRec k in s.Children(n, false))
             {
-                if (k.IsProject) Collect(s, k, true, ignoreFiles, all);
+                if (k.IsProject) { if (recurse) Collect(s, k, true, ignoreFiles, all); }
                 else if (!ignoreFiles) Collect(s, k, false, ignoreFiles, all);
             }
         }

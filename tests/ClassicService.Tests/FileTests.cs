@@ -77,6 +77,7 @@ namespace ClassicService.Tests
 
 				TestClient.Reply refused = bob.Request(106, "Project", "$/FLock", "File", "a.txt");
 				Assert.Equal(410, refused.Number);
+				Assert.Equal(new[] { "$/FLock", "a.txt" }, new[] { refused["Project"], refused["File"] });
 				Assert.Equal(402, bob.Request(107, "Project", "$/FLock", "File", "a.txt").Number);
 				Assert.Equal(401, c.Request(106, "Project", "$/FLock", "File", "none.txt").Number);
 				Assert.Equal(404, c.Request(106, "Project", "$/FLock").Number);
@@ -106,6 +107,10 @@ namespace ClassicService.Tests
 			{
 				byte[] changed = Encoding.ASCII.GetBytes("changed\r\ncontent\r\n");
 				Assert.Equal(402, c.Request(110, changed, "Project", "$/FCheckin", "File", "a.txt").Number);
+				// Refused check-ins still read their body: the next request is answered as sent.
+				Assert.Equal(404, c.Request(110, changed, "Project", "$/FCheckin", "File", "a.txt", "Use-Compression", "yes").Number);
+				Assert.Equal(400, c.Request(110, changed, "Project", "$/FCheckin", "File", "../../a.txt").Number);
+				Assert.Equal(300, c.Request(123).Number);
 				Assert.Equal(304, c.Request(106, "Project", "$/FCheckin", "File", "a.txt").Number);
 
 				TestClient.Reply done = c.Request(110, changed, "Project", "$/FCheckin", "File", "a.txt", "Log", "fixed", "Keep-Checked-Out", "yes");

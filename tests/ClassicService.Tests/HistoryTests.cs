@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ClassicService.Tests
@@ -50,7 +51,7 @@ namespace ClassicService.Tests
 		[Fact]
 		public void FileHistoryListsVersionsAndLabelAndFiltersThem()
 		{
-			using (TestClient c = NewProject("$/HFile", "a.txt"))
+			using (TestClient c = NewProject("$/HFile", "a.txt", "b.txt"))
 			{
 				CheckIn(c, "$/HFile", "a.txt", "two\r\n", "second");
 				Assert.Equal(300, c.Request(109, "Project", "$/HFile", "File", "a.txt", "Label", "Beta", "Log", "first beta").Number);
@@ -74,6 +75,21 @@ namespace ClassicService.Tests
 				Assert.Equal(new[] { "4", "3" }, Entries(History(c, "$/HFile", "a.txt", "From-Label", "Beta"), 6).Select(x => x[0]));
 				Assert.Equal(427, History(c, "$/HFile", "a.txt", "From-Label", "Gamma").Number);
 			}
+			// Sessions that send history requests without waiting for the replies all get them.
+			Parallel.For(0, 20, i =>
+			{
+				using (TestClient s = _fx.Login())
+				{
+					for (int round = 0; round < 50; round++)
+					{
+						s.Send(108, null, "Project", "$/HFile", "File", "a.txt");
+						s.Send(108, null, "Project", "$/HFile", "File", "b.txt");
+						s.Send(123, null);
+						s.Send(123, null);
+					}
+					for (int n = 0; n < 200; n++) s.Read();
+				}
+			});
 		}
 
 		[Fact]
@@ -118,7 +134,9 @@ namespace ClassicService.Tests
 
 				Assert.DoesNotContain(Entries(c.Request(117, "Project", "$/HProj", "Recursive", "yes", "Ignore-Files", "yes"), 7),
 					x => x[0].EndsWith(".txt"));
-				Assert.DoesNotContain(Entries(c.Request(117, "Project", "$/HProj"), 7), x => x[0].StartsWith("$/HProj/Sub"));
+				List<string[]> flat = Entries(c.Request(117, "Project", "$/HProj"), 7);
+				Assert.DoesNotContain(flat, x => x[0].StartsWith("$/HProj/Sub"));
+				Assert.Contains(flat, x => x[0] == "$/HProj/a.txt" && x[1] == "2");
 				Assert.Equal(401, c.Request(117, "Project", "$/HNone").Number);
 			}
 		}

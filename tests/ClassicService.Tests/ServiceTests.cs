@@ -81,20 +81,22 @@ namespace ClassicService.Tests
 		public void ServiceStartsServesAndStopsCleanly()
 		{
 			int pid = Start();
+			TestClient[] idle = Enumerable.Range(0, 10).Select(i => new TestClient(_port)).ToArray();
 			try
 			{
+				Assert.All(idle, c => Assert.Equal(300, c.Login(Database, "Admin", "").Number));
 				Assert.Contains("Number of licenses configured: 10", Log);
 				Assert.Contains(Database, Log);
 				Assert.Contains("listen for connections on unsecure port " + _port, Log);
 				Assert.Matches("server.serialnumbers=[0-9a-f]{32}", File.ReadAllText(Path.Combine(_dir, "sossvr.prp")));
-				TestClient c = new TestClient(_port);
-				Assert.Equal(300, c.Login(Database, "Admin", "").Number);
 				Assert.NotEmpty(Directory.GetDirectories(Path.Combine(_dir, "temp")));
 			}
 			finally
 			{
 				Stop(pid);
 			}
+			// Idle sessions are closed without a message they did not ask for.
+			Assert.All(idle, c => Assert.Equal(0, c.Stream.Read(new byte[1], 0, 1)));
 			Assert.Empty(Directory.GetDirectories(Path.Combine(_dir, "temp")));
 		}
 

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Xunit;
 
@@ -65,6 +67,15 @@ namespace ClassicService.Tests
 				string rot47 = ServerUtil.Rot47("bob");
 				Assert.Equal(300, c.Request(100, "Database", _fx.Database, "Username", "Bob", "Encoded-Password", rot47, "Protocol-Version", "5.0").Number);
 			}
+			// A client that leaves after the challenge leaves the server idle.
+			using (TestClient c = new TestClient(_fx.Port))
+			{
+				c.Challenge = c.Read();
+			}
+			Thread.Sleep(500);
+			TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
+			Thread.Sleep(1000);
+			Assert.InRange((Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalSeconds, 0, 0.5);
 		}
 
 		[Fact]
