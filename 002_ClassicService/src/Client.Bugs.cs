@@ -87,12 +87,11 @@ namespace ClassicService
 				if(strTrimmed.Length == 0) continue;
 				int id;
 				if(!Int32.TryParse(strTrimmed, out id)) throw new ServerException(400, strBugs);
-				if(!bugIds.Contains(id)) bugIds.Add(id);
+				bugIds.Add(id);
 			}
 			if(bugIds.Count == 0) throw new ServerException(404);
 
-			string strResolve = messageIn.GetHeaderValue(ProtocolHeader.RESOLVE_BUGS);
-			bool bResolve = strResolve != null && !IsNoValue(strResolve);
+			bool bResolve = IsHeaderOn(messageIn, ProtocolHeader.RESOLVE_BUGS);
 
 			string strComment = messageIn.GetHeaderValue(ProtocolHeader.LOG);
 			if(strComment == null)
@@ -192,13 +191,6 @@ namespace ClassicService
 				? strBase
 				: strBase.TrimEnd('/') + "/" + _mantisServiceFile;
 
-			Uri uri;
-			if(!Uri.TryCreate(strUrl, UriKind.Absolute, out uri) ||
-				(uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
-			{
-				throw new ServerException(424, strUrl);
-			}
-
 			if(_mantisUsername == null || _mantisUsername.Length == 0)
 			{
 				throw new ServerException(423, "no bug-tracking username");
@@ -258,12 +250,6 @@ namespace ClassicService
 				return new ServerException(424, strUrl);
 			}
 			return new ServerException(425, e.Message);
-		}
-
-		private static bool IsNoValue(string strValue)
-		{
-			string v = strValue.Trim();
-			return String.Compare(v, "no", true) == 0 || String.Compare(v, "false", true) == 0 || v == "0";
 		}
 
 		/// <summary>

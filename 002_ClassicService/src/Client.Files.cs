@@ -19,8 +19,7 @@ namespace ClassicService
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			if(strProject == null) throw new ServerException(404);
-			string	recursive	= messageIn.GetHeaderValue("Recursive");
-			bool	bRecursive	= (recursive != null && String.Compare(recursive, "no", true) != 0);
+			bool	bRecursive	= IsHeaderOn(messageIn, "Recursive");
 			string	strComment	= messageIn.GetHeaderValue("Log");
 			if(strComment == null) strComment	= _DefaultCheckoutComment;
 			SOSLogger.InfoFormat("{0}: GetProject project: {1} recursive: {2} checkout: {3}", _sessionID, strProject, bRecursive, bCheckout);
@@ -101,8 +100,7 @@ namespace ClassicService
 		/// </summary>
 		private void CheckoutForClient(IVSStoSOSItem vssItem, string strComment, ProtocolMessage messageIn)
 		{
-			string	strRemove	= messageIn.GetHeaderValue(ProtocolMessage.COOKIE_REMOVE_LOCAL_COPY);
-			bool	bRemoveLocal	= (strRemove != null && String.Compare(strRemove, "no", true) != 0)
+			bool	bRemoveLocal	= IsHeaderOn(messageIn, ProtocolMessage.COOKIE_REMOVE_LOCAL_COPY)
 									|| String.Compare(messageIn.GetHeaderValue("Client-Cookie"), ProtocolMessage.COOKIE_REMOVE_LOCAL_COPY, true) == 0;
 
 			VSStoSOSFlags	flags	= VSStoSOSFlags.VSSFLAG_USERRONO | VSStoSOSFlags.VSSFLAG_REPREPLACE | GetEolFlags(messageIn);

@@ -70,8 +70,7 @@ namespace ClassicService
 			string	strProject;
 			string	strFileName;
 			string	spec			= GetItemSpec(messageIn, out strProject, out strFileName);
-			string	permanent		= messageIn.GetHeaderValue("Permanent");
-			bool	bPermanent		= (permanent != null && String.Compare(permanent, "no", true) != 0);
+			bool	bPermanent		= IsHeaderOn(messageIn, "Permanent");
 			SOSLogger.InfoFormat("{0}: Delete item: {1} permanent: {2}", _sessionID, spec, bPermanent);
 			if(IsRootSpec(spec)) throw new ServerException(400, spec);
 
@@ -402,8 +401,7 @@ namespace ClassicService
 			string	strProject;
 			string	strFileName;
 			string	spec			= GetItemSpec(messageIn, out strProject, out strFileName);
-			string	recursive		= messageIn.GetHeaderValue("Recursive");
-			bool	bRecursive		= (recursive == null || String.Compare(recursive, "no", true) != 0);
+			bool	bRecursive		= messageIn.GetHeaderValue("Recursive") == null || IsHeaderOn(messageIn, "Recursive");
 			SOSLogger.InfoFormat("{0}: Deploy item: {1} recursive: {2}", _sessionID, spec, bRecursive);
 
 			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);

@@ -18,9 +18,7 @@ namespace ClassicService
 
 		public static void Debug(object message) { _log.Debug(message); }
 		public static void DebugFormat(string format, params object[] args) { _log.DebugFormat(format, args); }
-		public static void Info(object message) { _log.Info(message); }
 		public static void InfoFormat(string format, params object[] args) { _log.InfoFormat(format, args); }
-		public static void Warn(object message) { _log.Warn(message); }
 		public static void WarnFormat(string format, params object[] args) { _log.WarnFormat(format, args); }
 		public static void Error(object message) { _log.Error(message); }
 		public static void ErrorFormat(string format, params object[] args) { _log.ErrorFormat(format, args); }

@@ -2,7 +2,6 @@
 // DragnetWebService (the stand-in ASMX service) reads and writes. See App_Data/dragnet-data.xml.
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -21,7 +20,6 @@ namespace DragnetWebServiceStub
 	/// </summary>
 	public class DragnetStore
 	{
-		public const string DataFileSetting = "DragnetDataFile";
 		public const string DataFileVariable = "DRAGNET_DATA_FILE";
 		private const string DefaultDataFile = "App_Data/dragnet-data.xml";
 
@@ -37,14 +35,12 @@ namespace DragnetWebServiceStub
 		}
 
 		/// <summary>
-		/// The data file's path: DRAGNET_DATA_FILE, else the DragnetDataFile app setting, else
-		/// App_Data/dragnet-data.xml; a relative path is taken from the site's folder.
+		/// The data file's path: DRAGNET_DATA_FILE, else App_Data/dragnet-data.xml; a relative
+		/// path is taken from the site's folder.
 		/// </summary>
 		public static string DataFilePath()
 		{
 			string path = Environment.GetEnvironmentVariable(DataFileVariable);
-			if (String.IsNullOrEmpty(path))
-				path = ConfigurationManager.AppSettings[DataFileSetting];
 			if (String.IsNullOrEmpty(path))
 				path = DefaultDataFile;
 			if (!System.IO.Path.IsPathRooted(path))
@@ -155,31 +151,16 @@ namespace DragnetWebServiceStub
 		}
 
 		/// <summary>
-		/// The items assigned to the user, in id order, narrowed by the filter's Statuses,
-		/// Keywords (in subject or description) and RowLimit when they are set.
+		/// The items assigned to the user, in id order.
 		/// </summary>
-		public MantisItemExpanded[] ItemsAssignedTo(int userId, MantisItemQueryFilter filter)
+		public MantisItemExpanded[] ItemsAssignedTo(int userId)
 		{
 			List<MantisItemExpanded> list = new List<MantisItemExpanded>();
 			foreach (XElement e in Section("items").Elements("item").OrderBy(x => Int(x, "id")))
 			{
 				if (Int(e, "assignee") != userId)
 					continue;
-				MantisItemExpanded item = ToItem(e);
-				if (filter != null)
-				{
-					if (filter.Statuses != null && filter.Statuses.Length > 0 && Array.IndexOf(filter.Statuses, item.StatusID) < 0)
-						continue;
-					if (!String.IsNullOrEmpty(filter.Keywords))
-					{
-						StringComparison cmp = filter.CaseSensitiveKeywords ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-						if ((item.Subject ?? "").IndexOf(filter.Keywords, cmp) < 0 && (item.Description ?? "").IndexOf(filter.Keywords, cmp) < 0)
-							continue;
-					}
-				}
-				list.Add(item);
-				if (filter != null && filter.RowLimit > 0 && list.Count >= filter.RowLimit)
-					break;
+				list.Add(ToItem(e));
 			}
 			return list.ToArray();
 		}

@@ -45,7 +45,7 @@ namespace DragnetWebServiceStub
 		public MantisItemExpanded[] QueryMyItems(MantisItemQueryFilter filter)
 		{
 			int userId = CheckToken();
-			return DragnetStore.Use(s => s.ItemsAssignedTo(userId, filter));
+			return DragnetStore.Use(s => s.ItemsAssignedTo(userId));
 		}
 
 		[WebMethod]

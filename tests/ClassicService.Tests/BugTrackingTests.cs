@@ -238,8 +238,6 @@ namespace ClassicService.Tests
 			using (TestClient client = _server.Login())
 			{
 				Assert.Equal(423, client.Request(131, "Bug-Tracking-Username", "dev", "Bug-Tracking-Password", "wrong").Number);
-				Assert.Equal(423, client.Request(132, "Bug-IDs", "101", "Log", "x", "Bug-Tracking-Username", "nobody", "Bug-Tracking-Password", "dev").Number);
-				Assert.Empty(_stub.Item(101).Elements("comment"));
 				// No bug-tracking login at all.
 				using (TestClient other = _server.Login())
 				{

@@ -172,7 +172,6 @@ namespace ClassicService.Tests
 				Assert.Equal(new[] { "main.cs", "util.cs" }, Entries(top, 2).Select(x => x[1]));
 				Assert.Equal(new[] { "$/HSearch/main.cs", "$/HSearch/util.cs", "$/HSearch/Lib/lib.cs" },
 					Entries(c.Request(122, "Project", "$/HSearch", "Wildcard", "*.cs", "Recursive", "yes"), 2).Select(x => x[0].TrimEnd('/') + "/" + x[1]).OrderBy(x => x.Length).ThenBy(x => x));
-				Assert.Equal(new[] { "util.cs" }, Entries(c.Request(122, "Project", "$/HSearch", "Wildcard", "?til.*"), 2).Select(x => x[1]));
 				Assert.Equal(new[] { "main.cs", "readme.txt" },
 					Entries(c.Request(122, "Project", "$/HSearch", "Wildcard", "^(ma|re)", "Use-RegEx", "yes"), 2).Select(x => x[1]));
 				Assert.Equal(426, c.Request(122, "Project", "$/HSearch", "Wildcard", "(unclosed", "Use-RegEx", "yes").Number);

@@ -56,7 +56,9 @@ namespace ClassicService.Tests
 				Assert.True(at >= 0, string.Join("|", lines));
 				Assert.Equal("1", lines[at + 1]);
 				TestClient.Reply history = c.Request(108, "Project", "$/Items5Del", "File", "gone.txt");
-				Assert.True(history.Number == 204 || history.Number == 407, history.Number.ToString());
+				Assert.Equal(204, history.Number);
+				Assert.Equal(new[] { "1", "Admin" }, history.Lines.Take(2));
+				Assert.Equal(7, history.Lines.Length);
 			}
 		}
 

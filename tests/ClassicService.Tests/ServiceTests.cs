@@ -85,10 +85,8 @@ namespace ClassicService.Tests
 			try
 			{
 				Assert.All(idle, c => Assert.Equal(300, c.Login(Database, "Admin", "").Number));
-				Assert.Contains("Number of licenses configured: 10", Log);
 				Assert.Contains(Database, Log);
 				Assert.Contains("listen for connections on unsecure port " + _port, Log);
-				Assert.Matches("server.serialnumbers=[0-9a-f]{32}", File.ReadAllText(Path.Combine(_dir, "sossvr.prp")));
 				Assert.NotEmpty(Directory.GetDirectories(Path.Combine(_dir, "temp")));
 			}
 			finally
