@@ -1145,10 +1145,7 @@ namespace ClassicService
 			string	strComment	= messageIn.GetHeaderValue("Log");
 			SOSLogger.InfoFormat("{0}: CreateProject project: {1}", _sessionID, strProject);
 
-			if(Server.RightsEnabled && ((GetProjectRights(strParent) & VSStoSOSRights.VSSRIGHTS_ADDRENREM) == 0))
-			{
-				throw new ServerException(421, strParent);
-			}
+			CheckRights(strParent, VSStoSOSRights.VSSRIGHTS_ADDRENREM);
 
 			IVSStoSOSItem vssParent		= null;
 			IVSStoSOSItem vssNewProject	= null;
@@ -1209,10 +1206,7 @@ namespace ClassicService
 			string	strLabel		= messageIn.GetHeaderValue("Label");
 			SOSLogger.InfoFormat("{0}: GetFile file: {1} version: {2} label: {3}", _sessionID, path, strVersion, strLabel);
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_READ) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
 
 			VSStoSOSFlags	flags	= VSStoSOSFlags.VSSFLAG_USERRONO | VSStoSOSFlags.VSSFLAG_REPREPLACE | GetEolFlags(messageIn);
 			string	strLocal		= TempPathFor(strFileName);
@@ -1271,13 +1265,9 @@ namespace ClassicService
 				if(outputFile != null)
 				{
 					outputFile.Close();
-					try
-					{
-						File.Delete(outputFile.Name);
-						File.Delete(strLocal);
-					}
-					catch{}
+					DeleteTempFile(outputFile.Name);
 				}
+				DeleteTempFile(strLocal);
 			}
 		}
 	}

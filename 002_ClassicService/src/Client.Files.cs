@@ -37,10 +37,7 @@ namespace ClassicService
 		private int GetProjectFiles(string strProject, bool bRecursive, bool bCheckout, string strComment, ProtocolMessage messageIn)
 		{
 			VSStoSOSRights	needed	= bCheckout ? (VSStoSOSRights.VSSRIGHTS_READ | VSStoSOSRights.VSSRIGHTS_CHKUPD) : VSStoSOSRights.VSSRIGHTS_READ;
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & needed) != needed))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, needed);
 
 			int				nFiles		= 0;
 			IVSStoSOSItem	vssProject	= null;
@@ -141,10 +138,7 @@ namespace ClassicService
 			strFileName	= messageIn.GetHeaderValue("File");
 			if(strProject == null || strFileName == null) throw new ServerException(404);
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & rights) != rights))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, rights);
 
 			string	path	= ProjectPathCombine(strProject, strFileName);
 			IVSStoSOSItem vssItem	= _database.GetCurrentVSSItem(path);
@@ -442,10 +436,7 @@ namespace ClassicService
 			string	strComment	= messageIn.GetHeaderValue("Log");
 			if(strComment == null) strComment	= _DefaultShareComment;
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_CHKUPD) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_CHKUPD);
 
 			string	path		= String.IsNullOrEmpty(strFileName) ? strProject : ProjectPathCombine(strProject, strFileName);
 			SOSLogger.InfoFormat("{0}: Branch item: {1}", _sessionID, path);

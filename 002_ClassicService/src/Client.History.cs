@@ -26,10 +26,7 @@ namespace ClassicService
 			string	path		= ProjectPathCombine(strProject, strFileName);
 			SOSLogger.InfoFormat("{0}: GetFileHistory file: {1}", _sessionID, path);
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_READ) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
 
 			string	strResult	= GetHistory(path, VSStoSOSFlags.VSSFLAG_NONE, false, messageIn);
 
@@ -51,10 +48,7 @@ namespace ClassicService
 			if(strProject == null) throw new ServerException(404);
 			SOSLogger.InfoFormat("{0}: GetProjectHistory project: {1}", _sessionID, strProject);
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_READ) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
 
 			VSStoSOSFlags	flags	= IsHeaderOn(messageIn, "Recursive") ? VSStoSOSFlags.VSSFLAG_RECURSYES : VSStoSOSFlags.VSSFLAG_RECURSNO;
 			if(IsHeaderOn(messageIn, "Ignore-Files"))
@@ -210,10 +204,7 @@ namespace ClassicService
 
 			if(!IsValidLabel(strLabel)) throw new ServerException(405, strLabel);
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_CHKUPD) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_CHKUPD);
 
 			IVSStoSOSItem vssItem	= null;
 			try
@@ -294,10 +285,7 @@ namespace ClassicService
 				}
 			}
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_READ) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
 
 			StringBuilder	strBuilder	= new StringBuilder();
 			IVSStoSOSItem vssItem	= null;
@@ -394,10 +382,7 @@ namespace ClassicService
 			string	spec		= String.IsNullOrEmpty(strFileName) ? strProject : ProjectPathCombine(strProject, strFileName);
 			SOSLogger.InfoFormat("{0}: GetProperties {1}", _sessionID, spec);
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_READ) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
 
 			List<ProtocolHeader>	headers	= new List<ProtocolHeader>();
 			IVSStoSOSItem		vssItem		= null;
@@ -491,10 +476,7 @@ namespace ClassicService
 				throw new ServerException(400, path);
 			}
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_CHKUPD) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_CHKUPD);
 
 			IVSStoSOSItem vssItem	= null;
 			try
@@ -515,10 +497,7 @@ namespace ClassicService
 				if(vssItem != null) vssItem.Dispose();
 			}
 
-			messageOut.Number	= 300;
-			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
-			messageOut.AddHeader( new ProtocolHeader("File", strFileName) );
-			messageOut.Send(_socket);
+			SendItemSuccess(messageOut, strProject, strFileName);
 
 			SOSLogger.DebugFormat("{0}: Exit SetProperties(): {1}", _sessionID, path);
 		}
@@ -555,10 +534,7 @@ namespace ClassicService
 			if(strComment == null) strComment	= String.Empty;
 			SOSLogger.InfoFormat("{0}: {1} {2} version: {3}", _sessionID, bPin ? "PinFile" : "UnpinFile", path, strVersion);
 
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_CHKUPD) == 0))
-			{
-				throw new ServerException(421, strProject);
-			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_CHKUPD);
 
 			int		nVersion	= 0;
 			IVSStoSOSItem vssProject	= null;
@@ -606,14 +582,11 @@ namespace ClassicService
 				if(vssProject != null) vssProject.Dispose();
 			}
 
-			messageOut.Number	= 300;
-			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
-			messageOut.AddHeader( new ProtocolHeader("File", strFileName) );
 			if(bPin)
 			{
 				messageOut.AddHeader( new ProtocolHeader("Version", nVersion.ToString()) );
 			}
-			messageOut.Send(_socket);
+			SendItemSuccess(messageOut, strProject, strFileName);
 		}
 	}
 }

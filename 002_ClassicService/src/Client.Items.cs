@@ -39,9 +39,10 @@ namespace ClassicService
 			return spec.TrimEnd('/') == "$";
 		}
 
+		/// <summary>421 when project rights are on and the user lacks any of rights in strProject.</summary>
 		private void CheckRights(string strProject, VSStoSOSRights rights)
 		{
-			if(Server.RightsEnabled && ((GetProjectRights(strProject) & rights) == 0))
+			if(Server.RightsEnabled && ((GetProjectRights(strProject) & rights) != rights))
 			{
 				throw new ServerException(421, strProject);
 			}
