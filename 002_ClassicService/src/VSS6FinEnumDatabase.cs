@@ -186,8 +186,9 @@ namespace ClassicService
 					{
 						lock(_objDoWork)
 						{					
-							// Sleeps until a path is queued or StopThread pulses.
-							System.Threading.Monitor.Wait(_objDoWork);
+							// Sleeps until a path is queued or StopThread pulses; a path queued
+							// while the last one was drained is taken without waiting.
+							if (!_bQuit && _q.Count == 0) System.Threading.Monitor.Wait(_objDoWork);
 						}
 
 						lock(_q.SyncRoot)
