@@ -121,29 +121,7 @@ namespace ClassicService
 		/// </summary>
 		private void Purge(ProtocolMessage messageIn, ProtocolMessage messageOut)
 		{
-			SOSLogger.DebugFormat("{0}: Enter Purge()", _sessionID);
-			if(messageIn == null || messageOut == null) return;
-
-			string	strProject;
-			string	strFileName;
-			string	spec			= GetItemSpec(messageIn, out strProject, out strFileName);
-			SOSLogger.InfoFormat("{0}: Purge item: {1}", _sessionID, spec);
-			if(IsRootSpec(spec)) throw new ServerException(400, spec);
-			CheckRights((strFileName != null) ? strProject : GetParentSpec(spec), VSStoSOSRights.VSSRIGHTS_DESTROY);
-
-			IVSStoSOSItem vssItem	= null;
-			try
-			{
-				vssItem		= GetDeletedItem(spec);
-				vssItem.Destroy();
-			}
-			finally
-			{
-				if(vssItem != null) vssItem.Dispose();
-			}
-
-			SendItemSuccess(messageOut, strProject, strFileName);
-			SOSLogger.DebugFormat("{0}: Exit Purge(): {1}", _sessionID, spec);
+			ChangeDeletedItem(messageIn, messageOut, true);
 		}
 
 		/// <summary>
@@ -151,21 +129,34 @@ namespace ClassicService
 		/// </summary>
 		private void Recover(ProtocolMessage messageIn, ProtocolMessage messageOut)
 		{
-			SOSLogger.DebugFormat("{0}: Enter Recover()", _sessionID);
+			ChangeDeletedItem(messageIn, messageOut, false);
+		}
+
+		private void ChangeDeletedItem(ProtocolMessage messageIn, ProtocolMessage messageOut, bool bPurge)
+		{
+			string	strAction		= bPurge ? "Purge" : "Recover";
+			SOSLogger.DebugFormat("{0}: Enter {1}()", _sessionID, strAction);
 			if(messageIn == null || messageOut == null) return;
 
 			string	strProject;
 			string	strFileName;
 			string	spec			= GetItemSpec(messageIn, out strProject, out strFileName);
-			SOSLogger.InfoFormat("{0}: Recover item: {1}", _sessionID, spec);
+			SOSLogger.InfoFormat("{0}: {1} item: {2}", _sessionID, strAction, spec);
 			if(IsRootSpec(spec)) throw new ServerException(400, spec);
-			CheckRights((strFileName != null) ? strProject : GetParentSpec(spec), VSStoSOSRights.VSSRIGHTS_ADDRENREM);
+			CheckRights((strFileName != null) ? strProject : GetParentSpec(spec), bPurge ? VSStoSOSRights.VSSRIGHTS_DESTROY : VSStoSOSRights.VSSRIGHTS_ADDRENREM);
 
 			IVSStoSOSItem vssItem	= null;
 			try
 			{
 				vssItem		= GetDeletedItem(spec);
-				vssItem.Deleted	= false;
+				if(bPurge)
+				{
+					vssItem.Destroy();
+				}
+				else
+				{
+					vssItem.Deleted	= false;
+				}
 			}
 			finally
 			{
@@ -173,7 +164,7 @@ namespace ClassicService
 			}
 
 			SendItemSuccess(messageOut, strProject, strFileName);
-			SOSLogger.DebugFormat("{0}: Exit Recover(): {1}", _sessionID, spec);
+			SOSLogger.DebugFormat("{0}: Exit {1}(): {2}", _sessionID, strAction, spec);
 		}
 
 		/// <summary>
