@@ -590,7 +590,7 @@ namespace ClassicService
 						// Build the Key and set the security
 						b = new byte[_nDefaultKeyLen];
 						for (i = 0; i < _nDefaultKeyLen; i++)
-							b[i] = combinedBytes[i + _nDefaultKeyLen];
+							b[i] = combinedBytes[i + _nChallengeBytes];
 
 						_crypto.SetKey(b, _nDefaultKeyLen);
 					}

@@ -97,7 +97,7 @@ public class MessageBody
 
 			byte[] bytesEncryptedBodySize16 = crypto.Encrypt ( bytesIV, strBodySizeHack16 );
 			msMessageBody.Write ( bytesEncryptedBodySize16, 0, bytesEncryptedBodySize16.Length );
-			byte[] outputBuffer = new byte[bytesBodyPlain.Length];
+			byte[] outputBuffer = new byte[Math.Max ( 8, ( bytesBodyPlain.Length + 7 ) / 8 * 8 )];
 			crypto.Encrypt ( bytesIV, bytesBodyPlain, outputBuffer );
 			msMessageBody.Write ( outputBuffer, 0, outputBuffer.Length );
 			msMessageBody.Close();

@@ -67,26 +67,33 @@ namespace ClassicService.Tests
 			}
 
 			/// <summary>The login as a secure client makes it; returns the reply to the plain or encrypted LOGIN.</summary>
-			public ProtocolMessage Login(ServerFixture fx, string user, string password, byte[] userKey)
+			public ProtocolMessage Login(ServerFixture fx, string user, string password, byte[] userKey, int keyLength = 16)
 			{
 				ProtocolMessage challenge = ProtocolMessage.ParseStream(Socket, 0, null);
 				Assert.Equal(250, challenge.Number);
 				byte[] body = MessageBody.Receive(Socket, 0, long.Parse(challenge.GetHeaderValue("Content-Length")), null);
-				Message(100, null, "Username", user, "Key Length", "16").Send(Socket);
+				Message(100, null, "Username", user, "Key Length", keyLength.ToString()).Send(Socket);
 				if (userKey == null) return ProtocolMessage.ParseStream(Socket, 0, null);
 
-				Crypto userCrypto = new Crypto(16);
-				userCrypto.SetKey(userKey, 16);
-				byte[] sessionKey = Enumerable.Range(1, 16).Select(i => (byte)(i * 13)).ToArray();
-				Session.SetKey(sessionKey, 16);
-				Message(100, userCrypto, "Database", fx.Database, "Password", password, "Protocol-Version", "5.0", "Content-Length", "32").Send(Socket);
+				Crypto userCrypto = new Crypto(keyLength);
+				userCrypto.SetKey(userKey, keyLength);
+				byte[] sessionKey = Enumerable.Range(1, keyLength).Select(i => (byte)(i * 13)).ToArray();
+				Session.SetKey(sessionKey, keyLength);
+				Message(100, userCrypto, "Database", fx.Database, "Password", password, "Protocol-Version", "5.0", "Content-Length", (16 + keyLength).ToString()).Send(Socket);
 				MessageBody.Send(Socket, userCrypto, body.Take(16).Concat(sessionKey).ToArray());
 				return ProtocolMessage.ParseStream(Socket, 0, null);
 			}
 
 			public byte[] Request(int number, out ProtocolMessage reply, params string[] headers)
 			{
+				return Request(number, out reply, null, headers);
+			}
+
+			public byte[] Request(int number, out ProtocolMessage reply, byte[] body, params string[] headers)
+			{
+				if (body != null) headers = headers.Concat(new[] { "Content-Length", body.Length.ToString() }).ToArray();
 				Message(number, Session, headers).Send(Socket);
+				if (body != null) MessageBody.Send(Socket, Session, body);
 				reply = ProtocolMessage.ParseStream(Socket, 0, Session);
 				long length = long.Parse(reply.GetHeaderValue("Content-Length") ?? "0");
 				return (length > 0) ? MessageBody.Receive(Socket, 0, length, Session).Take((int)length).ToArray() : new byte[0];
@@ -121,6 +128,17 @@ namespace ClassicService.Tests
 					Assert.Equal(content, c.Request(105, out reply, "Project", "$/Secure", "File", "s.bin"));
 					Assert.Equal(203, reply.Number);
 				}
+			}
+			// DES: an 8-byte session key after the server's 16-byte challenge, and a body of no whole blocks.
+			File.WriteAllText(Path.Combine(_fx.Root, "etc", "Bob.key"), string.Concat(key.Take(8).Select(b => b.ToString("x2"))) + "\n");
+			using (SecureClient c = new SecureClient(_fx))
+			{
+				Assert.Equal(300, c.Login(_fx, "Bob", "bob", key.Take(8).ToArray(), 8).Number);
+				ProtocolMessage reply;
+				byte[] odd = Encoding.ASCII.GetBytes("odd\r\n");
+				c.Request(104, out reply, odd, "Project", "$/Secure", "File", "des.txt");
+				Assert.Equal(303, reply.Number);
+				Assert.Equal(odd, c.Request(105, out reply, "Project", "$/Secure", "File", "des.txt"));
 			}
 			using (SecureClient c = new SecureClient(_fx))
 			{
