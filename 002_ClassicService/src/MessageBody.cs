@@ -283,9 +283,10 @@ public class MessageBody
 			return null;
 		}
 
+		FileStream streamWriteFile = null;
 		try
 		{
-			FileStream streamWriteFile = File.OpenWrite ( fileName );
+			streamWriteFile = new FileStream ( fileName, FileMode.Create, FileAccess.Write );
 
 			byte[] bOutputBytes = null;
 			Receive ( ref bOutputBytes, socket, nSessionID, numBytes, crypto );
@@ -303,6 +304,10 @@ public class MessageBody
 		}
 		catch ( Exception ex )
 		{
+			if ( streamWriteFile != null )
+			{
+				streamWriteFile.Close();
+			}
 			SOSLogger.ErrorFormat ( "{0}: Exception in Receive()- {1}", nSessionID, ex.Message );
 			return null;
 		}
@@ -486,12 +491,13 @@ public class MessageBody
 	private static FileStream _EncryptBig ( Crypto crypto, FileStream fsSrc )
 	{
 		string fileNameEnc = fsSrc.Name + ".enc";
+		FileStream fs_enc = null;
 
 		try
 		{
 			fsSrc.Seek ( 0, SeekOrigin.Begin );
 			BufferedStream buffer_src = new BufferedStream ( fsSrc, BIG_DISK_BUFFER_SIZE );
-			FileStream fs_enc = new FileStream ( fileNameEnc, FileMode.Create, FileAccess.Write );
+			fs_enc = new FileStream ( fileNameEnc, FileMode.Create, FileAccess.Write );
 			BufferedStream buffer_enc = new BufferedStream ( fs_enc );
 
 			byte[] bytesIV = new byte[8];
@@ -550,6 +556,10 @@ public class MessageBody
 		catch ( Exception ex )
 		{
 			SOSLogger.ErrorFormat ( "Exception in _EncryptBig(): {0}", ex.Message );
+			if ( fs_enc != null )
+			{
+				fs_enc.Close();
+			}
 			File.Delete ( fileNameEnc );
 			return null;
 		}
@@ -683,11 +693,12 @@ public class MessageBody
 			return null;
 		}
 
+		FileStream fs_enc = null;
 		try
 		{
 			fsSrc.Seek ( 0, SeekOrigin.Begin );
 			BufferedStream buffer_src = new BufferedStream ( fsSrc, BIG_DISK_BUFFER_SIZE );
-			FileStream fs_enc = new FileStream ( fileName, FileMode.Create, FileAccess.Write );
+			fs_enc = new FileStream ( fileName, FileMode.Create, FileAccess.Write );
 			BufferedStream buffer_enc = new BufferedStream ( fs_enc, BIG_DISK_BUFFER_SIZE );
 
 			// The (plain text) Initialization Vector is the first 8 bytes...
@@ -754,6 +765,10 @@ public class MessageBody
 		catch ( Exception ex )
 		{
 			SOSLogger.ErrorFormat ( "Exception in _DecryptBig(): {0}", ex.Message );
+			if ( fs_enc != null )
+			{
+				fs_enc.Close();
+			}
 			File.Delete ( fileName );
 			return null;
 		}

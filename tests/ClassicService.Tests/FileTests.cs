@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -129,6 +132,19 @@ namespace ClassicService.Tests
 				Assert.Equal(changed, Get(c, "$/FCheckin", "a.txt", "Version", "2").Body);
 				Assert.Equal(Text, Get(c, "$/FCheckin", "a.txt", "Version", "1").Body);
 			}
+			// A body received into a file that holds longer content replaces it whole.
+			string file = Path.Combine(_fx.Root, "received.txt");
+			File.WriteAllBytes(file, Binary);
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			using (TcpClient client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+			using (Socket server = listener.AcceptSocket())
+			{
+				client.GetStream().Write(Text, 0, Text.Length);
+				MessageBody.Receive(file, server, 0, Text.Length, null).Dispose();
+			}
+			listener.Stop();
+			Assert.Equal(Text, File.ReadAllBytes(file));
 		}
 
 		[Fact]
