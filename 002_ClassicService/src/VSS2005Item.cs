@@ -1338,12 +1338,12 @@ namespace ClassicService
 								}
 							}
 
-							// The user and label filters run only on versions already chosen for
-							// the range. With strFilterLabel null, every labeled version is
+							// The user and label filters run on every version the range keeps.
+							// With strFilterLabel null, every labeled version is
 							// dropped, including the 'To' and 'From' entries themselves. With a
 							// non-empty strFilterLabel, only labeled versions survive, and the
 							// label text is never compared.
-							if( bProcessNowAnyway == true && bToLabel == false )
+							if( bToLabel == false )
 							{
 								// Not the user we want, keep on until we re-enter the range
 								if( strUsername != null && String.Compare( strUsername, vssVSSVersion.Username, true ) != 0 )

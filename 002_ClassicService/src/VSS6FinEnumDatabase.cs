@@ -81,6 +81,8 @@ namespace ClassicService
 		{
 			if(!_bDisposed)
 			{
+				// The worker stops here too when the database is disposed without Close.
+				_thr.StopThread();
 				base.Dispose(bDisposing);
 				// Set after the base dispose, so later calls do nothing.
 				_bDisposed = true;
@@ -197,9 +199,10 @@ namespace ClassicService
 							// unprocessed.
 							while (!_bQuit && _q.Count > 0)
 							{
+								string itemPath = null;
 								try
 								{
-									string itemPath = (string)_q.Dequeue();
+									itemPath = (string)_q.Dequeue();
 									System.Collections.IEnumerator enumVar = null;
 									lock(_hdEnumerators.SyncRoot)
 									{
@@ -227,8 +230,15 @@ namespace ClassicService
 										}
 									}
 								}
-								catch
+								catch(Exception ex)
 								{
+									// An enumerator that fails is dropped as a drained one is, so
+									// the path is freed all the same.
+									SOSLogger.ErrorFormat("Error completing the enumerator of {0}: {1}", itemPath, ex.Message);
+									lock(_hdEnumerators.SyncRoot)
+									{
+										if (null != itemPath) _hdEnumerators.Remove(itemPath);
+									}
 								}
 							}
 						}

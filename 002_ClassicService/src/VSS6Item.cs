@@ -1792,9 +1792,9 @@ namespace ClassicService
                         }
 
                         //
-                        // Check other criterions
+                        // Check other criterions, on every version the range keeps
                         // 
-                        if (bTake && !bSkip)
+                        if (!bSkip)
                         {
                            if (strUsername != null && String.Compare(strUsername, itmTemp.Username, true) != 0)
                            {
@@ -2050,8 +2050,8 @@ namespace ClassicService
             if (!bRet)
             {
                // Fallback when the full spec is not a key: the first key ending in "/" plus the
-               // item name counts as this item.
-               string strSearch = "/" + _vssItem.Name;
+               // upper-cased item name counts as this item.
+               string strSearch = ("/" + _vssItem.Name).ToUpper();
                foreach (string strKey in hdPinnedHistory.Keys)
                {
                   if (strKey.EndsWith(strSearch))

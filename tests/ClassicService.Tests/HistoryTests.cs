@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -112,6 +115,43 @@ namespace ClassicService.Tests
 				Assert.Equal(4, Entries(History(c, "$/HRange", "a.txt", "Username", "admin"), 6).Count);
 				Assert.Equal(401, History(c, "$/HRange", "none.txt").Number);
 				Assert.Equal(404, c.Request(108, "Project", "$/HRange").Number);
+			}
+			// The wrappers' own user filter also holds for a labelled version inside a range open at its 'From' end.
+			foreach (IVSStoSOSDatabase db in new IVSStoSOSDatabase[] { new VSS6Database(), new VSS2005Database() })
+			{
+				using (db)
+				{
+					db.Open(_fx.Database, "Admin", "");
+					using (IVSStoSOSItem item = db.GetCurrentVSSItem("$/HRange/a.txt"))
+					{
+						Assert.Empty(item.GetVersions(db, 0, 0, null, "L2", "Nobody", ""));
+					}
+				}
+			}
+		}
+
+		private class FailingEnumerator : IEnumerator
+		{
+			public object Current { get { return null; } }
+			public bool MoveNext() { throw new InvalidOperationException("enumerator failed"); }
+			public void Reset() { }
+		}
+
+		[Fact]
+		public void EnumerationCompletionFreesThePathOfAFailedEnumerator()
+		{
+			VSS6FinEnumDatabase db = new VSS6FinEnumDatabase();
+			try
+			{
+				db.RegEnumerator("$/HEnum/a.txt", new FailingEnumerator());
+				db.CleanupAfterProcessingMessage();
+				Stopwatch watch = Stopwatch.StartNew();
+				db.RegEnumerator("$/HEnum/a.txt", new ArrayList().GetEnumerator());
+				Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30));
+			}
+			finally
+			{
+				db.Close();
 			}
 		}
 
@@ -238,6 +278,15 @@ namespace ClassicService.Tests
 
 				Assert.Equal(300, c.Request(118, "Project", "$/HPin", "File", "a.txt", "Version", "1").Number);
 				Assert.Equal("1", pin());
+				// A pin that the project's history names under another path of the file's name counts too.
+				using (VSS6Database db = new VSS6Database())
+				{
+					db.Open(_fx.Database, "Admin", "");
+					using (IVSStoSOSItem item = db.GetCurrentVSSItem("$/HPin/a.txt"))
+					{
+						Assert.True(item.IsPinned(new HybridDictionary { { "$/ELSEWHERE/A.TXT", 1 } }));
+					}
+				}
 				Assert.Equal(422, c.Request(106, "Project", "$/HPin", "File", "a.txt").Number);
 				Assert.Equal(406, c.Request(118, "Project", "$/HPin", "File", "a.txt", "Version", "9").Number);
 
