@@ -824,6 +824,8 @@ namespace ClassicService
 			{
 				throw new ServerException(404);
 			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
+			CheckRights(strShareProject, VSStoSOSRights.VSSRIGHTS_ADDRENREM);
 
 			IVSStoSOSItem vssParentItem		= null;
 			IVSStoSOSItem vssItemFile		= null;
@@ -902,6 +904,8 @@ namespace ClassicService
 			{
 				throw new ServerException(401);
 			}
+			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
+			CheckRights(strShareProjectParent, VSStoSOSRights.VSSRIGHTS_ADDRENREM);
 
 			IVSStoSOSItem vssParentItem		= null;
 			IVSStoSOSItem vssNewProjItem	= null;

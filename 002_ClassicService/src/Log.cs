@@ -64,7 +64,7 @@ namespace ClassicService
                 }
                 return true;
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 Trace.WriteLine("Error in Log.SetType(): " + ex.Message);
                 return false;
