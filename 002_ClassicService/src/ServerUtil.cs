@@ -95,7 +95,7 @@ namespace ClassicService
 
 		/// <summary>
 		/// A reply body from a string: compressed when asked (Original-Size is then added to the
-		/// message), and padded with NULs to whole 8-byte blocks for a secure connection.
+		/// message). MessageBody.Send pads it to whole blocks on a secure connection.
 		/// </summary>
 		public static byte[] StringToByte(Crypto crypto, bool bUseCompression, string str, ProtocolMessage messageOut)
 		{
@@ -110,10 +110,6 @@ namespace ClassicService
 					zip.Write(data, 0, data.Length);
 				}
 				data = ms.ToArray();
-			}
-			if(crypto != null && (data.Length % 8 != 0 || data.Length == 0))
-			{
-				Array.Resize(ref data, Math.Max(8, (data.Length + 7) / 8 * 8));
 			}
 			return data;
 		}
