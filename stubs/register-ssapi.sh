@@ -30,7 +30,7 @@ xml_escape() {
 
 case "$1" in
     6)    DEFAULT_DLL="$REPO/stubs/SourceSafe/bin/Debug/net48/SourceSafe6TypeLib.dll" ;;
-    2005) DEFAULT_DLL="$REPO/001_SourceSafe2005TypeLib/bin/Debug/net48/SourceSafe2005TypeLib.dll" ;;
+    2005) DEFAULT_DLL="$REPO/SourceSafe2005TypeLib/bin/Debug/net48/SourceSafe2005TypeLib.dll" ;;
     remove)
         [ $# -eq 1 ] || usage
         rm -rf "$CLSID_DIR"
