@@ -14,7 +14,7 @@ namespace ClassicService
 			strPassword				= (strPassword != null) ? ServerUtil.Rot47(strPassword) : messageIn.GetHeaderValue("Password");
 			if(strPassword == null)
 			{
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			}
 
 			IVSStoSOSUser vssUser	= null;
@@ -23,7 +23,7 @@ namespace ClassicService
 				vssUser		= _database.GetUser(_username);
 				if(vssUser == null)
 				{
-					throw new ServerException(401, _username);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, _username);
 				}
 				vssUser.Password	= strPassword;
 				_password			= strPassword;
@@ -34,7 +34,7 @@ namespace ClassicService
 			}
 			SOSLogger.WarnFormat("{0}: User '{1}' changed the password.", _sessionID, _username);
 
-			messageOut.Number	= 300;
+			messageOut.Number	= ProtocolMessage.SUCCESS;
 			messageOut.Send(_socket);
 			SOSLogger.DebugFormat("{0}: Exit ChangePassword()", _sessionID);
 		}
@@ -61,7 +61,7 @@ namespace ClassicService
 
 			bool	bUseCompression	= (messageIn.GetHeaderValue("Use-Compression") != null);
 			byte[]	returnData		= ServerUtil.StringToByte(_crypto, bUseCompression, strBuilder.ToString(), messageOut);
-			messageOut.Number		= 300;
+			messageOut.Number		= ProtocolMessage.SUCCESS;
 			messageOut.AddHeader( new ProtocolHeader("Content-Length", returnData.Length.ToString()) );
 			messageOut.Send(_socket);
 			MessageBody.Send(_socket, _crypto, returnData);

@@ -55,7 +55,7 @@ namespace ClassicService
 			}
 			SOSLogger.InfoFormat("{0}: GetBugs() {1} bugs for {2}", _sessionID, nBugs, _mantisUsername);
 
-			messageOut.Number = 209;
+			messageOut.Number = ProtocolMessage.BUGS;
 			bool bUseCompression = (messageIn.GetHeaderValue("Use-Compression") != null);
 			if(bUseCompression)
 			{
@@ -79,17 +79,17 @@ namespace ClassicService
 			if(messageIn == null || messageOut == null) return;
 
 			string strBugs = messageIn.GetHeaderValue(ProtocolHeader.BUGS);
-			if(strBugs == null) throw new ServerException(404);
+			if(strBugs == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			List<int> bugIds = new List<int>();
 			foreach(string strId in strBugs.Split(','))
 			{
 				string strTrimmed = strId.Trim();
 				if(strTrimmed.Length == 0) continue;
 				int id;
-				if(!Int32.TryParse(strTrimmed, out id)) throw new ServerException(400, strBugs);
+				if(!Int32.TryParse(strTrimmed, out id)) throw new ServerException(ProtocolMessage.OPERATION_FAILED, strBugs);
 				bugIds.Add(id);
 			}
-			if(bugIds.Count == 0) throw new ServerException(404);
+			if(bugIds.Count == 0) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			bool bResolve = IsHeaderOn(messageIn, ProtocolHeader.RESOLVE_BUGS);
 
@@ -123,7 +123,7 @@ namespace ClassicService
 					}
 					if(resolvedStatusId == 0)
 					{
-						throw new ServerException(425, "no '" + _mantisResolvedStatus + "' status");
+						throw new ServerException(ProtocolMessage.EXCEPTION_IN_BUG_TRACKING, "no '" + _mantisResolvedStatus + "' status");
 					}
 				}
 
@@ -150,7 +150,7 @@ namespace ClassicService
 				throw BugTrackingException("UpdateBugs", e);
 			}
 
-			messageOut.Number = 300;
+			messageOut.Number = ProtocolMessage.SUCCESS;
 			messageOut.Send(_socket);
 
 			SOSLogger.DebugFormat("{0}: Exit UpdateBugs(): {1}", _sessionID, strBugs);
@@ -184,7 +184,7 @@ namespace ClassicService
 			string strBase = Server.BugTrackingURL;
 			if(strBase == null || strBase.Trim().Length == 0)
 			{
-				throw new ServerException(424, "server.bugtracking.url is not set");
+				throw new ServerException(ProtocolMessage.INVALID_BUG_TRACKING_URL, "server.bugtracking.url is not set");
 			}
 			strBase = strBase.Trim();
 			string strUrl = strBase.EndsWith("/" + _mantisServiceFile, StringComparison.OrdinalIgnoreCase)
@@ -193,7 +193,7 @@ namespace ClassicService
 
 			if(_mantisUsername == null || _mantisUsername.Length == 0)
 			{
-				throw new ServerException(423, "no bug-tracking username");
+				throw new ServerException(ProtocolMessage.INVALID_BUG_TRACKING_LOGIN, "no bug-tracking username");
 			}
 
 			if(_mantisService == null)
@@ -207,7 +207,7 @@ namespace ClassicService
 			string strToken = _mantisService.Login(_mantisUsername, _mantisPassword != null ? _mantisPassword : "");
 			if(strToken == null || strToken.Length == 0)
 			{
-				throw new ServerException(423, _mantisUsername);
+				throw new ServerException(ProtocolMessage.INVALID_BUG_TRACKING_LOGIN, _mantisUsername);
 			}
 
 			DragnetAuth auth = new DragnetAuth();
@@ -232,24 +232,24 @@ namespace ClassicService
 			string strUrl = (_mantisService != null) ? _mantisService.Url : Server.BugTrackingURL;
 			if(e is SoapException)
 			{
-				return new ServerException(425, e.Message);
+				return new ServerException(ProtocolMessage.EXCEPTION_IN_BUG_TRACKING, e.Message);
 			}
 			if(e is WebException)
 			{
 				WebException we = (WebException)e;
 				SOSLogger.ErrorFormat("{0}: {1}() web status {2} for {3}", _sessionID, strWhere, we.Status, strUrl);
-				return new ServerException(424, strUrl);
+				return new ServerException(ProtocolMessage.INVALID_BUG_TRACKING_URL, strUrl);
 			}
 			if(e is UriFormatException)
 			{
-				return new ServerException(424, strUrl);
+				return new ServerException(ProtocolMessage.INVALID_BUG_TRACKING_URL, strUrl);
 			}
 			if(e is InvalidOperationException)
 			{
 				// What answered is not the web service (e.g. an HTML page instead of SOAP XML).
-				return new ServerException(424, strUrl);
+				return new ServerException(ProtocolMessage.INVALID_BUG_TRACKING_URL, strUrl);
 			}
-			return new ServerException(425, e.Message);
+			return new ServerException(ProtocolMessage.EXCEPTION_IN_BUG_TRACKING, e.Message);
 		}
 
 		/// <summary>

@@ -18,7 +18,7 @@ namespace ClassicService
 			if(messageIn == null || messageOut == null) return;
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			bool	bRecursive	= IsHeaderOn(messageIn, "Recursive");
 			string	strComment	= messageIn.GetHeaderValue("Log");
 			if(strComment == null) strComment	= _DefaultCheckoutComment;
@@ -26,7 +26,7 @@ namespace ClassicService
 
 			int		nFiles		= GetProjectFiles(strProject, bRecursive, bCheckout, strComment, messageIn);
 
-			messageOut.Number	= 300;
+			messageOut.Number	= ProtocolMessage.SUCCESS;
 			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 			messageOut.AddHeader( new ProtocolHeader("Num-Files", nFiles.ToString()) );
 			messageOut.Send(_socket);
@@ -45,7 +45,7 @@ namespace ClassicService
 			try
 			{
 				vssProject	= _database.GetCurrentVSSItem(strProject);
-				if(vssProject == null || vssProject.Type != VSStoSOSItemType.VSSITEM_PROJECT) throw new ServerException(401, strProject);
+				if(vssProject == null || vssProject.Type != VSStoSOSItemType.VSSITEM_PROJECT) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 				vssItems	= vssProject.GetItems(false);
 				foreach(IVSStoSOSItem vssItem in vssItems)
 				{
@@ -124,7 +124,7 @@ namespace ClassicService
 		private string TempPathFor(string strFileName)
 		{
 			string	strLocal	= Path.Combine(_userTempDir, strFileName);
-			if(!IsPathInsideFolder(_userTempDir, strLocal)) throw new ServerException(400);
+			if(!IsPathInsideFolder(_userTempDir, strLocal)) throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			return strLocal;
 		}
 
@@ -136,17 +136,17 @@ namespace ClassicService
 		{
 			strProject	= messageIn.GetHeaderValue("Project");
 			strFileName	= messageIn.GetHeaderValue("File");
-			if(strProject == null || strFileName == null) throw new ServerException(404);
+			if(strProject == null || strFileName == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			CheckRights(strProject, rights);
 
 			string	path	= ProjectPathCombine(strProject, strFileName);
 			IVSStoSOSItem vssItem	= _database.GetCurrentVSSItem(path);
-			if(vssItem == null) throw new ServerException(401, path);
+			if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, path);
 			if(vssItem.Type != VSStoSOSItemType.VSSITEM_FILE)
 			{
 				vssItem.Dispose();
-				throw new ServerException(401, path);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, path);
 			}
 			return vssItem;
 		}
@@ -204,7 +204,7 @@ namespace ClassicService
 				if(vssItem != null) vssItem.Dispose();
 			}
 
-			messageOut.Number	= 205;
+			messageOut.Number	= ProtocolMessage.FILE_INFO;
 			if(sb.Length > 0)
 			{
 				bool	bUseCompression	= (messageIn.GetHeaderValue("Use-Compression") != null);
@@ -244,7 +244,7 @@ namespace ClassicService
 				strLocal	= TempPathFor(vssItem.Name);
 				CheckoutForClient(vssItem, strComment, messageIn);
 
-				messageOut.Number	= 304;
+				messageOut.Number	= ProtocolMessage.FILE_LOCKED;
 				AddFileVersionHeaders(messageOut, vssItem, strProject, strFileName);
 				AddCheckoutHeaders(messageIn, messageOut, vssItem);
 			}
@@ -284,7 +284,7 @@ namespace ClassicService
 				strLocal	= TempPathFor(vssItem.Name);
 				vssItem.UndoCheckout(strLocal, VSStoSOSFlags.VSSFLAG_USERRONO | VSStoSOSFlags.VSSFLAG_DELYES);
 
-				messageOut.Number	= 302;
+				messageOut.Number	= ProtocolMessage.FILE_UNLOCKED;
 				AddFileVersionHeaders(messageOut, vssItem, strProject, strFileName);
 			}
 			finally
@@ -334,7 +334,7 @@ namespace ClassicService
 
 				vssItem.Checkin(strComment, strLocal, flags);
 
-				messageOut.Number	= 301;
+				messageOut.Number	= ProtocolMessage.CHECKIN_COMPLETE;
 				AddFileVersionHeaders(messageOut, vssItem, strProject, strFileName);
 				AddCheckoutHeaders(messageIn, messageOut, vssItem);
 			}
@@ -355,7 +355,7 @@ namespace ClassicService
 		private string ReceiveClientFile(ProtocolMessage messageIn, string strFileName)
 		{
 			string	sContentLength	= messageIn.GetHeaderValue("Content-Length");
-			if(sContentLength == null) throw new ServerException(404);
+			if(sContentLength == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			long	lngContentLength	= Int64.Parse(sContentLength);
 			bool	bUseCompression	= messageIn.GetHeaderValue("Use-Compression") != null;
 			string	strOriginalSize	= bUseCompression ? messageIn.GetHeaderValue("Original-Size") : sContentLength;
@@ -379,16 +379,16 @@ namespace ClassicService
 				{
 					inputFile	= new FileStream(strReceived, FileMode.Create);
 				}
-				if(inputFile == null) throw new ServerException(400);
+				if(inputFile == null) throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 				inputFile.Close();
 				inputFile	= null;
-				if(strOriginalSize == null) throw new ServerException(404);
+				if(strOriginalSize == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 				strLocal	= TempPathFor(strFileName);
 				DeleteTempFile(strLocal);
 				if(bUseCompression)
 				{
 					inputFile	= ServerUtil.UncompressFile(strLocal, strReceived, lngFileLength);
-					if(inputFile == null) throw new ServerException(400);
+					if(inputFile == null) throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 				}
 				else
 				{
@@ -432,7 +432,7 @@ namespace ClassicService
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			string	strFileName	= messageIn.GetHeaderValue("File");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string	strComment	= messageIn.GetHeaderValue("Log");
 			if(strComment == null) strComment	= _DefaultShareComment;
 
@@ -445,10 +445,10 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(path);
-				if(vssItem == null) throw new ServerException(401, path);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, path);
 				vssBranched	= vssItem.Branch(strComment, VSStoSOSFlags.VSSFLAG_GETNO);
 
-				messageOut.Number	= 300;
+				messageOut.Number	= ProtocolMessage.SUCCESS;
 				if(String.IsNullOrEmpty(strFileName))
 				{
 					messageOut.AddHeader( new ProtocolHeader("Project", strProject) );

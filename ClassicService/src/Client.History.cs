@@ -22,7 +22,7 @@ namespace ClassicService
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			string	strFileName	= messageIn.GetHeaderValue("File");
-			if(strProject == null || strFileName == null) throw new ServerException(404);
+			if(strProject == null || strFileName == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string	path		= ProjectPathCombine(strProject, strFileName);
 			SOSLogger.InfoFormat("{0}: GetFileHistory file: {1}", _sessionID, path);
 
@@ -30,7 +30,7 @@ namespace ClassicService
 
 			string	strResult	= GetHistory(path, VSStoSOSFlags.VSSFLAG_NONE, false, messageIn);
 
-			SendHistory(204, strResult, messageIn, messageOut);
+			SendHistory(ProtocolMessage.FILE_HISTORY, strResult, messageIn, messageOut);
 			SOSLogger.DebugFormat("{0}: Exit GetFileHistory(): {1}", _sessionID, path);
 		}
 
@@ -45,7 +45,7 @@ namespace ClassicService
 			if(messageIn == null || messageOut == null) return;
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			SOSLogger.InfoFormat("{0}: GetProjectHistory project: {1}", _sessionID, strProject);
 
 			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
@@ -59,7 +59,7 @@ namespace ClassicService
 
 			string	strResult	= GetHistory(strProject, flags, true, messageIn);
 
-			SendHistory(206, strResult, messageIn, messageOut);
+			SendHistory(ProtocolMessage.PROJECT_HISTORY, strResult, messageIn, messageOut);
 			SOSLogger.DebugFormat("{0}: Exit GetProjectHistory(): {1}", _sessionID, strProject);
 		}
 
@@ -98,7 +98,7 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(spec);
-				if(vssItem == null) throw new ServerException(401, spec);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 
 				if(strFromLabel != null || strToLabel != null)
 				{
@@ -161,7 +161,7 @@ namespace ClassicService
 			catch(Exception e)
 			{
 				SOSLogger.ErrorFormat("{0}: Bad date {1}: {2} ({3})", _sessionID, strName, str, e.Message);
-				throw new ServerException(400, strName + ": " + str);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED, strName + ": " + str);
 			}
 		}
 
@@ -196,13 +196,13 @@ namespace ClassicService
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			string	strFileName	= messageIn.GetHeaderValue("File");
 			string	strLabel	= messageIn.GetHeaderValue("Label");
-			if(strProject == null || strLabel == null) throw new ServerException(404);
+			if(strProject == null || strLabel == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string	strComment	= messageIn.GetHeaderValue("Log");
 			if(strComment == null) strComment	= _DefaultLabelComment;
 			string	spec		= String.IsNullOrEmpty(strFileName) ? strProject : ProjectPathCombine(strProject, strFileName);
 			SOSLogger.InfoFormat("{0}: AddLabel {1} label: {2}", _sessionID, spec, strLabel);
 
-			if(!IsValidLabel(strLabel)) throw new ServerException(405, strLabel);
+			if(!IsValidLabel(strLabel)) throw new ServerException(ProtocolMessage.INVALID_LABEL, strLabel);
 
 			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_CHKUPD);
 
@@ -210,7 +210,7 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(spec);
-				if(vssItem == null) throw new ServerException(401, spec);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 				vssItem.Label(strLabel, strComment);
 			}
 			finally
@@ -218,7 +218,7 @@ namespace ClassicService
 				if(vssItem != null) vssItem.Dispose();
 			}
 
-			messageOut.Number	= 300;
+			messageOut.Number	= ProtocolMessage.SUCCESS;
 			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 			if(!String.IsNullOrEmpty(strFileName))
 			{
@@ -260,13 +260,13 @@ namespace ClassicService
 			if(messageIn == null || messageOut == null) return;
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string	strPattern	= messageIn.GetHeaderValue("Wildcard");
 			bool	bStatus		= IsHeaderOn(messageIn, "Status Search");
 			bool	bMatchProj	= IsHeaderOn(messageIn, "Search Match Checkout Projects");
 			bool	bRegex		= IsHeaderOn(messageIn, "Use-RegEx");
 			bool	bRecursive	= IsHeaderOn(messageIn, "Recursive");
-			if(String.IsNullOrEmpty(strPattern) && !bStatus) throw new ServerException(404);
+			if(String.IsNullOrEmpty(strPattern) && !bStatus) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			SOSLogger.InfoFormat("{0}: Search project: {1} pattern: {2} regex: {3} status: {4} recursive: {5}",
 										_sessionID, strProject, strPattern, bRegex, bStatus, bRecursive);
 
@@ -281,7 +281,7 @@ namespace ClassicService
 				catch(ArgumentException e)
 				{
 					SOSLogger.InfoFormat("{0}: Search() bad pattern {1}: {2}", _sessionID, strPattern, e.Message);
-					throw new ServerException(426, strPattern);
+					throw new ServerException(ProtocolMessage.INVALID_REGEX, strPattern);
 				}
 			}
 
@@ -292,7 +292,7 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(strProject);
-				if(vssItem == null || vssItem.Type != VSStoSOSItemType.VSSITEM_PROJECT) throw new ServerException(401, strProject);
+				if(vssItem == null || vssItem.Type != VSStoSOSItemType.VSSITEM_PROJECT) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 				SearchProject(vssItem, vssItem.Spec, filter, bStatus, bMatchProj, bRecursive, strBuilder);
 			}
 			finally
@@ -302,7 +302,7 @@ namespace ClassicService
 
 			bool	bUseCompression	= (messageIn.GetHeaderValue("Use-Compression") != null);
 			byte[]	returnData		= ServerUtil.StringToByte(_crypto, bUseCompression, strBuilder.ToString(), messageOut);
-			messageOut.Number		= 207;
+			messageOut.Number		= ProtocolMessage.SEARCH_RESULTS;
 			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 			messageOut.AddHeader( new ProtocolHeader("Content-Length", returnData.Length.ToString()) );
 			messageOut.Send(_socket);
@@ -378,7 +378,7 @@ namespace ClassicService
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			string	strFileName	= messageIn.GetHeaderValue("File");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string	spec		= String.IsNullOrEmpty(strFileName) ? strProject : ProjectPathCombine(strProject, strFileName);
 			SOSLogger.InfoFormat("{0}: GetProperties {1}", _sessionID, spec);
 
@@ -391,7 +391,7 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(spec);
-				if(vssItem == null) throw new ServerException(401, spec);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 
 				VSStoSOSItemType	type	= vssItem.Type;
 				headers.Add( new ProtocolHeader(ProtocolHeader.TYPE, ((int)type).ToString()) );
@@ -434,7 +434,7 @@ namespace ClassicService
 				if(vssItem != null) vssItem.Dispose();
 			}
 
-			messageOut.Number	= 208;
+			messageOut.Number	= ProtocolMessage.PROPERTIES;
 			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 			if(!String.IsNullOrEmpty(strFileName))
 			{
@@ -460,11 +460,11 @@ namespace ClassicService
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			string	strFileName	= messageIn.GetHeaderValue("File");
-			if(strProject == null || String.IsNullOrEmpty(strFileName)) throw new ServerException(404);
+			if(strProject == null || String.IsNullOrEmpty(strFileName)) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string	path		= ProjectPathCombine(strProject, strFileName);
 			string	strEncoding	= messageIn.GetHeaderValue(ProtocolHeader.FILE_ENCODING_TYPE);
 			string	strAutoDetect	= messageIn.GetHeaderValue(ProtocolHeader.FILE_ENCODING_AUTODETECT);
-			if(String.IsNullOrEmpty(strEncoding) && String.IsNullOrEmpty(strAutoDetect)) throw new ServerException(404);
+			if(String.IsNullOrEmpty(strEncoding) && String.IsNullOrEmpty(strAutoDetect)) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			SOSLogger.InfoFormat("{0}: SetProperties {1} encoding: {2} auto-detect: {3}", _sessionID, path, strEncoding, strAutoDetect);
 
 			int		nEncoding	= -1;
@@ -473,7 +473,7 @@ namespace ClassicService
 					!Enum.IsDefined(typeof(VssToSOSEncoding), nEncoding))) ||
 			   (!String.IsNullOrEmpty(strAutoDetect) && (!Int32.TryParse(strAutoDetect, out nAutoDetect) || nAutoDetect < 0 || nAutoDetect > 1)))
 			{
-				throw new ServerException(400, path);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED, path);
 			}
 
 			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_CHKUPD);
@@ -482,7 +482,7 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(path);
-				if(vssItem == null || vssItem.Type != VSStoSOSItemType.VSSITEM_FILE) throw new ServerException(401, path);
+				if(vssItem == null || vssItem.Type != VSStoSOSItemType.VSSITEM_FILE) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, path);
 				if(nAutoDetect >= 0)
 				{
 					vssItem.AutoDetectEncoding	= nAutoDetect;
@@ -527,7 +527,7 @@ namespace ClassicService
 		{
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			string	strFileName	= messageIn.GetHeaderValue("File");
-			if(strProject == null || String.IsNullOrEmpty(strFileName)) throw new ServerException(404);
+			if(strProject == null || String.IsNullOrEmpty(strFileName)) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string	path		= ProjectPathCombine(strProject, strFileName);
 			string	strVersion	= messageIn.GetHeaderValue("Version");
 			string	strComment	= messageIn.GetHeaderValue("Log");
@@ -543,18 +543,18 @@ namespace ClassicService
 			try
 			{
 				vssProject	= _database.GetCurrentVSSItem(strProject);
-				if(vssProject == null || vssProject.Type != VSStoSOSItemType.VSSITEM_PROJECT) throw new ServerException(401, strProject);
+				if(vssProject == null || vssProject.Type != VSStoSOSItemType.VSSITEM_PROJECT) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 				vssItem		= _database.GetCurrentVSSItem(path);
-				if(vssItem == null || vssItem.Type != VSStoSOSItemType.VSSITEM_FILE) throw new ServerException(401, path);
+				if(vssItem == null || vssItem.Type != VSStoSOSItemType.VSSITEM_FILE) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, path);
 				nVersion	= vssItem.VersionNumber;
 				if(bPin)
 				{
 					if(!String.IsNullOrEmpty(strVersion) && (!Int32.TryParse(strVersion, out nVersion) || nVersion < 1))
 					{
-						throw new ServerException(406, strVersion);
+						throw new ServerException(ProtocolMessage.INVALID_VERSION, strVersion);
 					}
 					vssVersion	= vssItem.GetVSSItemByVersion(nVersion);
-					if(vssVersion == null) throw new ServerException(406, nVersion.ToString());
+					if(vssVersion == null) throw new ServerException(ProtocolMessage.INVALID_VERSION, nVersion.ToString());
 					vssProject.Share(vssVersion, strComment, VSStoSOSFlags.VSSFLAG_GETNO);
 				}
 				else

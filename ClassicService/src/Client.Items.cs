@@ -15,7 +15,7 @@ namespace ClassicService
 		{
 			strProject		= messageIn.GetHeaderValue("Project");
 			strFileName		= messageIn.GetHeaderValue("File");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			if(String.IsNullOrEmpty(strFileName))
 			{
 				strFileName	= null;
@@ -44,13 +44,13 @@ namespace ClassicService
 		{
 			if(Server.RightsEnabled && ((GetProjectRights(strProject) & rights) != rights))
 			{
-				throw new ServerException(421, strProject);
+				throw new ServerException(ProtocolMessage.BAD_PERMISSIONS, strProject);
 			}
 		}
 
 		private void SendItemSuccess(ProtocolMessage messageOut, string strProject, string strFileName)
 		{
-			messageOut.Number	= 300;
+			messageOut.Number	= ProtocolMessage.SUCCESS;
 			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 			if(strFileName != null)
 			{
@@ -73,7 +73,7 @@ namespace ClassicService
 			string	spec			= GetItemSpec(messageIn, out strProject, out strFileName);
 			bool	bPermanent		= IsHeaderOn(messageIn, "Permanent");
 			SOSLogger.InfoFormat("{0}: Delete item: {1} permanent: {2}", _sessionID, spec, bPermanent);
-			if(IsRootSpec(spec)) throw new ServerException(400, spec);
+			if(IsRootSpec(spec)) throw new ServerException(ProtocolMessage.OPERATION_FAILED, spec);
 
 			string	strParent		= (strFileName != null) ? strProject : GetParentSpec(spec);
 			CheckRights(strParent, bPermanent ? VSStoSOSRights.VSSRIGHTS_DESTROY : VSStoSOSRights.VSSRIGHTS_ADDRENREM);
@@ -82,7 +82,7 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(spec);
-				if(vssItem == null) throw new ServerException(401, spec);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 				if(bPermanent)
 				{
 					vssItem.Destroy();
@@ -107,11 +107,11 @@ namespace ClassicService
 		private IVSStoSOSItem GetDeletedItem(string spec)
 		{
 			IVSStoSOSItem vssItem	= _database.GetVSSItem(spec, true);
-			if(vssItem == null) throw new ServerException(401, spec);
+			if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 			if(!vssItem.Deleted)
 			{
 				vssItem.Dispose();
-				throw new ServerException(401, spec);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 			}
 			return vssItem;
 		}
@@ -142,7 +142,7 @@ namespace ClassicService
 			string	strFileName;
 			string	spec			= GetItemSpec(messageIn, out strProject, out strFileName);
 			SOSLogger.InfoFormat("{0}: {1} item: {2}", _sessionID, strAction, spec);
-			if(IsRootSpec(spec)) throw new ServerException(400, spec);
+			if(IsRootSpec(spec)) throw new ServerException(ProtocolMessage.OPERATION_FAILED, spec);
 			CheckRights((strFileName != null) ? strProject : GetParentSpec(spec), bPurge ? VSStoSOSRights.VSSRIGHTS_DESTROY : VSStoSOSRights.VSSRIGHTS_ADDRENREM);
 
 			IVSStoSOSItem vssItem	= null;
@@ -179,11 +179,11 @@ namespace ClassicService
 			string	strFileName;
 			string	spec			= GetItemSpec(messageIn, out strProject, out strFileName);
 			string	strNewName		= messageIn.GetHeaderValue("Name");
-			if(String.IsNullOrEmpty(strNewName)) throw new ServerException(404);
+			if(String.IsNullOrEmpty(strNewName)) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			SOSLogger.InfoFormat("{0}: Rename item: {1} to: {2}", _sessionID, spec, strNewName);
 			if(IsRootSpec(spec) || strNewName.IndexOfAny(new char[] { '/', '\\', '$' }) >= 0)
 			{
-				throw new ServerException(400, strNewName);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED, strNewName);
 			}
 
 			string	strParent		= (strFileName != null) ? strProject : GetParentSpec(spec);
@@ -194,12 +194,12 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(spec);
-				if(vssItem == null) throw new ServerException(401, spec);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 				if(String.Compare(vssItem.Name, strNewName, true) != 0)
 				{
 					string	newSpec	= ProjectPathCombine(strParent, strNewName);
 					vssOther	= _database.GetCurrentVSSItem(newSpec);
-					if(vssOther != null) throw new ServerException(409, newSpec);
+					if(vssOther != null) throw new ServerException(ProtocolMessage.ALREADY_EXISTS, newSpec);
 				}
 				vssItem.Name	= strNewName;
 			}
@@ -226,15 +226,15 @@ namespace ClassicService
 		private string MoveItem(ProtocolMessage messageIn, string spec, string strParent)
 		{
 			string	strTarget		= messageIn.GetHeaderValue("MoveTo-Project");
-			if(String.IsNullOrEmpty(strTarget)) throw new ServerException(404);
+			if(String.IsNullOrEmpty(strTarget)) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			SOSLogger.InfoFormat("{0}: Move item: {1} to: {2}", _sessionID, spec, strTarget);
-			if(IsRootSpec(spec)) throw new ServerException(400, spec);
+			if(IsRootSpec(spec)) throw new ServerException(ProtocolMessage.OPERATION_FAILED, spec);
 
 			// A project cannot go into itself or into one of its own subprojects.
 			string	lowerTarget		= strTarget.TrimEnd('/').ToLower() + "/";
 			if(lowerTarget.StartsWith(spec.ToLower() + "/"))
 			{
-				throw new ServerException(400, strTarget);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED, strTarget);
 			}
 
 			CheckRights(strParent, VSStoSOSRights.VSSRIGHTS_ADDRENREM);
@@ -247,11 +247,11 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(spec);
-				if(vssItem == null) throw new ServerException(401, spec);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 				vssTarget	= _database.GetCurrentVSSItem(strTarget);
 				if(vssTarget == null || vssTarget.Type != VSStoSOSItemType.VSSITEM_PROJECT)
 				{
-					throw new ServerException(401, strTarget);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strTarget);
 				}
 				newSpec		= ProjectPathCombine(vssTarget.Spec, vssItem.Name);
 				if(String.Compare(GetParentSpec(spec).TrimEnd('/'), vssTarget.Spec.TrimEnd('/'), true) == 0)
@@ -260,7 +260,7 @@ namespace ClassicService
 					return newSpec;
 				}
 				vssOther	= _database.GetCurrentVSSItem(newSpec);
-				if(vssOther != null) throw new ServerException(409, newSpec);
+				if(vssOther != null) throw new ServerException(ProtocolMessage.ALREADY_EXISTS, newSpec);
 				vssItem.Move(vssTarget);
 			}
 			finally
@@ -282,7 +282,7 @@ namespace ClassicService
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			string	strFileName	= messageIn.GetHeaderValue("File");
-			if(strProject == null || String.IsNullOrEmpty(strFileName)) throw new ServerException(404);
+			if(strProject == null || String.IsNullOrEmpty(strFileName)) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			MoveItem(messageIn, ProjectPathCombine(strProject, strFileName), strProject);
 
@@ -299,7 +299,7 @@ namespace ClassicService
 			if(messageIn == null || messageOut == null) return;
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			string	spec		= strProject.TrimEnd('/');
 
 			string	newSpec		= MoveItem(messageIn, spec, GetParentSpec(spec));
@@ -331,7 +331,7 @@ namespace ClassicService
 				{
 					dir		= Path.Combine(dir, part);
 				}
-				if(!IsPathInsideFolder(webProject.DeployDir, Path.Combine(dir, "x"))) throw new ServerException(400, strProject);
+				if(!IsPathInsideFolder(webProject.DeployDir, Path.Combine(dir, "x"))) throw new ServerException(ProtocolMessage.OPERATION_FAILED, strProject);
 				dirs.Add(dir);
 			}
 			return dirs;
@@ -374,7 +374,7 @@ namespace ClassicService
 		private void DeployFile(IVSStoSOSItem vssFile, string strDir, VSStoSOSFlags flags)
 		{
 			string	strLocal	= Path.Combine(strDir, vssFile.Name);
-			if(!IsPathInsideFolder(strDir, strLocal)) throw new ServerException(400, vssFile.Spec);
+			if(!IsPathInsideFolder(strDir, strLocal)) throw new ServerException(ProtocolMessage.OPERATION_FAILED, vssFile.Spec);
 			SOSLogger.DebugFormat("{0}: Deploy() {1} to {2}", _sessionID, vssFile.Spec, strLocal);
 			Directory.CreateDirectory(strDir);
 			vssFile.Get(strLocal, flags);
@@ -402,7 +402,7 @@ namespace ClassicService
 			if(dirs.Count == 0)
 			{
 				SOSLogger.ErrorFormat("{0}: Deploy() {1} is not in a web project.", _sessionID, strProject);
-				throw new ServerException(400, strProject);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED, strProject);
 			}
 
 			VSStoSOSFlags	flags	= VSStoSOSFlags.VSSFLAG_USERRONO | VSStoSOSFlags.VSSFLAG_REPREPLACE;
@@ -411,7 +411,7 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(spec);
-				if(vssItem == null) throw new ServerException(401, spec);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 				foreach(string dir in dirs)
 				{
 					if(vssItem.Type == VSStoSOSItemType.VSSITEM_PROJECT)
@@ -431,7 +431,7 @@ namespace ClassicService
 			}
 			SOSLogger.InfoFormat("{0}: Deploy() wrote {1} files.", _sessionID, count);
 
-			messageOut.Number	= 300;
+			messageOut.Number	= ProtocolMessage.SUCCESS;
 			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 			if(strFileName != null)
 			{

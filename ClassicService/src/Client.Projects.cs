@@ -31,7 +31,7 @@ namespace ClassicService
 			if(messageIn == null || messageOut == null) return;
 
 			string	strProject		= messageIn.GetHeaderValue("Project");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			SOSLogger.InfoFormat("{0}: DoesProjectExist project: {1}", _sessionID, strProject);
 			IVSStoSOSItem vssItem	= null;
 			try
@@ -39,11 +39,11 @@ namespace ClassicService
 				vssItem				= _database.GetCurrentVSSItem(strProject);
 				if(vssItem != null)
 				{
-					messageOut.Number	= 300;
+					messageOut.Number	= ProtocolMessage.SUCCESS;
 				}
 				else
 				{
-					throw new ServerException(401, strProject);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 				}
 			}
 			finally
@@ -65,13 +65,13 @@ namespace ClassicService
 			string strResult	= null;
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			SOSLogger.InfoFormat("{0}: GetProjectTree project: {1}", _sessionID, strProject);
 			IVSStoSOSItem vssItem		= null;
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(strProject);
-				if(vssItem == null) throw new ServerException(401, strProject);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
                 lock (_syncGetProjTree)
                 {
                     strResult = vssItem.GetProjectList();
@@ -82,7 +82,7 @@ namespace ClassicService
 				if(vssItem != null) vssItem.Dispose();
 			}
 
-			messageOut.Number	= 201;
+			messageOut.Number	= ProtocolMessage.PROJECT_TREE;
 			bool	bUseCompression	= (messageIn.GetHeaderValue("Use-Compression") != null);
 			if(bUseCompression)
 			{
@@ -111,7 +111,7 @@ namespace ClassicService
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			if(strProject == null)
 			{
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			}
 			SOSLogger.DebugFormat("{0}: GetFileList() project: {1}", _sessionID, strProject);
 
@@ -127,7 +127,7 @@ namespace ClassicService
 
 			if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_READ) == 0))
 			{
-				throw new ServerException(421, strProject);
+				throw new ServerException(ProtocolMessage.BAD_PERMISSIONS, strProject);
 			}
 
 			bool	bSendChecksums	= (messageIn.GetHeaderValue("Send-Checksum") != null);
@@ -153,7 +153,7 @@ namespace ClassicService
 				vssItem					= _database.GetCurrentVSSItem(strProject);
 				if(vssItem == null)
 				{
-					throw new ServerException(401, strProject);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 				}
 
 				vssItems				= vssItem.GetItems(false, VSStoSOSItemType.VSSITEM_FILE);
@@ -167,7 +167,7 @@ namespace ClassicService
 						if(!vssItem.PreProcess4GetFileList())
 						{
 							SOSLogger.ErrorFormat("{0}: GetFileList() PreProcess4GetFileList() failed.", _sessionID);
-							throw new ServerException(400);
+							throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 						}
 						bSendPinStatus		= true;
 					}
@@ -293,7 +293,7 @@ namespace ClassicService
 
 			if(bErrorOccurred)
 			{
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			}
 
 			string	strResult			= strBuilder.ToString();
@@ -303,7 +303,7 @@ namespace ClassicService
 				SOSLogger.DebugFormat("{0}: GetFileList() Use compression", _sessionID);
 			}
             byte[] returnData			= ServerUtil.StringToByte(_crypto, bUseCompression, strResult, messageOut);
-			messageOut.Number			= 202;
+			messageOut.Number			= ProtocolMessage.FILE_LIST;
 			messageOut.AddHeader( new ProtocolHeader("Content-Length", returnData.Length.ToString()) );
 			if(bSendChecksums)
 			{
@@ -374,7 +374,7 @@ namespace ClassicService
 			}
 			else
 			{
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			}
 
 			long	lngBodySize		= 0;
@@ -447,7 +447,7 @@ namespace ClassicService
 				returnData		= ServerUtil.StringToByte(_crypto, bUseCompression, sb.ToString(0, (sb.Length-1)), messageOut);
 			}
 			
-			messageOut.Number	= 300;
+			messageOut.Number	= ProtocolMessage.SUCCESS;
 			strBodySize			= (returnData != null) ? returnData.Length.ToString() : "0";
 			messageOut.AddHeader( new ProtocolHeader("Content-Length", strBodySize) );
 
@@ -488,7 +488,7 @@ namespace ClassicService
 
 			if(sContentLength == null)
 			{
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			}
 
 			long	lngContentLength	= Int64.Parse(sContentLength);
@@ -506,7 +506,7 @@ namespace ClassicService
 			string  fileNameTemp		= Path.Combine(_userTempDir, fileName);
 			if(!IsPathInsideFolder(_userTempDir, fileNameTemp))
 			{
-				throw new ServerException(400);
+				throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 			}
 			string	decompressFileName	= fileNameTemp;
 			bool	bUseCompression		= messageIn.GetHeaderValue("Use-Compression") != null;
@@ -518,7 +518,7 @@ namespace ClassicService
 				if(strOriginalSize == null)
 				{
 					SOSLogger.InfoFormat("{0}: Original Size is null.", _sessionID);
-					throw new ServerException(404);
+					throw new ServerException(ProtocolMessage.MISSING_HEADER);
 				}
 				SOSLogger.DebugFormat("{0}: AddFile() Original size of file is {1}", _sessionID, strOriginalSize);
 				lngFileLength	   = Int64.Parse(strOriginalSize);
@@ -545,7 +545,7 @@ namespace ClassicService
 				}
 				if(inputFile == null)
 				{
-					throw new ServerException(400);
+					throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 				}
 
                 if (Server.ExcludedExtensions != null)
@@ -572,7 +572,7 @@ namespace ClassicService
                                 catch { }
                                 inputFile = null;
                             }
-                            throw new ServerException(400);
+                            throw new ServerException(ProtocolMessage.OPERATION_FAILED);
                         }
                     }
                 }
@@ -604,26 +604,26 @@ namespace ClassicService
 				}
 				if(inputFile == null)
 				{
-					throw new ServerException(400);
+					throw new ServerException(ProtocolMessage.OPERATION_FAILED);
 				}
 
 				string	strProject	= messageIn.GetHeaderValue("Project");
 
 				if(strProject == null || strProject.Length == 0 || bUseTmpFile)
 				{
-					throw new ServerException(404);
+					throw new ServerException(ProtocolMessage.MISSING_HEADER);
 				}
 				SOSLogger.DebugFormat("{0}: AddFile() Project name is {1}", _sessionID, strProject);
 
 				if(Server.RightsEnabled && ((GetProjectRights(strProject) & VSStoSOSRights.VSSRIGHTS_ADDRENREM) == 0))
 				{
-					throw new ServerException(421, strProject);
+					throw new ServerException(ProtocolMessage.BAD_PERMISSIONS, strProject);
 				}
 
 				vssItem					= _database.GetCurrentVSSItem(strProject);
 				if(vssItem == null)
 				{
-					throw new ServerException(401, strProject);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 				}
 
 				string	strComment	= messageIn.GetHeaderValue("Log");
@@ -698,7 +698,7 @@ namespace ClassicService
 
 				if (vssItemFile != null)
 				{
-					messageOut.Number	= 303;
+					messageOut.Number	= ProtocolMessage.FILE_ADDED;
 					messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 					messageOut.AddHeader( new ProtocolHeader("File", fileName) );
 					AddCheckoutHeaders(messageIn, messageOut, vssItemFile);
@@ -750,7 +750,7 @@ namespace ClassicService
 				}
 				else
 				{
-					messageOut.Number	= 409;
+					messageOut.Number	= ProtocolMessage.ALREADY_EXISTS;
 				}
 				messageOut.Send(_socket);
 				if(bCalcChecksum)
@@ -822,7 +822,7 @@ namespace ClassicService
 			}
 			if(strProject == null || strFileName == null || strShareProject == null)
 			{
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			}
 			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
 			CheckRights(strShareProject, VSStoSOSRights.VSSRIGHTS_ADDRENREM);
@@ -838,7 +838,7 @@ namespace ClassicService
 				vssParentItem	= _database.GetCurrentVSSItem(strShareProject);
 				if(vssParentItem == null)
 				{
-					throw new ServerException(401, strShareProject);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strShareProject);
 				}
 
 				vssItemFile		= _database.GetCurrentVSSItem(path);
@@ -846,7 +846,7 @@ namespace ClassicService
 				{
 					vssParentItem.Dispose();
 					vssParentItem	= null;
-					throw new ServerException(401, path);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, path);
 				}
 				string	strComment	= messageIn.GetHeaderValue("Log");
 				if(strComment == null)
@@ -872,7 +872,7 @@ namespace ClassicService
 						vssParentItem	= null;
 						vssItemFile.Dispose();
 						vssItemFile		= null;
-						throw new ServerException(401, shareFileName);
+						throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, shareFileName);
 					}
 					vssNewItemFile.Branch(strComment, VSStoSOSFlags.VSSFLAG_GETNO);
 					vssNewItemFile.Dispose();
@@ -897,12 +897,12 @@ namespace ClassicService
 			SOSLogger.DebugFormat("{0}: Enter ShareProject(2)", _sessionID);
 			if(strProject == null || strShareProjectParent == null)
 			{
-				throw new ServerException(404);
+				throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			}
 			int		index		= strProject.LastIndexOf( '/' );
 			if(index == -1)
 			{
-				throw new ServerException(401);
+				throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT);
 			}
 			CheckRights(strProject, VSStoSOSRights.VSSRIGHTS_READ);
 			CheckRights(strShareProjectParent, VSStoSOSRights.VSSRIGHTS_ADDRENREM);
@@ -917,7 +917,7 @@ namespace ClassicService
 				vssParentItem	= _database.GetCurrentVSSItem(strShareProjectParent);
 				if(vssParentItem == null)
 				{
-					throw new ServerException(401, strShareProjectParent);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strShareProjectParent);
 				}
 
 				string	shareName	= messageIn.GetHeaderValue("New Project Name");
@@ -936,7 +936,7 @@ namespace ClassicService
 				{
 					vssParentItem.Dispose();
 					vssParentItem	= null;
-					throw new ServerException(401, shareName);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, shareName);
 				}
 
 				string	shareSpec	= vssNewProjItem.Spec;
@@ -947,7 +947,7 @@ namespace ClassicService
 					vssParentItem	= null;
 					vssNewProjItem.Dispose();
 					vssNewProjItem	= null;
-					throw new ServerException(401, strProject);
+					throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 				}
 				bool	bBranch		= messageIn.GetHeaderValue("Branch After Share") != null;
 				
@@ -973,7 +973,7 @@ namespace ClassicService
 							vssItemFile	= _database.GetCurrentVSSItem(spec);
 							if(vssItemFile == null)
 							{
-								throw new ServerException(401, spec);
+								throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, spec);
 							}
 							vssItemFile.Branch(strComment, VSStoSOSFlags.VSSFLAG_GETNO);
 							vssItemFile.Dispose();
@@ -1038,7 +1038,7 @@ namespace ClassicService
 			{
 				SOSLogger.DebugFormat("{0}: ShareProject() Message ID is {1}", _sessionID, strMessageID);
 			}
-			messageOut.Number			= 300;
+			messageOut.Number			= ProtocolMessage.SUCCESS;
 			messageOut.AddHeader( new ProtocolHeader("Response-To", strMessageID) );
 			messageOut.AddHeader( new ProtocolHeader("Message-ID", ServerUtil.FormatInt(_messageId++, 8, '0')) );
 			messageOut.Send(_socket);
@@ -1141,10 +1141,10 @@ namespace ClassicService
 			if(messageIn == null || messageOut == null) return;
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
-			if(strProject == null) throw new ServerException(404);
+			if(strProject == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 			strProject			= strProject.TrimEnd('/');
 			int		index		= strProject.LastIndexOf('/');
-			if(index < 1) throw new ServerException(401, strProject);
+			if(index < 1) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strProject);
 			string	strParent	= strProject.Substring(0, index + 1);
 			string	strComment	= messageIn.GetHeaderValue("Log");
 			SOSLogger.InfoFormat("{0}: CreateProject project: {1}", _sessionID, strProject);
@@ -1156,9 +1156,9 @@ namespace ClassicService
 			try
 			{
 				vssParent		= _database.GetCurrentVSSItem(strParent);
-				if(vssParent == null) throw new ServerException(401, strParent);
+				if(vssParent == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, strParent);
 				vssNewProject	= vssParent.NewSubproject(strProject.Substring(index + 1), (strComment == null) ? _DefaultAddComment : strComment);
-				if(vssNewProject == null) throw new ServerException(400, strProject);
+				if(vssNewProject == null) throw new ServerException(ProtocolMessage.OPERATION_FAILED, strProject);
 			}
 			finally
 			{
@@ -1166,7 +1166,7 @@ namespace ClassicService
 				if(vssParent != null) vssParent.Dispose();
 			}
 
-			messageOut.Number	= 303;
+			messageOut.Number	= ProtocolMessage.FILE_ADDED;
 			messageOut.AddHeader( new ProtocolHeader("Project", strProject) );
 			messageOut.Send(_socket);
 
@@ -1183,7 +1183,7 @@ namespace ClassicService
 
 			string	strProject	= messageIn.GetHeaderValue("Project");
 			string	strFileName	= messageIn.GetHeaderValue("File");
-			if(strProject == null || strFileName == null) throw new ServerException(404);
+			if(strProject == null || strFileName == null) throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 			SendFile(strProject, strFileName, messageIn, messageOut);
 			SOSLogger.DebugFormat("{0}: Exit GetFile(): {1}", _sessionID, strFileName);
@@ -1221,7 +1221,7 @@ namespace ClassicService
 			try
 			{
 				vssItem		= _database.GetCurrentVSSItem(path);
-				if(vssItem == null) throw new ServerException(401, path);
+				if(vssItem == null) throw new ServerException(ProtocolMessage.NO_SUCH_FILE_OR_PROJECT, path);
 				if(!String.IsNullOrEmpty(strVersion))
 				{
 					vssVersion	= vssItem.GetVSSItemByVersion(Int32.Parse(strVersion));
@@ -1233,7 +1233,7 @@ namespace ClassicService
 				IVSStoSOSItem vssGet	= (vssVersion != null) ? vssVersion : vssItem;
 				vssGet.Get(strLocal, flags);
 
-				messageOut.Number	= 203;
+				messageOut.Number	= ProtocolMessage.FILE;
 				AddFileVersionHeaders(messageOut, vssGet, strProject, strFileName);
 				AddCheckoutHeaders(messageIn, messageOut, vssItem);
 

@@ -287,7 +287,7 @@ namespace ClassicService
 				DateTime now = DateTime.Now;
 				if (Server.ExpirationDate < now)
 				{
-					message.Number = 412;
+					message.Number = ProtocolMessage.SERVER_EXPIRED;
 					message.Send(_socket);
 					return false;
 				}
@@ -340,9 +340,9 @@ namespace ClassicService
 					strAlias = strAlias + "," + strAli;
 			}
 			if (_crypto == null)
-				message.Number = 200;
+				message.Number = ProtocolMessage.CHALLENGE;
 			else
-				message.Number = 250;
+				message.Number = ProtocolMessage.SECURE_CHALLENGE;
 			message.AddHeader(new ProtocolHeader("Protocol-Version", BuildSettings.ProtocolVersion[1]));
 			message.AddHeader(new ProtocolHeader("Message-ID", ServerUtil.FormatInt(_messageId++, 8, '0')));
 			if (strAlias.Length > 0)
@@ -389,7 +389,7 @@ namespace ClassicService
 			do
 			{
 				messageIn = ProtocolMessage.ParseStream(_socket, _sessionID, null);
-				if (messageIn != null && messageIn.Number == 123)
+				if (messageIn != null && messageIn.Number == ProtocolMessage.NOOP)
 				{
 					messageIn = null;
 					commTimeout++;
@@ -401,7 +401,7 @@ namespace ClassicService
 			{
 				if (_socket != null && _socket.Connected)
 				{
-					message.Number = 403;
+					message.Number = ProtocolMessage.AUTHENTICATION_FAILED;
 					message.Send(_socket);
 				}
 				return false;
@@ -412,9 +412,9 @@ namespace ClassicService
 			// Clear the outgoing message, we're going to re-use it
 			message = new ProtocolMessage(null);
 			message.AddHeader(new ProtocolHeader("Message-ID", ServerUtil.FormatInt(_messageId++, 8, '0')));
-			if (messageIn.Number != 100)
+			if (messageIn.Number != ProtocolMessage.LOGIN)
 			{
-				message.Number = 403;
+				message.Number = ProtocolMessage.AUTHENTICATION_FAILED;
 				message.Send(_socket);
 				return false;
 			}
@@ -427,7 +427,7 @@ namespace ClassicService
 					SOSLogger.DebugFormat("{0}: Authorized() has non-null key length", _sessionID);
 					_nDefaultKeyLen = Int32.Parse(keyLength);
 					if (_nDefaultKeyLen != Crypto.AES_KEY_SIZE && _nDefaultKeyLen != Crypto.DES_KEY_SIZE)
-						throw new ServerException(404);
+						throw new ServerException(ProtocolMessage.MISSING_HEADER);
 					else
 						_crypto.KeyLength = _nDefaultKeyLen;
 				}
@@ -458,7 +458,7 @@ namespace ClassicService
 						string StrUsr = messageIn.GetHeaderValue("Username");
 						if (StrUsr == null)
 						{
-							throw new ServerException(404);
+							throw new ServerException(ProtocolMessage.MISSING_HEADER);
 						}
 
 						SOSLogger.DebugFormat("{0}: Authorized() user name is: {1}", _sessionID, StrUsr);
@@ -469,9 +469,9 @@ namespace ClassicService
 
 						// Validate the users aes key with the response to the challenge string from the encrypted response passed in during the login parse
 						ProtocolMessage response = ProtocolMessage.ParseStream(_socket, _sessionID, _crypto);
-						if (response == null || response.Number != 100)
+						if (response == null || response.Number != ProtocolMessage.LOGIN)
 						{
-							message.Number = 403;
+							message.Number = ProtocolMessage.AUTHENTICATION_FAILED;
 							message.Send(_socket);
 							return false;
 						}
@@ -528,12 +528,12 @@ namespace ClassicService
 					_password = messageIn.GetHeaderValue("Password");
 				SOSLogger.WarnFormat("{0}: User '{1}' requesting to login to database '{2}'", _sessionID, _username, _strDatabase);
 				if (_strDatabase == null || _username == null || _password == null)
-					throw new ServerException(404);
+					throw new ServerException(ProtocolMessage.MISSING_HEADER);
 
 				String stringVersion = messageIn.GetHeaderValue("Protocol-Version");
 				SOSLogger.WarnFormat("{0}: Client is speaking protocol version {1}{2}", _sessionID, stringVersion, Environment.NewLine);
 				if (stringVersion == null)
-					throw new ServerException(408);
+					throw new ServerException(ProtocolMessage.INVALID_PROTOCOL_VERSION);
 
 				Int32 majorVersion = Int32.Parse(stringVersion.Substring(0, 1));
 				Boolean isOk = false;
@@ -550,7 +550,7 @@ namespace ClassicService
 				}
 
 				if (!isOk)
-					throw new ServerException(408);
+					throw new ServerException(ProtocolMessage.INVALID_PROTOCOL_VERSION);
 
 				// Determine whether the user has access to use the service.
 				if (!Server.ValidUser(_username))
@@ -571,7 +571,7 @@ namespace ClassicService
 					{
 						strLength = messageIn.GetHeaderValue("Content-Length");
 						if (strLength == null)
-							throw new ServerException(404);
+							throw new ServerException(ProtocolMessage.MISSING_HEADER);
 						SOSLogger.DebugFormat("{0}: Login() Content length is {1}", _sessionID, strLength);
 						length = long.Parse(strLength);
 						combinedBytes = MessageBody.Receive(_socket, _sessionID, length, _crypto);
@@ -637,7 +637,7 @@ namespace ClassicService
 				_userTempDir = ServerUtil.MakeTempDir(Server.TempPath, _username + System.Guid.NewGuid().ToString(), "\\");
 				if (_userTempDir == null)
 					throw new ServerException(ServerException.SERVER_ERROR);
-				messageOut.Number = 300;
+				messageOut.Number = ProtocolMessage.SUCCESS;
 				messageOut.AddHeader(new ProtocolHeader("VSS6 Build", "yes"));
 				messageOut.AddHeader(new ProtocolHeader("Support-Pin-Status", "yes"));
 				if (Server.BugTrackingURL != null && Server.BugTrackingURL.Length > 0)
@@ -678,7 +678,7 @@ namespace ClassicService
 				if (Error is System.FormatException)
 				{
 					SOSLogger.ErrorFormat("{0}: Invalid client protocol version", _sessionID);
-					messageOut.Number = 408;
+					messageOut.Number = ProtocolMessage.INVALID_PROTOCOL_VERSION;
 				}
 				else if (Error is ServerException)
 				{
@@ -702,7 +702,7 @@ namespace ClassicService
 					else if (hexCode.EndsWith(HRESULT_INVALID_PASSWORD) ||
 							 hexCode.EndsWith(HRESULT_INVALID_ACCESS_CODE))
 					{
-						messageOut.Number = 403;
+						messageOut.Number = ProtocolMessage.AUTHENTICATION_FAILED;
 
 					}
 					else if (hexCode.EndsWith(HRESULT_USER_NOT_FOUND))
@@ -716,12 +716,12 @@ namespace ClassicService
 					else
 					{
 						// No ideas what is going on
-						messageOut.Number = 420;
+						messageOut.Number = ProtocolMessage.FAILED_DATABASE_OPEN;
 					}
 				}
 				else
 				{
-					messageOut.Number = 420;
+					messageOut.Number = ProtocolMessage.FAILED_DATABASE_OPEN;
 				}
 
 				messageOut.Send(_socket);
@@ -842,7 +842,7 @@ namespace ClassicService
 					}
 					else if (hexCode.EndsWith(HRESULT_INVALID_VERSION))
 					{
-						messageOut.Number = 406;
+						messageOut.Number = ProtocolMessage.INVALID_VERSION;
 					}
 					else if (hexCode.EndsWith(HRESULT_ALREADY_LOCKED) || hexCode.EndsWith(HRESULT_LOCKED_BY_USER))
 					{
@@ -878,7 +878,7 @@ namespace ClassicService
 					}
 					else
 					{
-						messageOut.Number = 400;
+						messageOut.Number = ProtocolMessage.OPERATION_FAILED;
 					}
 				}
 				else if (e is System.ObjectDisposedException)
@@ -891,7 +891,7 @@ namespace ClassicService
 					SOSLogger.ErrorFormat("{0}: Exception: {1}", _sessionID, e.Message);
 					SOSLogger.InfoFormat("{0}: Error processing client request: {1}", _sessionID, e.StackTrace);
 					if (messageId == null)
-						messageOut.Number = 407;
+						messageOut.Number = ProtocolMessage.UNRECOGNIZED_MESSAGE;
 					else
 						messageOut.Number = ServerException.SERVER_ERROR;
 				}
@@ -917,157 +917,157 @@ namespace ClassicService
 			DateTime startTime = DateTime.Now;
 			switch (messageNumber)
 			{
-				case 124:
+				case ProtocolMessage.CHANGE_PASSWORD:
 					ChangePassword(messageIn, messageOut);
 					break;
 
-				case 123:
-					messageOut.Number = 300;
+				case ProtocolMessage.NOOP:
+					messageOut.Number = ProtocolMessage.SUCCESS;
 					messageOut.Send(_socket);
 					break;
 
-				case 102:
+				case ProtocolMessage.GET_FILE_LIST:
 					GetFileList(messageIn, messageOut);
 					break;
 
-				case 135:
+				case ProtocolMessage.GET_FILE_REMOTE_INFO:
 					GetFileRemoteInfo(messageIn, messageOut);
 					break;
 
-				case 105:
+				case ProtocolMessage.GET_FILE:
 					GetFile(messageIn, messageOut);
 					break;
 
-				case 112:
+				case ProtocolMessage.GET_FILE_INFO:
 					GetFileInfo(messageIn, messageOut);
 					break;
 
-				case 111:
+				case ProtocolMessage.GET_PROJECT:
 					GetProject(messageIn, messageOut, false); // false - don't get - local copy
 					break;
 
-				case 115:
+				case ProtocolMessage.CHECKOUT_PROJECT:
 					GetProject(messageIn, messageOut, true); // true - get local copy
 					break;
 
-				case 106:
+				case ProtocolMessage.LOCK_FILE:
 					LockFile(messageIn, messageOut);
 					break;
 
-				case 107:
+				case ProtocolMessage.UNLOCK_FILE:
 					UnlockFile(messageIn, messageOut);
 					break;
 
-				case 110:
+				case ProtocolMessage.CHECKIN:
 					Checkin(messageIn, messageOut);
 					break;
 
-				case 199:
+				case ProtocolMessage.EXIT:
 					status = false;
 					break;
 
-				case 134:
+				case ProtocolMessage.DOES_PROJECT_EXIST:
 					DoesProjectExist(messageIn, messageOut);
 					break;
 
-				case 101:
+				case ProtocolMessage.GET_PROJECT_TREE:
 					GetProjectTree(messageIn, messageOut);
 					break;
 
-				case 103:
+				case ProtocolMessage.CREATE_PROJECT:
 					CreateProject(messageIn, messageOut);
 					break;
 
-				case 104:
+				case ProtocolMessage.ADD_FILE:
 					AddFile(messageIn, messageOut);
 					break;
 
-				case 116:
+				case ProtocolMessage.SHARE_FILE:
 					Share(messageIn, messageOut);
 					break;
 
-				case 125:
+				case ProtocolMessage.SHARE_PROJECT:
 					ShareProject(messageIn, messageOut);
 					break;
 
-				case 121:
+				case ProtocolMessage.BRANCH:
 					Branch(messageIn, messageOut);
 					break;
 
-				case 122:
+				case ProtocolMessage.SEARCH:
 					Search(messageIn, messageOut);
 					break;
 
-				case 108:
+				case ProtocolMessage.GET_FILE_HISTORY:
 					GetFileHistory(messageIn, messageOut);
 					break;
 
-				case 117:
+				case ProtocolMessage.GET_PROJECT_HISTORY:
 					GetProjectHistory(messageIn, messageOut);
 					break;
 
-				case 109:
+				case ProtocolMessage.ADD_LABEL:
 					AddLabel(messageIn, messageOut);
 					break;
 
-				case 113:
+				case ProtocolMessage.DELETE:
 					Delete(messageIn, messageOut);
 					break;
 
-				case 128:
+				case ProtocolMessage.PURGE:
 					Purge(messageIn, messageOut);
 					break;
 
-				case 127:
+				case ProtocolMessage.RECOVER:
 					Recover(messageIn, messageOut);
 					break;
 
-				case 114:
+				case ProtocolMessage.RENAME:
 					Rename(messageIn, messageOut);
 					break;
 
-				case 120:
+				case ProtocolMessage.DEPLOY:
 					Deploy(messageIn, messageOut);
 					break;
 
-				case 126:
+				case ProtocolMessage.GET_PROPERTIES:
 					GetProperties(messageIn, messageOut);
 					break;
 
-				case 118:
+				case ProtocolMessage.PIN_FILE:
 					PinFile(messageIn, messageOut);
 					break;
 
-				case 119:
+				case ProtocolMessage.UNPIN_FILE:
 					UnpinFile(messageIn, messageOut);
 					break;
 
-				case 130:
+				case ProtocolMessage.MOVE_FILE:
 					MoveFile(messageIn, messageOut);
 					break;
 
-				case 129:
+				case ProtocolMessage.MOVE_PROJECT:
 					MoveProject(messageIn, messageOut);
 					break;
 
-				case 131:
+				case ProtocolMessage.GET_BUGS:
 					GetBugs(messageIn, messageOut);
 					break;
 
-				case 132:
+				case ProtocolMessage.UPDATE_BUGS:
 					UpdateBugs(messageIn, messageOut);
 					break;
 
-				case 133:
+				case ProtocolMessage.SET_PROPERTIES:
 					SetProperties(messageIn, messageOut);
 					break;
 
-				case 198:
+				case ProtocolMessage.META_SERVER_INFO:
 					GetMetaServerInfo(messageIn, messageOut);
 					break;
 
 				default:
-					messageOut.Number = 407;
+					messageOut.Number = ProtocolMessage.UNRECOGNIZED_MESSAGE;
 					status = messageOut.Send(_socket);
 					break;
 			}

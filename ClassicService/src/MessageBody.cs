@@ -173,17 +173,17 @@ public class MessageBody
 
 			byte[] bytesEncryptedBodySize16 = crypto.Encrypt ( bytesIV, strBodySizeHack16 );
 			msMessageBody.Write ( bytesEncryptedBodySize16, 0, bytesEncryptedBodySize16.Length );
-			byte[] bytesSrc = new byte[256];
-			byte[] bytesDst = new byte[256];
+			byte[] bytesSrc = new byte[SECURE_BUFFER_SIZE];
+			byte[] bytesDst = new byte[SECURE_BUFFER_SIZE];
 			while ( TotalBytesRead < FileSize )
 			{
-				if (( FileSize - TotalBytesRead ) < 256)
+				if (( FileSize - TotalBytesRead ) < SECURE_BUFFER_SIZE)
 				{
 					numBytes2Write = (int) ( FileSize - TotalBytesRead );
 				}
 				else
 				{
-					numBytes2Write = 256;
+					numBytes2Write = SECURE_BUFFER_SIZE;
 				}
 				bytesRead = file.Read ( bytesSrc, 0, numBytes2Write );
 				crypto.Encrypt ( bytesIV, bytesSrc, bytesDst );
@@ -191,7 +191,7 @@ public class MessageBody
 				// Need to send a block of 8 at a time
 				notUsed = 0;
 				numBodyBytes = bytesRead;
-				if ( numBodyBytes < 256 )
+				if ( numBodyBytes < SECURE_BUFFER_SIZE )
 				{
 					// This is only an issue for the last block ...
 					if ( numBodyBytes < 8 )
@@ -225,12 +225,12 @@ public class MessageBody
 		}
 		else
 		{
-			byte[] bytesSrc = new byte[256];
+			byte[] bytesSrc = new byte[NORMAL_BUFFER_SIZE];
 
 			bytesSent = 0;
 			while ( TotalBytesRead < FileSize )
 			{
-				numBytes2Write = (int) Math.Min ( 256, FileSize - TotalBytesRead );
+				numBytes2Write = (int) Math.Min ( NORMAL_BUFFER_SIZE, FileSize - TotalBytesRead );
 				bytesRead = buffer.Read ( bytesSrc, 0, numBytes2Write );
 				bytesSent += ServerUtil.SendDataOnSocket ( socket, bytesSrc, 0, bytesRead, 
 					"MessageBody.Send() did not send the main body." );
@@ -377,12 +377,12 @@ public class MessageBody
 					strTemp == null ? "(NULL)" : strTemp, ex.Message ); 
 				SOSLogger.ErrorFormat( "{0}: MessageBody.Receive() Get BodySize {1}", nSessionID, strMsg );
 				// INVALID_KEY
-				throw new ServerException ( 415, strMsg );
+				throw new ServerException ( ProtocolMessage.INVALID_KEY, strMsg );
 			}
 			if ( cryptoNumBytes != numBytes )
 			{
 				// OPERATION_FAILED
-				throw new ServerException ( 400, 
+				throw new ServerException ( ProtocolMessage.OPERATION_FAILED, 
 					"MessageBody.Receive Bytes received in the crypto header doesn't match the bytes specified." );
 			}
 			
@@ -406,12 +406,12 @@ public class MessageBody
 			int bytesToRead = 0;
 
 			// Create a memory stream for all of the decrypted bytes...
-			byte[] bytesEcrypted = new byte[256];
-			byte[] bytesDecrypted = new byte[256];
+			byte[] bytesEcrypted = new byte[SECURE_BUFFER_SIZE];
+			byte[] bytesDecrypted = new byte[SECURE_BUFFER_SIZE];
 			MemoryStream memStream = new MemoryStream ( MEMORY_STREAM_SIZE );
 			while ( bytesRead < numBytesToRead )
 			{
-				bytesToRead = Math.Min ( 256, numBytesToRead - bytesRead );
+				bytesToRead = Math.Min ( SECURE_BUFFER_SIZE, numBytesToRead - bytesRead );
 				int nBytes = ServerUtil.ReadDataFromSocket ( socket, nSessionID, ref bytesEcrypted, 0, bytesToRead, 
 															"MessageBody.Receive() - Socket error reading the encrypted message body." );
 				crypto.Decrypt ( IV, bytesEcrypted, bytesDecrypted );
@@ -426,13 +426,13 @@ public class MessageBody
 		else
 		{
 			MemoryStream memStream = new MemoryStream ( MEMORY_STREAM_SIZE );
-			byte[] bytesToRead = new byte[256];
+			byte[] bytesToRead = new byte[NORMAL_BUFFER_SIZE];
 			int numBytesToRead = 0;
 			int numBytesRead = 0;
 			long numBytesNeeded = numBytes;
 			while ( numBytesNeeded > 0 )
 			{
-				numBytesToRead = Math.Min ( 256, (int) numBytesNeeded );
+				numBytesToRead = Math.Min ( NORMAL_BUFFER_SIZE, (int) numBytesNeeded );
 				numBytesRead = ServerUtil.ReadDataFromSocket ( socket, nSessionID, 
 					ref bytesToRead, 0, numBytesToRead, "MessageBody.Receive() - Socket error reading the message body." );
 				memStream.Write ( bytesToRead, 0, numBytesRead );
@@ -514,8 +514,8 @@ public class MessageBody
 			byte[] bytesEncryptedBodySize16 = crypto.Encrypt ( bytesIV, strBodySizeHack16 );
 			buffer_enc.Write ( bytesEncryptedBodySize16, 0, bytesEncryptedBodySize16.Length );
 
-			byte[] bytesPlain = new byte[256];
-			byte[] bytesEcrypted = new byte[256];
+			byte[] bytesPlain = new byte[BIG_CRYPTO_BUFFER_SIZE];
+			byte[] bytesEcrypted = new byte[BIG_CRYPTO_BUFFER_SIZE];
 			int numBytesRead = buffer_src.Read ( bytesPlain, 0, BIG_CRYPTO_BUFFER_SIZE );
 			while ( numBytesRead > 0 )
 			{
@@ -527,7 +527,7 @@ public class MessageBody
 				// stream, we remember the numBytesRead since we know it's the first number of
 				// bytes we unroll...
 				int num2write = numBytesRead;
-				if ( num2write < 256 )
+				if ( num2write < BIG_CRYPTO_BUFFER_SIZE )
 				{
 					if ( num2write < 8 )
 					{
@@ -723,12 +723,12 @@ public class MessageBody
 			if ( lenBody2Read != lenDstFileExpected )
 			{
 				// OPERATION_FAILED
-				throw new ServerException ( 400, 
+				throw new ServerException ( ProtocolMessage.OPERATION_FAILED, 
 					"Bytes received doesn't match the bytes specified." );
 			}
 
-			byte[] bytes2Read = new byte[256];
-			byte[] bytesBodyDecrypted = new byte[256];
+			byte[] bytes2Read = new byte[BIG_CRYPTO_BUFFER_SIZE];
+			byte[] bytesBodyDecrypted = new byte[BIG_CRYPTO_BUFFER_SIZE];
 			long lenBody2WriteLeft = lenBody2Read;
 			int numBytesRead = buffer_src.Read ( bytes2Read, 0, BIG_CRYPTO_BUFFER_SIZE );
 			while ( numBytesRead > 0 )
@@ -758,7 +758,7 @@ public class MessageBody
 			else
 			{
 				// FAIL - the size in the crypto header was larger than actual bytes received!
-				throw new ServerException ( 400, 
+				throw new ServerException ( ProtocolMessage.OPERATION_FAILED, 
 					"Bytes received doesn't match the bytes specified." );
 			}
 		}

@@ -44,15 +44,15 @@ namespace ClassicService
 		/// <summary>
 		/// Number of bytes in a kilobyte
 		/// </summary>
-		private const long _kilobyte = (long)1024;
+		private const long _kilobyte = 1024;
 		/// <summary>
 		/// Number of bytes in a megabyte
 		/// </summary>
-		private const long _megabyte = (long)1048576;
+		private const long _megabyte = 1048576;
 		/// <summary>
 		/// Number of bytes in a gigabyte
 		/// </summary>
-		private const long _gigabyte = (long)1073741824;
+		private const long _gigabyte = 1073741824;
 		/// <summary>
 		/// Path where the Server is executing
 		/// </summary>
@@ -1411,17 +1411,17 @@ namespace ClassicService
 			// bytes", and 1536 prints "2 KB" after rounding.
 			if (size > _gigabyte)
 			{
-				double gb = (double)((double)size / (double)(_gigabyte));
+				double gb = (double)size / _gigabyte;
 				return gb.ToString("#.## GB");
 			}
 			else if (size > _megabyte)
 			{
-				double mb = (double)((double)size / (double)(_megabyte));
+				double mb = (double)size / _megabyte;
 				return mb.ToString("#.## MB");
 			}
 			else if (size > _kilobyte)
 			{
-				return ((double)size / 1024).ToString("# KB");
+				return ((double)size / _kilobyte).ToString("# KB");
 			}
 			else if (size == 1)
 			{

@@ -35,19 +35,19 @@ public class ServerException : ApplicationException
 	}
 
 	public ServerException ( int id ) : 
-		base ( id == CONNECTION_CLOSED ? "CONNECTION CLOSED" : _errMsgs[id - 400] )
+		base ( id == CONNECTION_CLOSED ? "CONNECTION CLOSED" : _errMsgs[id - SERVER_ERROR] )
 	{
 		Init ( id, null, true );
 	}
 
 	public ServerException ( int id, string data ) : 
-		base ( id == CONNECTION_CLOSED ? "CONNECTION CLOSED" : _errMsgs[id - 400] )
+		base ( id == CONNECTION_CLOSED ? "CONNECTION CLOSED" : _errMsgs[id - SERVER_ERROR] )
 	{
 		Init ( id, data, true );
 	}
 
 	public ServerException ( int id, string data, bool logmsg ) : 
-		base ( id == CONNECTION_CLOSED ? "CONNECTION CLOSED" : _errMsgs[id - 400] )
+		base ( id == CONNECTION_CLOSED ? "CONNECTION CLOSED" : _errMsgs[id - SERVER_ERROR] )
 	{
 		Init ( id, data, logmsg );
 	}

@@ -740,7 +740,7 @@ namespace ClassicService
 					{
 						// Type 1 is a file and 0 a project. Any vssType other than FILE selects
 						// projects, except INDETERMINATE, which takes both.
-						int nItemType = ( vssType == VSStoSOSItemType.VSSITEM_FILE ? 1 : 0 );
+						int nItemType = ( vssType == VSStoSOSItemType.VSSITEM_FILE ? ( int )VSSItemType.VSSITEM_FILE : ( int )VSSItemType.VSSITEM_PROJECT );
 						foreach( IVSSItem vssVSSItem in vssVSSItems )
 						{
 							if( (vssVSSItem.Type == nItemType) || (vssType == VSStoSOSItemType.VSSITEM_INDETERMINATE) )
@@ -1019,7 +1019,7 @@ namespace ClassicService
 					}
 					else
 					{
-						throw new ServerException( 400, "No versions for " + Name );
+						throw new ServerException( ProtocolMessage.OPERATION_FAILED, "No versions for " + Name );
 					}
 				}
 				catch( Exception ex )
@@ -1127,7 +1127,7 @@ namespace ClassicService
 					{
 						// An empty history is an error (400), not an empty result. The catch below
 						// logs it and rethrows it.
-						throw new ServerException( 400, "No versions for " + Name );
+						throw new ServerException( ProtocolMessage.OPERATION_FAILED, "No versions for " + Name );
 					}
 				}
 				catch( Exception ex )
@@ -1321,7 +1321,7 @@ namespace ClassicService
 													Client.FinalReleaseComObject( vssVSSVersion );
 													// The current version is released here because the
 													// throw skips the release at the bottom of the loop.
-													throw new ServerException( 430, strMsg1 );
+													throw new ServerException( ProtocolMessage.FROM_LABEL_FOUND_BEFORE_TO, strMsg1 );
 												}
 											}
 											else
@@ -1394,7 +1394,7 @@ namespace ClassicService
 								strMsg += strToLabel;
 								strMsg += " not found.";
 								SOSLogger.ErrorFormat( "{0}", strMsg );
-								throw new ServerException( 429, strMsg );
+								throw new ServerException( ProtocolMessage.BOTH_LABELS_NOT_FOUND, strMsg );
 							}
 							else
 							{
@@ -1402,7 +1402,7 @@ namespace ClassicService
 								strMsg += strToLabel;
 								strMsg += " not found.";
 								SOSLogger.ErrorFormat( "{0}", strMsg );
-								throw new ServerException( 428, strMsg );
+								throw new ServerException( ProtocolMessage.TO_LABEL_NOT_FOUND, strMsg );
 							}
 						}
 						else if( bFrom == true && bProcess == false ) 
@@ -1411,12 +1411,12 @@ namespace ClassicService
 							strMsg += strFromLabel;
 							strMsg += " not found.";
 							SOSLogger.ErrorFormat( "{0}", strMsg );
-							throw new ServerException( 427, strMsg );
+							throw new ServerException( ProtocolMessage.FROM_LABEL_NOT_FOUND, strMsg );
 						}
 					}
 					else
 					{
-						throw new ServerException( 400, "No versions for " + Name );
+						throw new ServerException( ProtocolMessage.OPERATION_FAILED, "No versions for " + Name );
 					}
 				}
 				catch( Exception ex )
@@ -1656,7 +1656,7 @@ namespace ClassicService
 				{
 					foreach( IVSSItem vssVSSItem in vssVSSItems )
 					{
-						if( vssVSSItem.Type == 0 )	// Project
+						if( vssVSSItem.Type == ( int )VSSItemType.VSSITEM_PROJECT )
 						{
 							sbProjectTree.AppendFormat( "{0}{1}", vssVSSItem.Name, "\r\n" );
 							RecurseProject( vssVSSItem, ref sbProjectTree );
@@ -1699,7 +1699,7 @@ namespace ClassicService
 				sbProjectTree.AppendFormat( "{0}{1}", strPath, "\r\n" );
 
 				// Don't walk a file
-				if( _vssItem.Type == 0 )	// Project
+				if( _vssItem.Type == ( int )VSSItemType.VSSITEM_PROJECT )
 				{
 					RecurseProject( _vssItem, ref sbProjectTree );
 				}

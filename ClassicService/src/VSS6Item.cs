@@ -1086,7 +1086,7 @@ namespace ClassicService
                {
                   // VSSITEM_FILE maps to type 1. Any other requested type maps to 0 (projects),
                   // and VSSITEM_INDETERMINATE returns every item.
-                  int nType = (VSStoSOSItemType.VSSITEM_FILE == vssType) ? 1 : 0;
+                  int nType = (VSStoSOSItemType.VSSITEM_FILE == vssType) ? (int)VSSItemType.VSSITEM_FILE : (int)VSSItemType.VSSITEM_PROJECT;
                   foreach(IVSSItem itmTemp in vssItems)
                   {
                      if ( (itmTemp.Type == nType) || VSStoSOSItemType.VSSITEM_INDETERMINATE == vssType)
@@ -1461,7 +1461,7 @@ namespace ClassicService
                if (!bVersionFound)
                {
                   // No versions found; bad path or no permissions, etc.
-                  throw new ServerException(400, "No versions for " + Name);
+                  throw new ServerException(ProtocolMessage.OPERATION_FAILED, "No versions for " + Name);
                }
             }
             catch (Exception e)
@@ -1572,7 +1572,7 @@ namespace ClassicService
                if (!bVersionFound)
                {
                   // No versions found; bad path or no permissions, etc.
-                  throw new ServerException(400, "No versions for " + Name);
+                  throw new ServerException(ProtocolMessage.OPERATION_FAILED, "No versions for " + Name);
                }
             }
             catch (Exception e)
@@ -1838,7 +1838,7 @@ namespace ClassicService
                   //
                   if (bFinished)
                   {
-                     throw new ServerException(430, strException);
+                     throw new ServerException(ProtocolMessage.FROM_LABEL_FOUND_BEFORE_TO, strException);
                   }
                
                   //
@@ -1854,7 +1854,7 @@ namespace ClassicService
                      {
                         strException = "'From' label " + strFromLabel + " and 'To' label " + strToLabel + " not found.";
                         SOSLogger.ErrorFormat("{0}", strException);
-                        throw new ServerException(429, strException);
+                        throw new ServerException(ProtocolMessage.BOTH_LABELS_NOT_FOUND, strException);
                      }
                   }
 
@@ -1863,7 +1863,7 @@ namespace ClassicService
                   {
                      strException = "'To' label " + strToLabel + " not found.";
                      SOSLogger.ErrorFormat("{0}", strException);
-                     throw new ServerException(428, strException);
+                     throw new ServerException(ProtocolMessage.TO_LABEL_NOT_FOUND, strException);
                   }
                      
                   // The 'From' label was given but never matched: 427. This can only be reached
@@ -1872,14 +1872,14 @@ namespace ClassicService
                   {
                      strException = "'From' label " + strFromLabel + " not found.";
                      SOSLogger.ErrorFormat("{0}", strException);
-                     throw new ServerException(427, strException);
+                     throw new ServerException(ProtocolMessage.FROM_LABEL_NOT_FOUND, strException);
                   }
                }
 
                if (!bVersionFound)
                {
                   // No versions found; bad path or no permissions, etc.
-                  throw new ServerException(400, "No versions for " + Name);
+                  throw new ServerException(ProtocolMessage.OPERATION_FAILED, "No versions for " + Name);
                }
             }
             catch (Exception e)
@@ -2293,7 +2293,7 @@ namespace ClassicService
                {
                   // Type 0 is a project here, the same mapping GetItems uses when it maps files to
                   // 1. Files are skipped, but every child is released after any recursion into it.
-                  if (0 == itmTemp.Type)
+                  if ((int)VSSItemType.VSSITEM_PROJECT == itmTemp.Type)
                   {
                      sbProjectTree.AppendFormat("{0}{1}", itmTemp.Name, "\r\n");
                      RecurseProject(itmTemp, ref sbProjectTree);
