@@ -137,7 +137,7 @@ namespace ClassicService
 			StringBuilder	strBuilder	= new StringBuilder();
 			DateTime	dtFile;
 			string		stringProject	= String.Empty;
-			string		stringFile		= String.Empty;
+			string		stringCheckoutUser		= String.Empty;
 			string		stringComment	= String.Empty;
 			string		stringVersion	= String.Empty;
 			long		lngVersion;
@@ -229,13 +229,13 @@ namespace ClassicService
 						strBuilder.Append("\r\n");
 
 						stringProject		= String.Empty;
-						stringFile			= String.Empty;
+						stringCheckoutUser			= String.Empty;
 						stringComment		= String.Empty;
 
 						nStatus				= item.IsCheckedOut;
 						if(VSStoSOSFileStatus.VSSFILE_CHECKEDOUT_ME == nStatus)
 						{
-							stringFile			= _username;
+							stringCheckoutUser			= _username;
 							if(bSendCheckoutProject)
 							{
 								stringProject	= item.GetCheckoutProjectForUser(_username, strProject, out stringComment);
@@ -249,7 +249,7 @@ namespace ClassicService
 								vssItemChkout	= item.GetCheckout(1);
 								if(vssItemChkout != null)
 								{
-									stringFile		= vssItemChkout.Username;
+									stringCheckoutUser		= vssItemChkout.Username;
 									if(bSendCheckoutProject)
 									{
 										stringProject	= vssItemChkout.Project;
@@ -268,7 +268,7 @@ namespace ClassicService
 							}
 						}
 
-						strBuilder.AppendFormat("{0}{2}{1}{2}", stringFile, stringProject, "\r\n");
+						strBuilder.AppendFormat("{0}{2}{1}{2}", stringCheckoutUser, stringProject, "\r\n");
 						if(bGetsComment)
 						{
 							strBuilder.AppendFormat("{0}{1}", stringComment.Replace("\r\n", "\r"), "\r\n");
@@ -553,11 +553,11 @@ namespace ClassicService
                     int ndx = fileName.LastIndexOf('.');
                     string ext = fileName.Substring(ndx + 1);
                     int n = Server.ExcludedExtensions.Count;
-                    string _getfileext;
+                    string excludedExt;
                     for (int i = 0; i < n; i++)
                     {
-                        _getfileext = (string)Server.ExcludedExtensions[i];
-                        if (String.Compare(_getfileext, ext, true) == 0)
+                        excludedExt = (string)Server.ExcludedExtensions[i];
+                        if (String.Compare(excludedExt, ext, true) == 0)
                         {
                             // Close the file and delete it
                             if (inputFile != null)
@@ -693,7 +693,7 @@ namespace ClassicService
 				}
 
 				vssItemFile	= vssItem.Add(fileNameTemp, strComment, flags, nEncodingType);
-				long	cksumOut	= 0;
+				long	lngReplyLength	= 0;
 				long	outputFileSize	= 0;
 
 				if (vssItemFile != null)
@@ -705,8 +705,8 @@ namespace ClassicService
 					if(!bIgnoreDates)
 					{
 						DateTime	theDate;
-						int			theInt;
-						vssItemFile.GetVSSVersionInfo(out theDate, out theInt);
+						int			theVersion;
+						vssItemFile.GetVSSVersionInfo(out theDate, out theVersion);
 						messageOut.AddHeader( new ProtocolHeader("Date", ServerUtil.ConvertDate(theDate) ) );
 					}
 					if(bCalcChecksum)
@@ -739,8 +739,8 @@ namespace ClassicService
 								}
 							}
 
-							cksumOut		= inputFile.Length;
-							messageOut.AddHeader( new ProtocolHeader("Content-Length", cksumOut.ToString()) );
+							lngReplyLength		= inputFile.Length;
+							messageOut.AddHeader( new ProtocolHeader("Content-Length", lngReplyLength.ToString()) );
 						}
 						else
 						{
@@ -910,7 +910,7 @@ namespace ClassicService
 			IVSStoSOSItem vssParentItem		= null;
 			IVSStoSOSItem vssNewProjItem	= null;
 			IVSStoSOSItem vssItemFile		= null;
-			IVSStoSOSItem vssDestProj		= null;
+			IVSStoSOSItem vssSourceProj		= null;
 			VSStoSOSItems vssItems			= null;
 			try
 			{
@@ -940,8 +940,8 @@ namespace ClassicService
 				}
 
 				string	shareSpec	= vssNewProjItem.Spec;
-				vssDestProj		= _database.GetCurrentVSSItem(strProject);
-				if(vssDestProj == null)
+				vssSourceProj		= _database.GetCurrentVSSItem(strProject);
+				if(vssSourceProj == null)
 				{
 					vssParentItem.Dispose();
 					vssParentItem	= null;
@@ -951,7 +951,7 @@ namespace ClassicService
 				}
 				bool	bBranch		= messageIn.GetHeaderValue("Branch After Share") != null;
 				
-				vssItems		= vssDestProj.GetItems(false);
+				vssItems		= vssSourceProj.GetItems(false);
 				string			spec;
 				string			file;
 				foreach( IVSStoSOSItem vssItem in vssItems)
@@ -989,7 +989,7 @@ namespace ClassicService
 				if(vssItemFile != null) vssItemFile.Dispose();
 				if(vssParentItem != null) vssParentItem.Dispose();
 				if(vssNewProjItem != null) vssNewProjItem.Dispose();
-				if(vssDestProj != null) vssDestProj.Dispose();
+				if(vssSourceProj != null) vssSourceProj.Dispose();
 			}
 
 			SOSLogger.DebugFormat("{0}: Exit ShareProject(2)", _sessionID);

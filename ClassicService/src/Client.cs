@@ -61,7 +61,7 @@ namespace ClassicService
 			_nChallengeBytes = nDefaultKeyLen;
 			_strServerVersion = strServerVer;
 			_inUse = true;
-			_sessionID = Client.SetId();
+			_sessionID = Client.NextId();
 			if (socket == null)
 			{
 				return;
@@ -78,7 +78,7 @@ namespace ClassicService
 		}
 
 		//  Method to get next sequential client id.
-		private static int SetId()
+		private static int NextId()
 		{
 			if ( _clientID == int.MaxValue)
 			{
@@ -465,7 +465,7 @@ namespace ClassicService
 
 						Int32 ret = _crypto.LoadUserKey(StrUsr);
 						if (ret != 0)
-								throw new ServerException((Int32)ret);
+								throw new ServerException(ret);
 
 						// Validate the users aes key with the response to the challenge string from the encrypted response passed in during the login parse
 						ProtocolMessage response = ProtocolMessage.ParseStream(_socket, _sessionID, _crypto);
@@ -540,11 +540,11 @@ namespace ClassicService
 
 				foreach (String acceptedVersion in BuildSettings.ProtocolVersion)
 				{
-					Int32 minVersion = Int32.Parse(acceptedVersion.Substring(0, 1));
-					if (majorVersion == minVersion)
+					Int32 acceptedMajor = Int32.Parse(acceptedVersion.Substring(0, 1));
+					if (majorVersion == acceptedMajor)
 					{
 						isOk = true;
-						_bIsClient_50 = minVersion == 5 ? true : false;
+						_bIsClient_50 = acceptedMajor == 5 ? true : false;
 						break;
 					}
 				}
@@ -566,7 +566,7 @@ namespace ClassicService
 					byte[] combinedBytes = null;
 					int i = 0;
 					string strLength = null;
-					byte[] b = null;
+					byte[] sessionKey = null;
 					try
 					{
 						strLength = messageIn.GetHeaderValue("Content-Length");
@@ -588,11 +588,11 @@ namespace ClassicService
 
 						SOSLogger.InfoFormat("{0}: Get the session key.", _sessionID);
 						// Build the Key and set the security
-						b = new byte[_nDefaultKeyLen];
+						sessionKey = new byte[_nDefaultKeyLen];
 						for (i = 0; i < _nDefaultKeyLen; i++)
-							b[i] = combinedBytes[i + _nChallengeBytes];
+							sessionKey[i] = combinedBytes[i + _nChallengeBytes];
 
-						_crypto.SetKey(b, _nDefaultKeyLen);
+						_crypto.SetKey(sessionKey, _nDefaultKeyLen);
 					}
 					catch (Exception Genericerr)
 					{

@@ -23,8 +23,7 @@ namespace ClassicService
                 _LogType = type;
                 if (_LogType == 2) //file logging
                 {
-                    string ExePath = Server.ExePath;
-                    FileInfo file = new FileInfo(System.IO.Path.Combine(ExePath, _LogFileName));
+                    FileInfo file = new FileInfo(System.IO.Path.Combine(Server.ExePath, _LogFileName));
 
                     // Only an existing file is deleted; without overwrite the writer below appends
                     // to whatever is there.

@@ -549,9 +549,7 @@ public class MessageBody
 			buffer_enc.Close();
 			fs_enc.Close();
 
-			FileStream fsTmp = new FileStream ( fileNameEnc, FileMode.Open, FileAccess.Read );
-
-			return fsTmp;
+			return new FileStream ( fileNameEnc, FileMode.Open, FileAccess.Read );
 		}
 		catch ( Exception ex )
 		{
@@ -624,15 +622,15 @@ public class MessageBody
 			{
 				long nTotalBytesToRead = nBytesWanted;
 				int nBytes2Read;
-				int nTotalBytesRead;
+				int nBytesRead;
 
 				do
 				{
 					nBytes2Read = (int) Math.Min ( BIG_SOCKET_BUFFER_SIZE, nBytesWanted );
-					nTotalBytesRead = ServerUtil.ReadDataFromSocket ( socket, nSessionID, ref bufferBytes, 0,
+					nBytesRead = ServerUtil.ReadDataFromSocket ( socket, nSessionID, ref bufferBytes, 0,
 							nBytes2Read, "MessageBody._RecieveBig() - Socket error reading the message body." );
-					fsDst.Write ( bufferBytes, 0, nTotalBytesRead );
-					nBytesWanted -= nTotalBytesRead;
+					fsDst.Write ( bufferBytes, 0, nBytesRead );
+					nBytesWanted -= nBytesRead;
 				}
 				while ( nBytesWanted > 0 );
 				SOSLogger.InfoFormat ( "{0}: MessageBody._ReceiveBig() read {1} bytes.", nSessionID, nTotalBytesToRead );
@@ -693,13 +691,13 @@ public class MessageBody
 			return null;
 		}
 
-		FileStream fs_enc = null;
+		FileStream fs_dec = null;
 		try
 		{
 			fsSrc.Seek ( 0, SeekOrigin.Begin );
 			BufferedStream buffer_src = new BufferedStream ( fsSrc, BIG_DISK_BUFFER_SIZE );
-			fs_enc = new FileStream ( fileName, FileMode.Create, FileAccess.Write );
-			BufferedStream buffer_enc = new BufferedStream ( fs_enc, BIG_DISK_BUFFER_SIZE );
+			fs_dec = new FileStream ( fileName, FileMode.Create, FileAccess.Write );
+			BufferedStream buffer_dec = new BufferedStream ( fs_dec, BIG_DISK_BUFFER_SIZE );
 
 			// The (plain text) Initialization Vector is the first 8 bytes...
 			byte[] bytesIV = new byte[8];
@@ -735,7 +733,7 @@ public class MessageBody
 			{
 				crypto.Decrypt ( bytesIV, bytes2Read, bytesBodyDecrypted );
 				long num2write = Math.Min ( lenBody2WriteLeft, numBytesRead );
-				buffer_enc.Write ( bytesBodyDecrypted, 0, (int) num2write );
+				buffer_dec.Write ( bytesBodyDecrypted, 0, (int) num2write );
 				lenBody2WriteLeft -= num2write;
 				// Really only happens if someone sent us more bytes then the 
 				// size in the crypto header...
@@ -746,14 +744,13 @@ public class MessageBody
 				numBytesRead = buffer_src.Read ( bytes2Read, 0, BIG_CRYPTO_BUFFER_SIZE );
 			}
 
-			buffer_enc.Close();
-			fs_enc.Close();
+			buffer_dec.Close();
+			fs_dec.Close();
 
 			if ( lenBody2WriteLeft == 0 )
 			{
 				// SUCCESS!!
-				FileStream fsTmp = new FileStream ( fileName, FileMode.Open, FileAccess.Read );
-				return fsTmp;
+				return new FileStream ( fileName, FileMode.Open, FileAccess.Read );
 			}
 			else
 			{
@@ -765,9 +762,9 @@ public class MessageBody
 		catch ( Exception ex )
 		{
 			SOSLogger.ErrorFormat ( "Exception in _DecryptBig(): {0}", ex.Message );
-			if ( fs_enc != null )
+			if ( fs_dec != null )
 			{
-				fs_enc.Close();
+				fs_dec.Close();
 			}
 			File.Delete ( fileName );
 			return null;

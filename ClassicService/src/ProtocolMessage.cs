@@ -261,19 +261,19 @@ namespace ClassicService
                     crypto.Decrypt(IV, val, outVal);
 
                     //Parse the # bytes in the next block
-                    string nBytesInBlock = ServerUtil.BlocksToString(outVal);
+                    string strBytesInBlock = ServerUtil.BlocksToString(outVal);
 
-                    int index = nBytesInBlock.IndexOf(" ");
+                    int index = strBytesInBlock.IndexOf(" ");
                     if (index != -1)
-                        nBytesInBlock = nBytesInBlock.Substring(0, index);
+                        strBytesInBlock = strBytesInBlock.Substring(0, index);
                     int nBytesInHeader = 0;
                     try
                     {
-                        nBytesInHeader = Int32.Parse(nBytesInBlock);
+                        nBytesInHeader = Int32.Parse(strBytesInBlock);
                     }
                     catch (Exception ex)
                     {
-                        string sConvert = String.Format("Exception converting \"{0}\" to an Int32.  Ex: {1}", (nBytesInBlock==null ? "(NULL)" : nBytesInBlock), ex.Message);
+                        string sConvert = String.Format("Exception converting \"{0}\" to an Int32.  Ex: {1}", (strBytesInBlock==null ? "(NULL)" : strBytesInBlock), ex.Message);
                         SOSLogger.ErrorFormat("{0}: ProtocolMessage.ParseStream() Get HeaderSize {1}", nSessionID, sConvert);
                         throw new ServerException(INVALID_KEY, sConvert);
                     }
@@ -289,8 +289,8 @@ namespace ClassicService
                         int mod = nBytesInNextBlock % 8;
                         if (mod > 0)
                         {
-                            int floor = 8 - mod;
-                            nBytesInNextBlock = nBytesInNextBlock + floor;
+                            int padding = 8 - mod;
+                            nBytesInNextBlock = nBytesInNextBlock + padding;
                         }
                     }
 

@@ -1472,9 +1472,9 @@ namespace ClassicService
 		{
 			string[] a = new string[list.Count];
 			int i = 0;
-			foreach(string surl in list)
+			foreach(string str in list)
 			{
-				a[i] = surl;
+				a[i] = str;
 				i++;
 			}
 			return a;

@@ -24,9 +24,7 @@ namespace ClassicService
 			try
 			{
 				CRC32 objCRC = new CRC32();
-				uint CRC = objCRC.GetCRC(file);
-
-				return CRC;
+				return objCRC.GetCRC(file);
 			}
 			catch(Exception exc)
 			{

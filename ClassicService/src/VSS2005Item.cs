@@ -505,7 +505,7 @@ namespace ClassicService
 							// nIdx goes straight to the COM collection indexer, so its base and
 							// range are those that collection accepts.
 							vssVSSCheckout = vssVSSCheckouts[ nIdx ];
-							if( (vssVSSCheckout as IVSSCheckout) != null )
+							if( vssVSSCheckout != null )
 							{
 								vssCheckout = new VSS2005Checkout( vssVSSCheckout );
 							}
@@ -897,8 +897,7 @@ namespace ClassicService
 		public HybridDictionary GetPinnedHistory()
 		{
 			// Always null. IsPinned reads the item's own flag and ignores the dictionary.
-			HybridDictionary hdPinnedHist = null;
-			return hdPinnedHist;
+			return null;
 		}
 		
 		/// <summary>
@@ -1178,13 +1177,13 @@ namespace ClassicService
 						bool bFrom = ( strFromLabel != null ? true : false );
 						bool bTo = ( strToLabel != null ? true : false );
 
-						// bFromLabel turns true once the 'To' label has been met. bProcess turns
+						// bToFound turns true once the 'To' label has been met. bFromFound turns
 						// true once the 'From' label has been met, or already at the 'To' label
 						// when both name the same label. After that, every older version is
 						// skipped.
-						bool bFromLabel = false;
-						bool bToLabel = false;
-						bool bProcess = false;
+						bool bToFound = false;
+						bool bSkip = false;
+						bool bFromFound = false;
 
 						string strCompareLabelLower = "";
 						string strToLabelLower = "";
@@ -1192,7 +1191,7 @@ namespace ClassicService
 
 						bool bLabelsSame = false;
 						// For each version, bProcessNowAnyway means keep it subject to the user
-						// and label filters, and bToLabel means skip it. Both are reset at the top
+						// and label filters, and bSkip means skip it. Both are reset at the top
 						// of every pass.
 						bool bProcessNowAnyway = false;
 
@@ -1203,7 +1202,7 @@ namespace ClassicService
 							strFromLabel.Length > 0 && strToLabel.Length > 0 )
 						{
 							// When both labels match, only the labeled version itself is kept,
-							// because bProcess is set at the same step that opens the range.
+							// because bFromFound is set at the same step that opens the range.
 							if( String.Compare( strFromLabelLower, strToLabelLower, true ) == 0 )
 							{
 								bLabelsSame = true;
@@ -1213,7 +1212,7 @@ namespace ClassicService
 						foreach( IVSSVersion vssVSSVersion in vssVSSVersions )
 						{
 							bProcessNowAnyway = false;
-							bToLabel = false;
+							bSkip = false;
 
 							// Labels are matched by lowercasing both sides, so "REL1" and "rel1"
 							// count as the same label.
@@ -1230,17 +1229,17 @@ namespace ClassicService
 								// it is kept until 'From' is met.
 								if( bTo == true  )
 								{
-									if( bFromLabel == true )
+									if( bToFound == true )
 									{
 										if( bFrom == true )
 										{
-											if( bProcess == false )
+											if( bFromFound == false )
 											{
 												bProcessNowAnyway = true;
 											}
 											else
 											{
-												bToLabel = true;
+												bSkip = true;
 											}
 										}
 										else
@@ -1250,14 +1249,14 @@ namespace ClassicService
 									}
 									else
 									{
-										bToLabel = true;
+										bSkip = true;
 									}
 								}
 								else if( bFrom == true )
 								{
-									if( bProcess == true )
+									if( bFromFound == true )
 									{
-										bToLabel = true;
+										bSkip = true;
 									}
 									else
 									{
@@ -1266,37 +1265,37 @@ namespace ClassicService
 								}
 							}
 
-							if( bToLabel == false && bProcessNowAnyway == false )
+							if( bSkip == false && bProcessNowAnyway == false )
 							{
-								if( bTo == true && bFromLabel == false )
+								if( bTo == true && bToFound == false )
 								{
 									// Before the 'To' label is met, any label other than 'To' or
 									// 'From' is skipped. A 'From' label at this point falls to the
 									// next block and raises 430.
 									if( strCompareLabelLower == strToLabelLower )
 									{
-										bFromLabel = true;
+										bToFound = true;
 										bProcessNowAnyway = true;
 
 										if( bLabelsSame == true )
 										{
-											bProcess = true;
+											bFromFound = true;
 										}
 									}
 									else if( strCompareLabelLower != strFromLabelLower )
 									{
-										bToLabel = true;
+										bSkip = true;
 									}
 								}
 							}
 
-							if( bToLabel == false && bProcessNowAnyway == false )
+							if( bSkip == false && bProcessNowAnyway == false )
 							{
 								if( bFrom == true )
 								{
-									if( bProcess == true )
+									if( bFromFound == true )
 									{
-										bToLabel = true;
+										bSkip = true;
 									}
 									else
 									{
@@ -1304,9 +1303,9 @@ namespace ClassicService
 										{
 											if( bTo == true )
 											{
-												if( bFromLabel == true )
+												if( bToFound == true )
 												{
-													bProcess = true;
+													bFromFound = true;
 													bProcessNowAnyway = true;
 												}
 												else
@@ -1326,7 +1325,7 @@ namespace ClassicService
 											}
 											else
 											{
-												bProcess = true;
+												bFromFound = true;
 												bProcessNowAnyway = true;
 											}
 										}
@@ -1343,12 +1342,12 @@ namespace ClassicService
 							// dropped, including the 'To' and 'From' entries themselves. With a
 							// non-empty strFilterLabel, only labeled versions survive, and the
 							// label text is never compared.
-							if( bToLabel == false )
+							if( bSkip == false )
 							{
 								// Not the user we want, keep on until we re-enter the range
 								if( strUsername != null && String.Compare( strUsername, vssVSSVersion.Username, true ) != 0 )
 								{
-									bToLabel = true;
+									bSkip = true;
 								}
 
 								if( strFilterLabel != null )
@@ -1357,7 +1356,7 @@ namespace ClassicService
 									// Label string
 									if( strFilterLabel.Length > 0 && string.IsNullOrEmpty( vssVSSVersion.Label ) )
 									{
-										bToLabel = true;
+										bSkip = true;
 									}
 								}
 								else // Filter all versions with labels
@@ -1365,12 +1364,12 @@ namespace ClassicService
 									// Filter out labels, we must only yield back "real" modified versions
 									if( !( string.IsNullOrEmpty( vssVSSVersion.Label ) ) )
 									{
-										bToLabel = true;
+										bSkip = true;
 									}
 								}
 							}
 
-							if( bToLabel == false )
+							if( bSkip == false )
 							{
 								// Add to the collection
 								vssVersions.Add( new VSS2005Version( vssVSSVersion ) );
@@ -1384,9 +1383,9 @@ namespace ClassicService
 						// This is reached only after the whole history has been walked. For
 						// example, a 'To' of "B" and a 'From' of "A" with neither present gives
 						// 429, and a 'From' alone that is never met gives 427.
-						if( bTo == true && bFromLabel == false )
+						if( bTo == true && bToFound == false )
 						{
-							if( bFrom == true && bProcess == false )
+							if( bFrom == true && bFromFound == false )
 							{
 								string strMsg = "'From' label ";
 								strMsg += strFromLabel;
@@ -1405,7 +1404,7 @@ namespace ClassicService
 								throw new ServerException( ProtocolMessage.TO_LABEL_NOT_FOUND, strMsg );
 							}
 						}
-						else if( bFrom == true && bProcess == false ) 
+						else if( bFrom == true && bFromFound == false ) 
 						{
 							string strMsg = "'From' label ";
 							strMsg += strFromLabel;

@@ -1,5 +1,4 @@
 using System;
-using ClassicService;
 using SourceSafe2005TypeLib;
 
 namespace ClassicService
@@ -95,7 +94,7 @@ namespace ClassicService
         {
             get 
             {
-                DateTime dtDate = DateTime.MinValue; ;
+                DateTime dtDate = DateTime.MinValue;
                 if (!this._bDisposed)
                 {
                     dtDate = this._vssVersion.Date;

@@ -25,7 +25,7 @@ namespace ClassicService
 				SourceSafe6TypeLib.IVSSItem ssItem = null;
 				try
 				{
-					ssItem = ((SourceSafe6TypeLib.IVSSDatabase)_db).get_VSSItem(Spec, Deleted);
+					ssItem = _db.get_VSSItem(Spec, Deleted);
 					if (null != ssItem)
 					{
 						item = new VSS6FinEnumItem(ssItem);
@@ -99,7 +99,6 @@ namespace ClassicService
 
 			private bool CanItemPathBeLocked(string strNormalizedItemPath)
 			{
-				bool bCanBeLocked = false;
 				bool bIsAlreadyLocked = false;
 
 				lock(_hdEnumerators.SyncRoot)
@@ -126,8 +125,7 @@ namespace ClassicService
 						}
 					}
 				}
-				bCanBeLocked = !bIsAlreadyLocked;
-				return bCanBeLocked;
+				return !bIsAlreadyLocked;
 			}
 
 			public bool RegEnumerator(string strItemPath, IEnumerator enumVar)

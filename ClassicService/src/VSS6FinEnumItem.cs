@@ -352,10 +352,10 @@ namespace ClassicService
 
 							if (vssVersion != null)
 							{
-								DateTime dtMultiple = vssVersion.Date;
+								DateTime dtVersion = vssVersion.Date;
 								// Rebuilding the date from its parts drops milliseconds, so range
 								// tests compare whole seconds; the Kind is left unspecified.
-								DateTime dtDate = new DateTime(dtMultiple.Year, dtMultiple.Month, dtMultiple.Day, dtMultiple.Hour, dtMultiple.Minute, dtMultiple.Second);
+								DateTime dtDate = new DateTime(dtVersion.Year, dtVersion.Month, dtVersion.Day, dtVersion.Hour, dtVersion.Minute, dtVersion.Second);
 
 								IVSSItem vssItem	= null;
 

@@ -871,7 +871,7 @@ namespace ClassicService
                   String strCheckedoutComment;
                   // Stays true until a checkout in the default project is found, then freezes the
                   // result.
-                  bool bFoundDefaultCheckout = true;
+                  bool bDefaultCheckoutNotFound = true;
 
                   // Result rule: the checkout project is the last one held by strUser, unless one
                   // matches strDefaultProj. In that case the first such match is kept and later
@@ -887,14 +887,14 @@ namespace ClassicService
                      // not be used after this line.
                      Client.FinalReleaseComObject(itmTemp);
 
-                     if ( (bFoundDefaultCheckout) && 
+                     if ( (bDefaultCheckoutNotFound) && 
                           (0 == String.Compare(strCheckedoutUsername, strUser, true)) )
                      {
                         strProject = strCheckedoutProject;
                         strCheckoutComment = strCheckedoutComment;
                         if (0 == String.Compare(strCheckedoutProject, strDefaultProj, true))
                         {
-                           bFoundDefaultCheckout = false;
+                           bDefaultCheckoutNotFound = false;
                         }
                      }
                   }
@@ -1642,7 +1642,7 @@ namespace ClassicService
                   String  strToLabelLC = "";                                           // Lowercased 'To:' label
                   String  strFromLabelLC = "";                                         // Lowercased 'From:' label
                   string  strException = "";                                           // Save exception string if thrown, use in ServerException()
-                  bool  bVersionSkipETC = false;                                 // 'From:' and 'To:' labels are the same 
+                  bool  bLabelsSame = false;                                 // 'From:' and 'To:' labels are the same 
                   bool  bTake = false;                                           // version lies in the label range, check the other criteria
                   
                   // Convert labels to lowercase to make comparison cover non-canonical use of uppercase and lowercase
@@ -1660,7 +1660,7 @@ namespace ClassicService
                      // one version: the one carrying that label. Marking 'From' found at the same
                      // moment as 'To' makes every later version fall into the skip branches.
                      if (bCheckTo && strFromLabel.Length > 0 && strToLabel.Length > 0 && 0 == String.Compare(strFromLabel, strToLabel, true))
-                        bVersionSkipETC = true;
+                        bLabelsSame = true;
                   }
 
                   // Versions are walked newest first. The 'To' label is met first and opens the
@@ -1727,7 +1727,7 @@ namespace ClassicService
                               if (strCurrLabel == strToLabelLC)
                               {
                                  bToFound = true; bTake = true;                  
-                                 if (bVersionSkipETC) // ETC 1 visible version
+                                 if (bLabelsSame) // ETC 1 visible version
                                  {
                                     bFromFound = true;
                                  }
@@ -2177,7 +2177,7 @@ namespace ClassicService
          }
          _hdPinnedFiles.Clear();
 
-         HybridDictionary hdTemp = new HybridDictionary();
+         HybridDictionary hdUnpinCounts = new HybridDictionary();
          if (!_bDisposed)
          {
             IVSSVersions vssVersions = null;
@@ -2205,15 +2205,15 @@ namespace ClassicService
                      // The key is the text after the last '/', upper-cased, so unpin counts are
                      // kept per file name and case is ignored.
                      strFile = strActionTemp.Substring(strActionTemp.LastIndexOf('/') + 1).ToUpper();
-                     if (!hdTemp.Contains(strFile))
+                     if (!hdUnpinCounts.Contains(strFile))
                      {
                         nCount = 1;
-                        hdTemp.Add(strFile, nCount);
+                        hdUnpinCounts.Add(strFile, nCount);
                      }
                      else
                      {
-                        nCount = (int)hdTemp[strFile] + 1;
-                        hdTemp[strFile] = nCount;
+                        nCount = (int)hdUnpinCounts[strFile] + 1;
+                        hdUnpinCounts[strFile] = nCount;
                      }
                   }
                   else if (strActionTemp.StartsWith("Pinned"))
@@ -2226,24 +2226,24 @@ namespace ClassicService
                      nCount = strFile.IndexOf(" to version");
                      strFile = strFile.Substring(0, nCount).ToUpper();
 
-                     bool bRemoveNumAction = false;
+                     bool bOffsetByUnpin = false;
                      // A pin already offset by a newer unpin of the same name uses up one unpin
                      // count and is not recorded as pinned.
-                     if (hdTemp.Contains(strFile))
+                     if (hdUnpinCounts.Contains(strFile))
                      {
-                        nCount = (int)hdTemp[strFile] - 1;
+                        nCount = (int)hdUnpinCounts[strFile] - 1;
                         if (0 == nCount)
                         {
-                           hdTemp.Remove(strFile);
+                           hdUnpinCounts.Remove(strFile);
                         }
                         else
                         {
-                           hdTemp[strFile] = nCount;
+                           hdUnpinCounts[strFile] = nCount;
                         }
-                        bRemoveNumAction = true;
+                        bOffsetByUnpin = true;
                      }
 
-                     if (!bRemoveNumAction)
+                     if (!bOffsetByUnpin)
                      {
                         // Pins without a matching newer unpin are counted per name, since several
                         // items of the same name can each carry one.

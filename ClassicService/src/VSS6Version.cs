@@ -210,7 +210,7 @@ namespace ClassicService
 		public IVSStoSOSItem GetVSSItem()
 		{
 			// Stays null when disposed or when the version has no item.
-			IVSStoSOSItem veRet=null;
+			IVSStoSOSItem retVal=null;
 			if(!_bDisposed)
 			{
 				SourceSafe6TypeLib.IVSSItem vssItem=null;
@@ -222,7 +222,7 @@ namespace ClassicService
 					{
 						// On success vssItem is not released here; it is handed to the returned
 						// wrapper.
-						veRet = new VSS6Item(vssItem);
+						retVal = new VSS6Item(vssItem);
 					}
 				}
 				catch(Exception ex)
@@ -239,7 +239,7 @@ namespace ClassicService
 				}
 
 			}
-			return veRet;
+			return retVal;
 		}
 
 		/// <summary>

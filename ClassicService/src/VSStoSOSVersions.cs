@@ -36,11 +36,11 @@ namespace ClassicService
 			if(!_bDisposed)
 			{
 				// Entries get DisposeFromList so the finalizer path passes false through to them.
-				foreach(IVSStoSOSVersion vSStoSOSVersion in this)
+				foreach(IVSStoSOSVersion vssVersion in this)
 				{
-					if(vSStoSOSVersion!=null)
+					if(vssVersion!=null)
 					{
-						vSStoSOSVersion.DisposeFromList(bDisposing);
+						vssVersion.DisposeFromList(bDisposing);
 					}
 				}
 				// Entries stay in the list after disposal; only Clear removes them.
@@ -54,11 +54,11 @@ namespace ClassicService
 		/// </summary>
 		public new void Clear()
 		{
-		   foreach(IVSStoSOSVersion vSStoSOSVersion in this)
+		   foreach(IVSStoSOSVersion vssVersion in this)
 		   {
-			   if(vSStoSOSVersion!=null)
+			   if(vssVersion!=null)
 			   {
-				   vSStoSOSVersion.Dispose();
+				   vssVersion.Dispose();
 			   }
 		   }
 		   base.Clear();

@@ -4,11 +4,11 @@ using System.Runtime.InteropServices;
 using System.Security;
 namespace SourceSafe2005TypeLib {
     /// <summary>
-    /// ClassInterface 0 (None) means no class interface is generated, so callers must reach members
+    /// ClassInterfaceType.None means no class interface is generated, so callers must reach members
     /// through the implemented interfaces. ComImport makes the runtime create the object from the
     /// registered COM class with this GUID.
     /// </summary>
-    [ClassInterface((short)0), Guid("783CD4EC-9D54-11CF-B8EE-00608CC9A71F"), ComImport]
+    [ClassInterface(ClassInterfaceType.None), Guid("783CD4EC-9D54-11CF-B8EE-00608CC9A71F"), ComImport]
     [SuppressUnmanagedCodeSecurity]
     public class VSSVersionClass : IVSSVersion, VSSVersion, IVSSVersionOld {
         /// <summary>

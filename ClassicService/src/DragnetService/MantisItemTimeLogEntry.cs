@@ -16,7 +16,7 @@ namespace ClassicService.DragnetService
         public int TimeLogDurationUnitID;
         /// <summary>
         /// Stored separately from the value and unit so a total is available without converting
-        /// units; the shown code never keeps it in step with TimeLogDurationValue.
+        /// units; nothing here keeps it in step with TimeLogDurationValue.
         /// </summary>
         public int TimeLogDurationTotalMinutes;
         public int TimeLogTypeID;
