@@ -76,7 +76,7 @@ namespace SourceSafe6TypeLib
         }
 #endif
 
-        internal Store S
+        internal Store OpenStore
         {
             get
             {
@@ -94,7 +94,7 @@ namespace SourceSafe6TypeLib
             get { return _current; }
             set
             {
-                Store s = S;
+                Store s = OpenStore;
                 lock (s.Sync)
                 {
                     s.Refresh();
@@ -107,7 +107,7 @@ namespace SourceSafe6TypeLib
 
         public VSSItem get_VSSItem(string Spec, bool Deleted)
         {
-            Store s = S;
+            Store s = OpenStore;
             string spec = Spec ?? "";
             if (!spec.TrimStart().StartsWith("$"))
                 spec = _current.TrimEnd('/') + "/" + spec;
@@ -121,7 +121,7 @@ namespace SourceSafe6TypeLib
 
         public IVSSUser get_User(string Name)
         {
-            Store s = S;
+            Store s = OpenStore;
             lock (s.Sync)
             {
                 UserRec u = UserFile.Find(UserFile.Read(s.UsersPath), Name ?? "");
@@ -130,10 +130,10 @@ namespace SourceSafe6TypeLib
             }
         }
 
-        public bool ProjectRightsEnabled { get { S.ToString(); return ProjectSecurity; } }
+        public bool ProjectRightsEnabled { get { OpenStore.ToString(); return ProjectSecurity; } }
 
         /// <summary>All rights (15) unless project security is on; then read, check in/out, add/rename/delete (7).</summary>
-        public int DefaultProjectRights { get { S.ToString(); return ProjectSecurity ? 7 : 15; } }
+        public int DefaultProjectRights { get { OpenStore.ToString(); return ProjectSecurity ? 7 : 15; } }
     }
 
     internal sealed class VSSUserObject : IVSSUser
@@ -149,14 +149,14 @@ namespace SourceSafe6TypeLib
         {
             set
             {
-                Store s = _db.S;
+                Store s = _db.OpenStore;
                 lock (s.Sync) UserFile.SetPassword(s.UsersPath, _name, value);
             }
         }
 
         public int get_ProjectRights(string Project)
         {
-            Store s = _db.S;
+            Store s = _db.OpenStore;
             lock (s.Sync)
             {
                 s.Refresh();

@@ -49,7 +49,7 @@ namespace SourceSafe6TypeLib
 
         private T Read<T>(Op<T> op)
         {
-            Store s = _db.S;
+            Store s = _db.OpenStore;
             List<LocalWrite> writes = new List<LocalWrite>();
             T result;
             lock (s.Sync)
@@ -63,7 +63,7 @@ namespace SourceSafe6TypeLib
 
         private T Write<T>(Op<T> op)
         {
-            Store s = _db.S;
+            Store s = _db.OpenStore;
             List<LocalWrite> writes = new List<LocalWrite>();
             T result;
             lock (s.Sync)
@@ -104,7 +104,7 @@ namespace SourceSafe6TypeLib
 
         private string Me { get { return _db.User; } }
 
-        private static VSSItemObject Other(VSSItem item)
+        private static VSSItemObject AsItemObject(VSSItem item)
         {
             VSSItemObject o = item as VSSItemObject;
             if (o == null) throw Hr.Err(Hr.NotFound, "The item does not belong to this SourceSafe stand-in.");
@@ -487,7 +487,7 @@ namespace SourceSafe6TypeLib
                 }
                 else
                 {
-                    try { num = Convert.ToInt32(label != null ? (object)label.Trim() : Version); }
+                    try { num = Convert.ToInt32(label != null ? label.Trim() : Version); }
                     catch (Exception) { throw Hr.Err(Hr.BadVersion, "Version " + Version + " not found"); }
                     foreach (VerRec v in own) if (v.Num == num) found = v;
                     if (found != null && n.IsProject)
@@ -784,7 +784,7 @@ namespace SourceSafe6TypeLib
         /// </summary>
         public void Share(VSSItem pIItem, string Comment, int iFlags)
         {
-            VSSItemObject src = Other(pIItem);
+            VSSItemObject src = AsItemObject(pIItem);
             Write((s, n, w) =>
             {
                 RequireProject(n);
@@ -900,7 +900,7 @@ namespace SourceSafe6TypeLib
 
         public void Move(VSSItem pINewParent)
         {
-            VSSItemObject target = Other(pINewParent);
+            VSSItemObject target = AsItemObject(pINewParent);
             Write((s, n, w) =>
             {
                 if (n.Id == Store.RootId) throw Hr.Err(Hr.Fail, "The root project cannot be moved.");

@@ -44,18 +44,18 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5Del").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5Del", "gone.txt", Text("kept\r\n")).Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsDel").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsDel", "gone.txt", Text("kept\r\n")).Number);
 
-				Assert.Equal(300, c.Request(113, "Project", "$/Items5Del", "File", "gone.txt").Number);
-				Assert.DoesNotContain("gone.txt", Files(c, "$/Items5Del"));
+				Assert.Equal(300, c.Request(113, "Project", "$/ItemsDel", "File", "gone.txt").Number);
+				Assert.DoesNotContain("gone.txt", Files(c, "$/ItemsDel"));
 
-				Assert.Equal(300, c.Request(127, "Project", "$/Items5Del", "File", "gone.txt").Number);
-				string[] lines = Files(c, "$/Items5Del");
+				Assert.Equal(300, c.Request(127, "Project", "$/ItemsDel", "File", "gone.txt").Number);
+				string[] lines = Files(c, "$/ItemsDel");
 				int at = Array.IndexOf(lines, "gone.txt");
 				Assert.True(at >= 0, string.Join("|", lines));
 				Assert.Equal("1", lines[at + 1]);
-				TestClient.Reply history = c.Request(108, "Project", "$/Items5Del", "File", "gone.txt");
+				TestClient.Reply history = c.Request(108, "Project", "$/ItemsDel", "File", "gone.txt");
 				Assert.Equal(204, history.Number);
 				Assert.Equal(new[] { "1", "Admin" }, history.Lines.Take(2));
 				Assert.Equal(7, history.Lines.Length);
@@ -67,19 +67,19 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5Purge").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5Purge", "p.txt", Text("p")).Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5Purge", "q.txt", Text("q")).Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsPurge").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsPurge", "p.txt", Text("p")).Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsPurge", "q.txt", Text("q")).Number);
 
 				// Purge takes only a deleted item.
-				Assert.Equal(401, c.Request(128, "Project", "$/Items5Purge", "File", "p.txt").Number);
-				Assert.Equal(300, c.Request(113, "Project", "$/Items5Purge", "File", "p.txt").Number);
-				Assert.Equal(300, c.Request(128, "Project", "$/Items5Purge", "File", "p.txt").Number);
-				Assert.Equal(401, c.Request(127, "Project", "$/Items5Purge", "File", "p.txt").Number);
+				Assert.Equal(401, c.Request(128, "Project", "$/ItemsPurge", "File", "p.txt").Number);
+				Assert.Equal(300, c.Request(113, "Project", "$/ItemsPurge", "File", "p.txt").Number);
+				Assert.Equal(300, c.Request(128, "Project", "$/ItemsPurge", "File", "p.txt").Number);
+				Assert.Equal(401, c.Request(127, "Project", "$/ItemsPurge", "File", "p.txt").Number);
 
-				Assert.Equal(300, c.Request(113, "Project", "$/Items5Purge", "File", "q.txt", "Permanent", "yes").Number);
-				Assert.Equal(401, c.Request(127, "Project", "$/Items5Purge", "File", "q.txt").Number);
-				Assert.DoesNotContain("q.txt", Files(c, "$/Items5Purge"));
+				Assert.Equal(300, c.Request(113, "Project", "$/ItemsPurge", "File", "q.txt", "Permanent", "yes").Number);
+				Assert.Equal(401, c.Request(127, "Project", "$/ItemsPurge", "File", "q.txt").Number);
+				Assert.DoesNotContain("q.txt", Files(c, "$/ItemsPurge"));
 			}
 		}
 
@@ -88,18 +88,18 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5Tree").Number);
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5Tree/Sub").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5Tree/Sub", "s.txt", Text("s")).Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsTree").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsTree/Sub").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsTree/Sub", "s.txt", Text("s")).Number);
 
-				Assert.Equal(300, c.Request(113, "Project", "$/Items5Tree/Sub").Number);
-				Assert.Equal(401, c.Request(134, "Project", "$/Items5Tree/Sub").Number);
-				Assert.Equal(300, c.Request(127, "Project", "$/Items5Tree/Sub").Number);
-				Assert.Contains("s.txt", Files(c, "$/Items5Tree/Sub"));
+				Assert.Equal(300, c.Request(113, "Project", "$/ItemsTree/Sub").Number);
+				Assert.Equal(401, c.Request(134, "Project", "$/ItemsTree/Sub").Number);
+				Assert.Equal(300, c.Request(127, "Project", "$/ItemsTree/Sub").Number);
+				Assert.Contains("s.txt", Files(c, "$/ItemsTree/Sub"));
 
-				Assert.Equal(300, c.Request(113, "Project", "$/Items5Tree/Sub/").Number);
-				Assert.Equal(300, c.Request(128, "Project", "$/Items5Tree/Sub").Number);
-				Assert.Equal(401, c.Request(127, "Project", "$/Items5Tree/Sub").Number);
+				Assert.Equal(300, c.Request(113, "Project", "$/ItemsTree/Sub/").Number);
+				Assert.Equal(300, c.Request(128, "Project", "$/ItemsTree/Sub").Number);
+				Assert.Equal(401, c.Request(127, "Project", "$/ItemsTree/Sub").Number);
 			}
 		}
 
@@ -108,11 +108,11 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5Twice").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5Twice", "t.txt", Text("old")).Number);
-				Assert.Equal(300, c.Request(113, "Project", "$/Items5Twice", "File", "t.txt").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5Twice", "t.txt", Text("new")).Number);
-				Assert.Equal(409, c.Request(127, "Project", "$/Items5Twice", "File", "t.txt").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsTwice").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsTwice", "t.txt", Text("old")).Number);
+				Assert.Equal(300, c.Request(113, "Project", "$/ItemsTwice", "File", "t.txt").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsTwice", "t.txt", Text("new")).Number);
+				Assert.Equal(409, c.Request(127, "Project", "$/ItemsTwice", "File", "t.txt").Number);
 			}
 		}
 
@@ -121,18 +121,18 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5Ren").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5Ren", "old.txt", Text("r")).Number);
-				Assert.Equal(300, c.Request(114, "Project", "$/Items5Ren", "File", "old.txt", "Name", "new.txt").Number);
-				string[] files = Files(c, "$/Items5Ren");
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsRen").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsRen", "old.txt", Text("r")).Number);
+				Assert.Equal(300, c.Request(114, "Project", "$/ItemsRen", "File", "old.txt", "Name", "new.txt").Number);
+				string[] files = Files(c, "$/ItemsRen");
 				Assert.Contains("new.txt", files);
 				Assert.DoesNotContain("old.txt", files);
 
-				TestClient.Reply renamed = c.Request(114, "Project", "$/Items5Ren", "Name", "Items5Renamed");
+				TestClient.Reply renamed = c.Request(114, "Project", "$/ItemsRen", "Name", "ItemsRenamed");
 				Assert.Equal(300, renamed.Number);
-				Assert.Equal("$/Items5Renamed", renamed["Project"]);
-				Assert.Equal(401, c.Request(134, "Project", "$/Items5Ren").Number);
-				Assert.Contains("new.txt", Files(c, "$/Items5Renamed"));
+				Assert.Equal("$/ItemsRenamed", renamed["Project"]);
+				Assert.Equal(401, c.Request(134, "Project", "$/ItemsRen").Number);
+				Assert.Contains("new.txt", Files(c, "$/ItemsRenamed"));
 			}
 		}
 
@@ -141,14 +141,14 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5RenBad").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5RenBad", "a.txt", Text("a")).Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5RenBad", "b.txt", Text("b")).Number);
-				Assert.Equal(409, c.Request(114, "Project", "$/Items5RenBad", "File", "a.txt", "Name", "B.TXT").Number);
-				Assert.Equal(400, c.Request(114, "Project", "$/Items5RenBad", "File", "a.txt", "Name", "x/y.txt").Number);
-				Assert.Equal(404, c.Request(114, "Project", "$/Items5RenBad", "File", "a.txt").Number);
-				Assert.Equal(300, c.Request(114, "Project", "$/Items5RenBad", "File", "a.txt", "Name", "A.txt").Number);
-				Assert.Contains("A.txt", Files(c, "$/Items5RenBad"));
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsRenBad").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsRenBad", "a.txt", Text("a")).Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsRenBad", "b.txt", Text("b")).Number);
+				Assert.Equal(409, c.Request(114, "Project", "$/ItemsRenBad", "File", "a.txt", "Name", "B.TXT").Number);
+				Assert.Equal(400, c.Request(114, "Project", "$/ItemsRenBad", "File", "a.txt", "Name", "x/y.txt").Number);
+				Assert.Equal(404, c.Request(114, "Project", "$/ItemsRenBad", "File", "a.txt").Number);
+				Assert.Equal(300, c.Request(114, "Project", "$/ItemsRenBad", "File", "a.txt", "Name", "A.txt").Number);
+				Assert.Contains("A.txt", Files(c, "$/ItemsRenBad"));
 			}
 		}
 
@@ -157,20 +157,20 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5MvSrc").Number);
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5MvSrc/Child").Number);
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5MvDst").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Items5MvSrc", "m.txt", Text("m")).Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsMvSrc").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsMvSrc/Child").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsMvDst").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/ItemsMvSrc", "m.txt", Text("m")).Number);
 
-				TestClient.Reply moved = c.Request(129, "Project", "$/Items5MvSrc/Child", "MoveTo-Project", "$/Items5MvDst");
+				TestClient.Reply moved = c.Request(129, "Project", "$/ItemsMvSrc/Child", "MoveTo-Project", "$/ItemsMvDst");
 				Assert.Equal(300, moved.Number);
-				Assert.Equal("$/Items5MvDst/Child", moved["Project"]);
-				Assert.DoesNotContain("Child", Projects(c, "$/Items5MvSrc"));
-				Assert.Equal(300, c.Request(134, "Project", "$/Items5MvDst/Child").Number);
+				Assert.Equal("$/ItemsMvDst/Child", moved["Project"]);
+				Assert.DoesNotContain("Child", Projects(c, "$/ItemsMvSrc"));
+				Assert.Equal(300, c.Request(134, "Project", "$/ItemsMvDst/Child").Number);
 
-				Assert.Equal(300, c.Request(130, "Project", "$/Items5MvSrc", "File", "m.txt", "MoveTo-Project", "$/Items5MvDst/Child").Number);
-				Assert.DoesNotContain("m.txt", Files(c, "$/Items5MvSrc"));
-				Assert.Contains("m.txt", Files(c, "$/Items5MvDst/Child"));
+				Assert.Equal(300, c.Request(130, "Project", "$/ItemsMvSrc", "File", "m.txt", "MoveTo-Project", "$/ItemsMvDst/Child").Number);
+				Assert.DoesNotContain("m.txt", Files(c, "$/ItemsMvSrc"));
+				Assert.Contains("m.txt", Files(c, "$/ItemsMvDst/Child"));
 			}
 		}
 
@@ -179,16 +179,16 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5MvBad").Number);
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5MvBad/In").Number);
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5MvBad/Other").Number);
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5MvBad/Other/In").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsMvBad").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsMvBad/In").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsMvBad/Other").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsMvBad/Other/In").Number);
 
-				Assert.Equal(400, c.Request(129, "Project", "$/Items5MvBad", "MoveTo-Project", "$/Items5MvBad/In").Number);
-				Assert.Equal(409, c.Request(129, "Project", "$/Items5MvBad/In", "MoveTo-Project", "$/Items5MvBad/Other").Number);
-				Assert.Equal(401, c.Request(129, "Project", "$/Items5MvBad/In", "MoveTo-Project", "$/Items5MvNone").Number);
-				Assert.Equal(404, c.Request(129, "Project", "$/Items5MvBad/In").Number);
-				Assert.Equal(401, c.Request(130, "Project", "$/Items5MvBad", "File", "none.txt", "MoveTo-Project", "$/Items5MvBad/In").Number);
+				Assert.Equal(400, c.Request(129, "Project", "$/ItemsMvBad", "MoveTo-Project", "$/ItemsMvBad/In").Number);
+				Assert.Equal(409, c.Request(129, "Project", "$/ItemsMvBad/In", "MoveTo-Project", "$/ItemsMvBad/Other").Number);
+				Assert.Equal(401, c.Request(129, "Project", "$/ItemsMvBad/In", "MoveTo-Project", "$/ItemsMvNone").Number);
+				Assert.Equal(404, c.Request(129, "Project", "$/ItemsMvBad/In").Number);
+				Assert.Equal(401, c.Request(130, "Project", "$/ItemsMvBad", "File", "none.txt", "MoveTo-Project", "$/ItemsMvBad/In").Number);
 			}
 		}
 
@@ -198,12 +198,12 @@ namespace ClassicService.Tests
 			using (TestClient c = _fx.Login())
 			{
 				c.Request(103, "Project", "$/Web");
-				Assert.Equal(303, c.Request(103, "Project", "$/Web/Items5Site").Number);
-				Assert.Equal(303, c.Request(103, "Project", "$/Web/Items5Site/img").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/Items5Site", "index.htm", Text("<html>5</html>")).Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/Items5Site/img", "logo.txt", Text("logo")).Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/Web/ItemsSite").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/Web/ItemsSite/img").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/ItemsSite", "index.htm", Text("<html>5</html>")).Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/ItemsSite/img", "logo.txt", Text("logo")).Number);
 
-				string site = Path.Combine(_fx.Root, "deploy", "Items5Site");
+				string site = Path.Combine(_fx.Root, "deploy", "ItemsSite");
 				TestClient.Reply reply = c.Request(120, "Project", "$/Web");
 				Assert.Equal(300, reply.Number);
 				Assert.Equal(Path.Combine(_fx.Root, "deploy"), reply["Deploy-Directory"]);
@@ -218,22 +218,22 @@ namespace ClassicService.Tests
 			using (TestClient c = _fx.Login())
 			{
 				c.Request(103, "Project", "$/Web");
-				Assert.Equal(303, c.Request(103, "Project", "$/Web/Items5Part").Number);
-				Assert.Equal(303, c.Request(103, "Project", "$/Web/Items5Part/deep").Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/Items5Part", "one.htm", Text("one")).Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/Items5Part", "two.htm", Text("two")).Number);
-				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/Items5Part/deep", "d.htm", Text("d")).Number);
-				string part = Path.Combine(_fx.Root, "deploy", "Items5Part");
+				Assert.Equal(303, c.Request(103, "Project", "$/Web/ItemsPart").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/Web/ItemsPart/deep").Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/ItemsPart", "one.htm", Text("one")).Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/ItemsPart", "two.htm", Text("two")).Number);
+				Assert.Equal(303, SessionTests.AddFile(c, "$/Web/ItemsPart/deep", "d.htm", Text("d")).Number);
+				string part = Path.Combine(_fx.Root, "deploy", "ItemsPart");
 
-				Assert.Equal(300, c.Request(120, "Project", "$/Web/Items5Part", "File", "one.htm").Number);
+				Assert.Equal(300, c.Request(120, "Project", "$/Web/ItemsPart", "File", "one.htm").Number);
 				Assert.Equal("one", File.ReadAllText(Path.Combine(part, "one.htm")));
 				Assert.False(File.Exists(Path.Combine(part, "two.htm")));
 
-				Assert.Equal(300, c.Request(120, "Project", "$/Web/Items5Part/", "Recursive", "no").Number);
+				Assert.Equal(300, c.Request(120, "Project", "$/Web/ItemsPart/", "Recursive", "no").Number);
 				Assert.Equal("two", File.ReadAllText(Path.Combine(part, "two.htm")));
 				Assert.False(Directory.Exists(Path.Combine(part, "deep")));
 
-				Assert.Equal(300, c.Request(120, "Project", "$/Web/Items5Part/deep").Number);
+				Assert.Equal(300, c.Request(120, "Project", "$/Web/ItemsPart/deep").Number);
 				Assert.Equal("d", File.ReadAllText(Path.Combine(part, "deep", "d.htm")));
 			}
 		}
@@ -243,11 +243,11 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(303, c.Request(103, "Project", "$/Items5NotWeb").Number);
-				Assert.Equal(400, c.Request(120, "Project", "$/Items5NotWeb").Number);
-				Assert.Equal(400, c.Request(120, "Project", "$/WebItems5").Number);
+				Assert.Equal(303, c.Request(103, "Project", "$/ItemsNotWeb").Number);
+				Assert.Equal(400, c.Request(120, "Project", "$/ItemsNotWeb").Number);
+				Assert.Equal(400, c.Request(120, "Project", "$/WebItems").Number);
 				c.Request(103, "Project", "$/Web");
-				Assert.Equal(401, c.Request(120, "Project", "$/Web", "File", "items5-none.htm").Number);
+				Assert.Equal(401, c.Request(120, "Project", "$/Web", "File", "items-none.htm").Number);
 			}
 		}
 
@@ -256,12 +256,12 @@ namespace ClassicService.Tests
 		{
 			using (TestClient c = _fx.Login())
 			{
-				Assert.Equal(401, c.Request(113, "Project", "$/Items5Missing").Number);
-				Assert.Equal(401, c.Request(113, "Project", "$/", "File", "items5-missing.txt").Number);
+				Assert.Equal(401, c.Request(113, "Project", "$/ItemsMissing").Number);
+				Assert.Equal(401, c.Request(113, "Project", "$/", "File", "items-missing.txt").Number);
 				Assert.Equal(400, c.Request(113, "Project", "$/").Number);
 				Assert.Equal(404, c.Request(113, "File", "x.txt").Number);
-				Assert.Equal(401, c.Request(128, "Project", "$/Items5Missing").Number);
-				Assert.Equal(401, c.Request(127, "Project", "$/Items5Missing").Number);
+				Assert.Equal(401, c.Request(128, "Project", "$/ItemsMissing").Number);
+				Assert.Equal(401, c.Request(127, "Project", "$/ItemsMissing").Number);
 			}
 		}
 	}

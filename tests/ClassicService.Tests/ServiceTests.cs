@@ -98,8 +98,8 @@ namespace ClassicService.Tests
 			Assert.Empty(Directory.GetDirectories(Path.Combine(_dir, "temp")));
 		}
 
-		/// <summary>Logs in and runs the tree, file list, get and check-in jobs through the interface the server chose.</summary>
-		private TestClient.Reply ServeJobs()
+		/// <summary>Logs in and runs the tree, file list, get and check-in requests through the interface the server chose.</summary>
+		private TestClient.Reply ServeRequests()
 		{
 			using (TestClient c = new TestClient(_port))
 			{
@@ -119,14 +119,14 @@ namespace ClassicService.Tests
 			}
 		}
 
-		/// <summary>Starts the service, checks the interface its log names and serves the jobs through it.</summary>
+		/// <summary>Starts the service, checks the interface its log names and serves those requests through it.</summary>
 		private void ServeThrough(string strInterface, string ssapi2005)
 		{
 			int pid = Start();
 			try
 			{
 				Assert.Contains(strInterface, Log);
-				Assert.Equal(ssapi2005, ServeJobs()["SSAPI-Version-2005"]);
+				Assert.Equal(ssapi2005, ServeRequests()["SSAPI-Version-2005"]);
 			}
 			finally
 			{
