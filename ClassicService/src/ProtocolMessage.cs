@@ -189,7 +189,7 @@ namespace ClassicService
 			}
             int nBytesRead = 0;
             byte[] headerBlock = new byte[HEADER_BUFFER_SIZE];  //This should only be used for reading the header name and value             
-			bool FirstTime = true;
+			bool bStoreByte = true;
             string sMessageID = String.Empty;
            
 			//Check to see if we are getting an encrypted stream or not
@@ -355,7 +355,7 @@ namespace ClassicService
 
                         while (true)        //Read in the Value of the header.
                         {
-                            FirstTime = true;
+                            bStoreByte = true;
                             if (outBlocks[nBytesRead] == 13)    //Is a CR, so could be end of message
                             {
                                 if (outBlocks[nBytesRead + 1] == 10) //Is LF so this indeed is the end of the message.
@@ -366,11 +366,11 @@ namespace ClassicService
                                 {
                                     nBytesRead++;   //Move passed CR
                                     headerBlock[nCurrPos++] = outBlocks[nBytesRead++];  //Move newly identified char into the header block
-                                    FirstTime = false;
+                                    bStoreByte = false;
                                 }
                             }
 
-                            if (FirstTime)
+                            if (bStoreByte)
                             {
                                 headerBlock[nCurrPos++] = outBlocks[nBytesRead++];
                             }
@@ -497,7 +497,7 @@ namespace ClassicService
 
                             while (true)
                             {
-                                FirstTime = true;
+                                bStoreByte = true;
                                 if (byteRead[0] == 13)
                                 {
                                     //Read the following byte into a separate buffer to check for LF
@@ -514,11 +514,11 @@ namespace ClassicService
                                         headerBlock[nBytesRead] = byteRead[0];
                                         nBytesRead = nBytesRead + 1;
                                         byteRead[0] = byteReadForID[0];
-                                        FirstTime = false;
+                                        bStoreByte = false;
                                     }
                                 }
 
-                                if (FirstTime)
+                                if (bStoreByte)
                                 {
                                     headerBlock[nBytesRead] = byteRead[0];
                                     nBytesReadTemp += ServerUtil.ReadDataFromSocket(socket, nSessionID, ref byteRead, 0, 1, "ProtocolMessage.ParseStream() - Socket error reading the protocol message header value.");
